@@ -1,0 +1,176 @@
+using System;
+using Avalonia.Controls.Documents.TextModel;
+using Avalonia.Metadata;
+
+namespace Avalonia.Controls.Documents
+{
+    public class RichRun : RichInline
+    {
+        public static readonly DirectProperty<RichRun, string?> TextProperty =
+            AvaloniaProperty.RegisterDirect<RichRun, string?>(nameof(Text), o => o.Text,
+                (o, v) => o.Text = v, unsetValue: null, defaultBindingMode: Avalonia.Data.BindingMode.TwoWay);
+
+        private string? _text;
+        /// <summary>
+        /// Holds the content captured on detach so reattaching can restore it through UndoDelete
+        /// rather than as fresh text.
+        /// </summary>
+        private DetachedRange _deletedText;
+
+        public RichRun()
+        {
+        }
+
+        public RichRun(string text)
+        {
+            _text = text;
+        }
+              
+        [Content]
+        public string? Text
+        { 
+            get
+            {
+                // Detached: the local string wins, then any captured deleted text, else empty.
+                if (!IsAttachedToDocument || AttachedNode == null || TextDocument == null)
+                {
+                    return _text ?? (_deletedText.InsertedLength > 0 ? _deletedText.ToString() : string.Empty);
+                }
+
+                var contentStart = AttachedNode;
+                if (contentStart.Span.Length == 0)
+                {
+                    return string.Empty;
+                }
+
+                var textDocument = TextDocument;
+                var offset = contentStart.DocumentStart;
+                var count = contentStart.Span.Length;
+
+                // Guards against a node whose start lies past the current document end.
+                return offset >= textDocument.Length || count <= 0
+                    ? string.Empty
+                    : textDocument.GetText(offset, count);
+            }
+
+            set 
+            {
+                // Setting text while detached discards captured content so the new value is what
+                // gets inserted on attach.
+                if (!IsAttachedToDocument)
+                {
+                    _deletedText = default;
+                    SetAndRaise(TextProperty, ref _text, value);
+                    return;
+                }
+
+                var textDocument = TextDocument;
+                var contentStart = AttachedNode;
+
+                if (textDocument != null && contentStart != null)
+                {
+                    if (value == null)
+                    {
+                        // The document always receives a string, so null clears the run's span.
+                        value = string.Empty;
+                    }
+
+                    var offset = contentStart.DocumentStart;
+                    var count = contentStart.Span.Length;
+
+                    textDocument.ReplaceText(offset, count, value.AsMemory());
+                }
+            }
+        }
+
+        /// <summary>
+        /// Must match what OnAttached will insert: local text, or else the captured range.
+        /// </summary>
+        internal override int GetDetachedLength() => _text?.Length ?? _deletedText.InsertedLength;
+
+        internal override void OnAttached(TextDocument document)
+        {
+            base.OnAttached(document);
+
+            var start = AttachedNode;
+
+            if (start is null)
+                return;
+
+            string? text;
+
+            // Captured text is restored first and takes priority over _text. Once in the document,
+            // the local copy is cleared so the document holds the only copy.
+            if (_deletedText.InsertedLength > 0)
+            {
+                document.UndoDelete(start, _deletedText);
+
+                _deletedText = default;
+
+                var oldText = _text;
+
+                _text = null;
+
+                RaisePropertyChanged(TextProperty, oldText, Text);
+
+                return;
+            }
+
+            text = _text;
+
+            if (!string.IsNullOrEmpty(text))
+            {
+                document.InsertText(start, text.AsMemory());
+                
+                var old = _text;
+                _text = null;
+
+                RaisePropertyChanged(TextProperty, old, Text);
+            }
+        }
+
+        internal override void OnDetaching()
+        {
+            var document = TextDocument;
+            var contentStart = AttachedNode;
+
+            if (document != null && contentStart != null)
+            {
+                if (contentStart.Span.Length > 0)
+                {
+                    var count = contentStart.Span.Length;
+
+                    // Capture runs before deletion so the text can come back if the run is
+                    // reattached.
+                    _deletedText = document.RawTextContent.Capture(contentStart.DocumentStart, count);
+
+                    try
+                    {
+                        document.DeleteContent(contentStart.DocumentStart, count);
+                    }
+                    catch
+                    {
+                    }
+                }
+            }
+
+            base.OnDetaching();
+
+            // After detaching, the getter falls back to the captured text, so listeners are told
+            // the text may differ.
+            _text = null;
+
+            RaisePropertyChanged(TextProperty, null, Text);
+        }
+
+        //Use when a raw string of text has been modified in the TextDocument
+        //e.g. A delete operation wipes a string of text it is a RawString and not a char
+        //by raising this event it will ensure the text box is changed if the ref holder holds onto
+        //a run and doesn't make changes to it. e.g. The richrun is inside the textbox's document and
+        //isn't touched
+        internal void NotifyTextChanged()
+        {
+            RaisePropertyChanged(TextProperty, null, Text);
+        }
+    }
+}

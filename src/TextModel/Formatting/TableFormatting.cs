@@ -1,0 +1,17 @@
+namespace Avalonia.Controls.Documents.TextModel.Formatting;
+
+/// <summary>
+/// Contains table cell formatting properties.
+/// </summary>
+public readonly record struct TableFormatting
+{
+    /// <summary>
+    /// Gets the column descriptions.
+    /// </summary>
+    public TableColumnWidth[]? Columns { get; init; }
+
+    /// <summary>
+    /// Gets the default table cell formatting.
+    /// </summary>
+    public static TableFormatting Default { get; }
+};
