@@ -45,12 +45,12 @@ namespace Avalonia.Controls.Documents
             {
                 if (change.OldValue is Control oldChild)
                 {
-                    LogicalChildList.Remove(oldChild);
+                    LogicalChildren.Remove(oldChild);
                 }
 
                 if (change.NewValue is Control newChild)
                 {
-                    LogicalChildList.Add(newChild);
+                    LogicalChildren.Add(newChild);
                 }
             }
         }

@@ -78,14 +78,14 @@ public class TableCell : RichTextElement, IAddChild<Block>, IAddChild<Control>
     /// </summary>
     static TableCell()
     {
-        PropertyOptionsRegistry.a(ColumnSpanProperty, DefaultMetadata.d);
-        PropertyOptionsRegistry.a(RowSpanProperty, DefaultMetadata.d);
-        PropertyOptionsRegistry.a(PaddingProperty, DefaultMetadata.c);
-        PropertyOptionsRegistry.a(BorderThicknessProperty, DefaultMetadata.c);
-        PropertyOptionsRegistry.a(BorderBrushProperty, DefaultMetadata.b);
-        PropertyOptionsRegistry.a(TextAlignmentProperty, DefaultMetadata.d);
-        PropertyOptionsRegistry.a(FlowDirectionProperty, DefaultMetadata.d);
-        PropertyOptionsRegistry.a(LineHeightProperty, DefaultMetadata.d);
+        PropertyOptionsRegistry.Register(ColumnSpanProperty, DefaultMetadata.Inherits);
+        PropertyOptionsRegistry.Register(RowSpanProperty, DefaultMetadata.Inherits);
+        PropertyOptionsRegistry.Register(PaddingProperty, DefaultMetadata.Spacing);
+        PropertyOptionsRegistry.Register(BorderThicknessProperty, DefaultMetadata.Spacing);
+        PropertyOptionsRegistry.Register(BorderBrushProperty, DefaultMetadata.Border);
+        PropertyOptionsRegistry.Register(TextAlignmentProperty, DefaultMetadata.Inherits);
+        PropertyOptionsRegistry.Register(FlowDirectionProperty, DefaultMetadata.Inherits);
+        PropertyOptionsRegistry.Register(LineHeightProperty, DefaultMetadata.Inherits);
     }
     
     /// <summary>

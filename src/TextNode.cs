@@ -187,7 +187,7 @@ internal sealed class TextNode
         }
     }
 
-    public int EndIndex => DocumentStart + Span.Length;
+    public int DocumentEnd => DocumentStart + Span.Length;
 
     internal bool IsLeaf => _childNodes is null || _childNodes.Count == 0;
 

@@ -297,9 +297,9 @@ public abstract class ContainerNode : DocumentNode
             node.ChildIndex = count;
             node.TextView = TextView;
             // A model without a text node leaves the node's existing text node in place.
-            if (model is { } modelElement && modelElement.TextNode is not null)
+            if (model is { } modelElement && modelElement.AttachedNode is not null)
             {
-                node.TextNode = modelElement.TextNode;
+                node.TextNode = modelElement.AttachedNode;
             }
 
             count++;

@@ -1,0 +1,60 @@
+using Avalonia.Media;
+
+namespace Avalonia.Controls.Documents.Primitives.DocumentNodes;
+
+/// <summary>
+/// The box properties a node paints and lays out with, read from its document element.
+/// </summary>
+internal struct ElementStyleInfo
+{
+    /// <summary>
+    /// Gets or sets the space between the border and the content.
+    /// </summary>
+    public Thickness Padding { get; set; }
+
+    /// <summary>
+    /// Gets or sets the border thickness.
+    /// </summary>
+    public Thickness BorderThickness { get; set; }
+
+    /// <summary>
+    /// Gets or sets the border brush.
+    /// </summary>
+    public IBrush? BorderBrush { get; set; }
+
+    /// <summary>
+    /// Gets or sets the corner radius of the background and border.
+    /// </summary>
+    public CornerRadius CornerRadius { get; set; }
+
+    /// <summary>
+    /// Gets or sets the margin around the block.
+    /// </summary>
+    public Thickness BlockMargin { get; set; }
+
+    /// <summary>
+    /// Reads the box properties of <paramref name="element"/>. Blocks and table cells carry
+    /// padding, border thickness and border brush; other elements (list items, row groups,
+    /// rows) have none. The model has no corner radius or margin property, so those stay at
+    /// their defaults.
+    /// </summary>
+    public static ElementStyleInfo Resolve(RichTextElement? element)
+    {
+        var info = new ElementStyleInfo();
+        switch (element)
+        {
+            case Block block:
+                info.Padding = block.Padding;
+                info.BorderThickness = block.BorderThickness;
+                info.BorderBrush = block.BorderBrush;
+                break;
+            case TableCell cell:
+                info.Padding = cell.Padding;
+                info.BorderThickness = cell.BorderThickness;
+                info.BorderBrush = cell.BorderBrush;
+                break;
+        }
+
+        return info;
+    }
+}

@@ -1,0 +1,144 @@
+using System;
+using System.Linq;
+using Avalonia.Controls.Documents.Primitives.DocumentNodes;
+using Avalonia.Controls.Documents.Serialization.Authoring;
+using Avalonia.Controls.Documents.Serialization.Snapshot;
+using Avalonia.Controls.Documents.TextModel;
+using Avalonia.Controls.Documents.TextModel.Formatting;
+using Avalonia.Headless.XUnit;
+using Avalonia.Media;
+using Xunit;
+
+namespace Avalonia.Controls.Documents.Tests;
+
+public class SnapshotTests
+{
+    private static DocumentSnapshot BuildMixed() =>
+        DocumentSnapshotBuilder.Create()
+            .SetPendingParagraphFormatting(BlockFormatting.Default with { Padding = new Thickness(3) })
+            .AddParagraph("Hello ")
+            .AddBold("bold")
+            .AddHyperlink("link", "https://example.com/")
+            .SetParagraphFormatMetadata("meta")
+            .StartList(TextMarkerStyle.Decimal, 3)
+            .AddListItem("one")
+            .StartNestedList(TextMarkerStyle.LowerRoman)
+            .AddListItem("inner")
+            .EndList()
+            .EndList()
+            .StartTable()
+            .SetTableColumns(new[] { 40.0, 60.0 })
+            .StartTableRow()
+            .StartTableCell()
+            .SetTableCellBackground(0xFFFF0000)
+            .SetTableCellBorders(new Thickness(1), 0xFF000000, new Thickness(2))
+            .AddParagraph("cell")
+            .EndTableCell()
+            .EndTableRow()
+            .EndTable()
+            .Build();
+
+    [AvaloniaFact]
+    public void Builder_gives_the_text_and_node_tree_that_was_built()
+    {
+        var snapshot = BuildMixed();
+        var root = snapshot.Root;
+
+        Assert.Equal("Hello boldlinkoneinnercell", snapshot.Text);
+        Assert.Equal(snapshot.Text.Length, root.Length);
+        Assert.Equal(new[] { TextDocumentNodeKind.Paragraph, TextDocumentNodeKind.List, TextDocumentNodeKind.Table },
+            root.Children.Select(c => c.Kind));
+
+        var paragraph = (BlockSnapshotNode)root.Children[0];
+        Assert.Equal(new Thickness(3), paragraph.BlockFormatting.Padding);
+        Assert.Equal("meta", paragraph.FormatMetadata);
+        Assert.Equal(new[] { 0, 6, 10 }, paragraph.Children.Select(c => c.StartOffset));
+        var link = Assert.IsType<HyperlinkSnapshotNode>(paragraph.Children[2]);
+        Assert.Equal(4, link.Length);
+
+        var list = Assert.IsType<ListSnapshotNode>(root.Children[1]);
+        Assert.Equal(TextMarkerStyle.Decimal, list.ListFormatting.MarkerStyle);
+        Assert.Equal(3, list.ListFormatting.StartIndex);
+        var item = list.Children[0];
+        Assert.Equal((14, 8), (item.StartOffset, item.Length));
+        var nested = Assert.IsType<ListSnapshotNode>(item.Children[1]);
+        Assert.Equal((17, 5), (nested.StartOffset, nested.Length));
+
+        var table = Assert.IsType<TableSnapshotNode>(root.Children[2]);
+        Assert.Equal(new[] { 40.0, 60.0 }, table.TableFormatting.Columns!.Select(c => c.Value));
+        var cell = (BlockSnapshotNode)table.Children[0].Children[0].Children[0];
+        Assert.Equal(TextDocumentNodeKind.TableCell, cell.Kind);
+        Assert.Equal(0xFFFF0000u, cell.TextElementFormatting.BackgroundArgb);
+        Assert.Equal(new Thickness(2), cell.BlockFormatting.Padding);
+        Assert.Equal((22, 4), (cell.StartOffset, cell.Length));
+    }
+
+    [AvaloniaFact]
+    public void Inline_drafts_and_bulk_ranges_tile_the_text()
+    {
+        var bold = new BoldInlineDraft();
+        bold.Inlines.Add(new RunInlineDraft("ab"));
+        bold.Inlines.Add(new LineBreakInlineDraft { PreserveTextContent = true });
+        var custom = new CustomInlineDraft { InsertObjectReplacementCharacter = true, CustomData = 42 };
+        var drafted = DocumentSnapshotBuilder.Create().AddParagraph(bold, custom).Build();
+        var paragraph = drafted.Root.Children[0];
+        Assert.Equal(2 + Environment.NewLine.Length + 1, paragraph.Length);
+        Assert.Equal(42, paragraph.Children[1].CustomData);
+        Assert.EndsWith("\uFFFC", drafted.Text);
+
+        var bulk = DocumentSnapshotBuilder.Create().SetBulkText("aaabbc".AsMemory())
+            .AddParagraphRange(0, 3).AddParagraphRange(3, 2).AddParagraphRange(5, 1).Build();
+        Assert.Equal(new[] { (0, 3), (3, 2), (5, 1) }, bulk.Root.Children.Select(c => (c.StartOffset, c.Length)));
+    }
+
+    [AvaloniaFact]
+    public void Builder_error_paths_throw()
+    {
+        Assert.Throws<InvalidOperationException>(() => DocumentSnapshotBuilder.Create().AddParagraphRange(0, 1));
+        var builder = DocumentSnapshotBuilder.Create().SetBulkText("abc".AsMemory()).AddParagraphRange(0, 1);
+        Assert.Throws<ArgumentException>(() => builder.AddParagraphRange(2, 1));
+        Assert.Throws<ArgumentOutOfRangeException>(() => builder.AddParagraphRange(-1, 1));
+        Assert.Throws<ArgumentOutOfRangeException>(() => builder.AddParagraphRange(1, -1));
+        Assert.Throws<InvalidOperationException>(() => DocumentSnapshotBuilder.Create().AddParagraph("x").SetBulkText("y".AsMemory()));
+    }
+
+    [AvaloniaFact]
+    public void Loading_builds_the_whole_tree_and_makes_elements_only_when_asked()
+    {
+        var snapshot = BuildMixed();
+        var document = new FlowDocument();
+        document.Load(snapshot);
+        var text = document.TextDocument!;
+        var root = text.RootNode;
+
+        Assert.Equal(snapshot.Text, text.GetText(0, text.Length));
+        Assert.Equal(3, root.Children.Count);
+        Assert.All(root.Children, n => Assert.Null(n.Owner));
+        var listNode = root.Children[1];
+        Assert.Equal((14, 8), (listNode.DocumentStart, listNode.Length));
+
+        var list = Assert.IsType<List>(listNode.CreateElement());
+        Assert.Equal(TextMarkerStyle.Decimal, list.MarkerStyle);
+        Assert.Equal(3, list.StartIndex);
+        Assert.Same(list, root.Children[1].Owner);
+        Assert.Null(root.Children[0].Owner);
+        var inner = (Paragraph)list.ListItems[0].Blocks[0];
+        Assert.Equal("one", ((RichRun)inner.Inlines[0]).Text);
+
+        var table = (Table)root.Children[2].CreateElement()!;
+        Assert.Equal(new GridLength(60), table.Columns[1].Width);
+        var cell = table.RowGroups![0].Rows![0].Cells[0];
+        Assert.Equal(new Thickness(2), cell.Padding);
+        Assert.Equal(Colors.Red, ((ISolidColorBrush)cell.Background!).Color);
+
+        var paragraph = (Paragraph)document.Blocks[0];
+        var link = paragraph.Inlines.OfType<RichHyperlink>().Single();
+        Assert.Equal(new Uri("https://example.com/"), link.NavigateUri);
+        Assert.Equal(new Thickness(3), paragraph.Padding);
+
+        // A made element behaves as a composed one.
+        ((RichRun)inner.Inlines[0]).Text = "ONE!";
+        Assert.Equal("Hello boldlinkONE!innercell", text.GetText(0, text.Length));
+        Assert.Equal(23, cell.ContentStart!.Offset);
+    }
+}
