@@ -9,6 +9,7 @@ namespace Avalonia.Controls.Documents.Primitives
     using global::Avalonia.Utilities;
     using global::Avalonia.Layout;
     using global::Avalonia.Input;
+    using global::Avalonia.VisualTree;
     using System;
     using System.Collections.Generic;
     using Avalonia.Controls.Documents.Primitives.DocumentNodes;
@@ -67,6 +68,8 @@ namespace Avalonia.Controls.Documents.Primitives
         static TextViewBase()
         {
             BackgroundProperty.OverrideDefaultValue<TextViewBase>(Brushes.Transparent);
+            // The plainest working template ships in code, so the view shows without a style.
+            TemplateProperty.OverrideDefaultValue<TextViewBase>(VirtualizingContentHost.CreateDefaultTemplate());
         }
 
         public TextViewBase()
@@ -330,7 +333,7 @@ namespace Avalonia.Controls.Documents.Primitives
                     if (snapToText)
                     {
                         // Point is within node bounds but no position matched — find nearest
-                        double clampedX = MathUtilities.Clamp(pt.X, node.Bounds.Left, node.Bounds.Right);
+                        double clampedX = Math.Clamp(pt.X, node.Bounds.Left, node.Bounds.Right);
                         var clamped = new Point(clampedX, pt.Y);
                         var nearest = node.HitTestPoint(clamped);
                         if (nearest != null)
@@ -627,7 +630,7 @@ namespace Avalonia.Controls.Documents.Primitives
             }
 
             // Fallback: compute the x/y for the line's bounding box, then hit-test the line's node.
-            double clampedX = MathUtilities.Clamp(x, line.Bounds.Left, line.Bounds.Right);
+            double clampedX = Math.Clamp(x, line.Bounds.Left, line.Bounds.Right);
             double y = line.Bounds.Top + line.Bounds.Height * 0.5;
             var wantedPointerPosition = new Point(clampedX, y);
             if (line.ContainingElement is DocumentNode nodeWithParent)
@@ -1221,6 +1224,12 @@ namespace Avalonia.Controls.Documents.Primitives
             // fields are reset.
             ReleaseAllRenderedElements();
 
+            // The document joins the logical tree so hosted controls get styled and fonts inherit.
+            if (oldDocument != null)
+                LogicalChildren.Remove(oldDocument);
+            if (newDocument != null)
+                LogicalChildren.Add(newDocument);
+
             // release cached line positions and virtualization state
             _layout = null;
             _textDocument = null;
@@ -1669,7 +1678,7 @@ namespace Avalonia.Controls.Documents.Primitives
             }
             // Reached only when y falls before Positions[0], inside the top padding. The clamp
             // returns the first line.
-            return MathUtilities.Clamp(low, 0, _capacity - 1);
+            return Math.Clamp(low, 0, _capacity - 1);
         }
 
         /// <summary>
@@ -1931,7 +1940,7 @@ namespace Avalonia.Controls.Documents.Primitives
         {
             double maxX = Math.Max(0, _extent.Width - _viewport.Width);
             double maxY = Math.Max(0, _extent.Height - _viewport.Height);
-            return new Vector(MathUtilities.Clamp(offset.X, 0, maxX), MathUtilities.Clamp(offset.Y, 0, maxY));
+            return new Vector(Math.Clamp(offset.X, 0, maxX), Math.Clamp(offset.Y, 0, maxY));
         }
 
         private void SetExtent(double width, double height)
@@ -2014,8 +2023,8 @@ namespace Avalonia.Controls.Documents.Primitives
             DocumentNode node = _realizedNodes[bestIndex]!;
             double lineTop = Positions[bestIndex];
             double lineHeight = Positions[bestIndex + 1] - lineTop;
-            double clampedY = MathUtilities.Clamp(y, lineTop, lineTop + lineHeight);
-            double clampedX = MathUtilities.Clamp(x, 0, node.DesiredSize.Width);
+            double clampedY = Math.Clamp(y, lineTop, lineTop + lineHeight);
+            double clampedX = Math.Clamp(x, 0, node.DesiredSize.Width);
             // The node's hit test works in viewport coordinates, so the scroll offset is taken
             // back out.
             double localY = clampedY - _scrollOffset.Y;
@@ -2107,7 +2116,7 @@ namespace Avalonia.Controls.Documents.Primitives
             Point? bestOrigin = best.TranslatePoint(new Point(0, 0), this);
             double left = bestOrigin.HasValue ? bestOrigin.GetValueOrDefault().X : bestLeft;
             double right = left + best.DesiredSize.Width;
-            double clampedX = MathUtilities.Clamp(x, left, right);
+            double clampedX = Math.Clamp(x, left, right);
             Point? local = this.TranslatePoint(new Point(clampedX, y), container);
             if (!local.HasValue)
                 return best.ContentStart;
@@ -2138,7 +2147,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
             // The check starts at the parent, so a visual is never its own descendant. Equality is
             // handled by the caller.
-            for (Visual? current = visual.VisualParent; current != null; current = current.VisualParent)
+            for (Visual? current = visual.GetVisualParent(); current != null; current = current.GetVisualParent())
             {
                 if (ReferenceEquals(current, ancestor))
                     return true;

@@ -51,14 +51,14 @@ public partial class TextDocument
     public int Length => _root.Length;
 
     /// <summary>
-    /// Gets the position before all content.
+    /// Gets the position before all content, belonging to the first content.
     /// </summary>
-    public TextPointer ContentStart => new(this, 0, LogicalDirection.Backward, _root);
+    public TextPointer ContentStart => CreatePointer(0, LogicalDirection.Forward, null);
 
     /// <summary>
-    /// Gets the position after all content.
+    /// Gets the position after all content, belonging to the last content.
     /// </summary>
-    public TextPointer ContentEnd => new(this, Length, LogicalDirection.Forward, _root);
+    public TextPointer ContentEnd => CreatePointer(Length, LogicalDirection.Backward, null);
 
     /// <summary>
     /// Gets whether the page width was set on the document rather than taken from the view.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Avalonia.Controls.Documents.TextModel;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
+using Avalonia.Metadata;
 using Xunit;
 
 namespace Avalonia.Controls.Documents.Tests;
@@ -46,11 +47,11 @@ public class ModelTests
         var text = document.TextDocument!;
         Assert.Equal(expected.Length, text.Length);
         Assert.Equal(expected, text.GetText(0, text.Length));
-        Assert.Equal((0, 10 + nl.Length), Offsets(first));
+        Assert.Equal((0, 14 + nl.Length), Offsets(first));
         Assert.Equal((4 + nl.Length, 8 + nl.Length), Offsets(link));
         Assert.Equal((8 + nl.Length, 9 + nl.Length), Offsets(control));
-        Assert.Equal((10 + nl.Length, 14 + nl.Length), Offsets(item));
-        Assert.Equal((14 + nl.Length, 18 + nl.Length), Offsets(cell));
+        Assert.Equal((14 + nl.Length, 18 + nl.Length), Offsets(item));
+        Assert.Equal((18 + nl.Length, 22 + nl.Length), Offsets(cell));
         Assert.True(section.IsAttachedToDocument);
         Assert.Same(text, cell.TextDocument);
     }

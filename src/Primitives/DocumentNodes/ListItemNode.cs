@@ -127,7 +127,7 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
 
             // An infinite width means the marker is never wrapped.
             var layout = new TextLayout(
-                textSource.CreateFormattedText(paragraphProperties).Text,
+                textSource.CreateFormattedText(paragraphProperties).TextSource,
                 paragraphProperties,
                 null,
                 double.PositiveInfinity,

@@ -260,6 +260,28 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
         }
 
         /// <summary>
+        /// Yields the part of this paragraph's text that <paramref name="selection"/> covers; the
+        /// text twin of <see cref="GetSelectionRects"/>. It reads the document, so it needs no layout.
+        /// </summary>
+        public override IEnumerable<string> GetSelectionText(TextRange selection)
+        {
+            var node = Paragraph.AttachedNode;
+            var textDocument = Paragraph.TextDocument;
+            if (node == null || textDocument == null)
+            {
+                yield break;
+            }
+
+            var contentStart = node.DocumentStart;
+            var selectionStart = Math.Max(selection.Start.Offset, contentStart);
+            var selectionEnd = Math.Min(selection.End.Offset, contentStart + node.Span.Length);
+            if (selectionEnd > selectionStart)
+            {
+                yield return textDocument.GetText(selectionStart, selectionEnd - selectionStart);
+            }
+        }
+
+        /// <summary>
         /// Gets text run properties for a rich text element.
         /// </summary>
         /// <param name="element">The rich text element.</param>
@@ -347,7 +369,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
             var hitTest = _textLayout.HitTestPoint(ref localPoint);
             // The hit test can report a position past the content, for example a trailing line
             // break, so it is clamped to the paragraph length.
-            var localOffset = MathUtilities.Clamp(hitTest.TextPosition, 0, ContentLength);
+            var localOffset = Math.Clamp(hitTest.TextPosition, 0, ContentLength);
 
             var start = node.DocumentStart;
             var end = node.DocumentEnd;
@@ -412,7 +434,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
 
             var localPos = position.Offset - start;
 
-            localPos = MathUtilities.Clamp(localPos, 0, ContentLength);
+            localPos = Math.Clamp(localPos, 0, ContentLength);
 
             var tl = _textLayout.HitTestTextPosition(localPos);
 
@@ -441,7 +463,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
             }
 
             var localOffset = offset - start;
-            localOffset = MathUtilities.Clamp(localOffset, 0, ContentLength);
+            localOffset = Math.Clamp(localOffset, 0, ContentLength);
 
             var contentOffset = ThicknessExtensions.SumAll(new[] { BorderThickness, Padding });
             var matrix = GetVisualToPanelMatrix();

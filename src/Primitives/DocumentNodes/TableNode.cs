@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Avalonia.Controls;
 
 namespace Avalonia.Controls.Documents.Primitives.DocumentNodes;
 

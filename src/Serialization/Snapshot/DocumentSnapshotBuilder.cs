@@ -1024,7 +1024,7 @@ public sealed class DocumentSnapshotBuilder
             }
             // The length is taken from the text even when nothing was appended, so a null or empty
             // run gets length 0 at the current offset.
-            return new RunSnapshotNode(start, r.Text.Length, r.Formatting, SnapshotNode.Empty, r.ElementFormatting);
+            return new RunSnapshotNode(start, r.Text.Length, r.Formatting, SnapshotNode.Empty, r.ElementFormatting) { FormatMetadata = r.FormatMetadata, CustomData = r.CustomData };
         }
 
         if (inline is LineBreakInlineDraft lb)
@@ -1041,7 +1041,7 @@ public sealed class DocumentSnapshotBuilder
                 totalCharacterOffsetTracker += newLine.Length;
                 lbLength = newLine.Length;
             }
-            var lbNode = new InlineSnapshotNode(TextDocumentNodeKind.LineBreak, lbStart, lbLength, lb.Formatting, SnapshotNode.Empty, lb.ElementFormatting);
+            var lbNode = new InlineSnapshotNode(TextDocumentNodeKind.LineBreak, lbStart, lbLength, lb.Formatting, SnapshotNode.Empty, lb.ElementFormatting) { CustomData = lb.CustomData };
             if (lb.FormatMetadata != null)
                 lbNode.FormatMetadata = lb.FormatMetadata;
             return lbNode;
@@ -1067,7 +1067,7 @@ public sealed class DocumentSnapshotBuilder
 
         if (inline is HyperlinkInlineDraft link)
         {
-            return new HyperlinkSnapshotNode(start2, length2, inline.Formatting, children, link.NavigateUri ?? string.Empty, inline.ElementFormatting);
+            return new HyperlinkSnapshotNode(start2, length2, inline.Formatting, children, link.NavigateUri ?? string.Empty, inline.ElementFormatting) { FormatMetadata = inline.FormatMetadata, CustomData = inline.CustomData };
         }
 
         // Only a custom inline that produced no text and asks for it gets a placeholder. The
