@@ -141,4 +141,28 @@ public class SnapshotTests
         Assert.Equal("Hello boldlinkONE!innercell", text.GetText(0, text.Length));
         Assert.Equal(23, cell.ContentStart!.Offset);
     }
+
+    [AvaloniaFact]
+    public void A_large_loaded_document_shows_making_elements_only_for_realized_lines()
+    {
+        var builder = DocumentSnapshotBuilder.Create().SetBulkText(string.Concat(Enumerable.Range(0, 20000).Select(i => $"p{i,5}")).AsMemory());
+        for (var i = 0; i < 20000; i++)
+            builder.AddParagraphRange(i * 6, 6);
+        var document = new FlowDocument();
+        document.Load(builder.Build());
+
+        var view = Harness.Show(document, 300, 200);
+        var made = document.TextDocument!.RootNode.Children.Count(n => n.Owner != null);
+        var realized = Harness.Realized(view);
+
+        Assert.InRange(made, realized.Count, realized.Count + 5);
+        Assert.InRange(realized.Count, 3, 40);
+        var first = Assert.IsType<ParagraphNode>(realized[0]);
+        Assert.Equal("p    0", ((RichRun)first.Paragraph.Inlines[0]).Text);
+        Assert.Equal(1, first.TextLayout!.TextLines.Count);
+
+        ((Avalonia.Controls.Primitives.IScrollable)view).Offset = new Vector(0, 1e9);
+        Harness.Relayout(view);
+        Assert.Equal("p19999", ((RichRun)((Paragraph)Harness.Realized(view)[^1].Element!).Inlines[0]).Text);
+    }
 }

@@ -180,4 +180,33 @@ public class ViewTests
         Assert.Equal(180, bounds.Width, 1);
         Assert.Equal(20, bounds.Y, 1);
     }
+
+    [AvaloniaTheory]
+    [InlineData(TextMarkerStyle.Decimal, 0, "0.")]
+    [InlineData(TextMarkerStyle.Decimal, 12, "12.")]
+    [InlineData(TextMarkerStyle.LowerLatin, 26, "z.")]
+    [InlineData(TextMarkerStyle.LowerLatin, 27, "aa.")]
+    [InlineData(TextMarkerStyle.UpperLatin, 703, "AAA.")]
+    [InlineData(TextMarkerStyle.LowerRoman, 4, "iv.")]
+    [InlineData(TextMarkerStyle.LowerRoman, 9, "ix.")]
+    [InlineData(TextMarkerStyle.UpperRoman, 1994, "MCMXCIV.")]
+    [InlineData(TextMarkerStyle.Disc, 5, "\u2022")]
+    [InlineData(TextMarkerStyle.Disc, 5, "\u25E6", 1)]
+    public void Marker_numbering_follows_the_style(TextMarkerStyle style, int number, string expected, int depth = 0)
+    {
+        var properties = new GenericTextParagraphProperties(ParagraphNode.GetTextRunProperties(new Paragraph()), TextAlignment.Left, TextWrapping.NoWrap, double.NaN, 0);
+        var run = (TextCharacters)new MarkerTextSource(properties, style, number, depth).GetTextRun(0)!;
+        Assert.Equal(System.Text.RegularExpressions.Regex.Unescape(expected), run.Text.ToString());
+    }
+
+    [AvaloniaFact]
+    public void Empty_list_items_keep_a_marker_and_a_line()
+    {
+        var list = new List { MarkerStyle = TextMarkerStyle.UpperLatin, StartIndex = 3, ListItems = { new ListItem(), new ListItem { Blocks = { Para("b") } } } };
+        var view = Show(new FlowDocument { Blocks = { list } });
+        var markers = list.ListItems.Select(i => Node<ListItemNode>(view, i).GetVisualChildren().OfType<ListItemNodeMarker>().Single()).ToList();
+        Assert.All(markers, m => Assert.True(m.HasLayout));
+        Assert.True(BoundsInView(view, markers[1]).Top >= BoundsInView(view, markers[0]).Bottom - 0.5);
+        Assert.True(Node<ListItemNode>(view, list.ListItems[0]).Bounds.Height > 10);
+    }
 }

@@ -1,4 +1,3 @@
-using System;
 using Avalonia.Controls.Documents.TextModel.Formatting;
 using JetBrains.Annotations;
 
@@ -14,13 +13,6 @@ public sealed class DocumentSnapshot
 {
     internal DocumentSnapshot(string text, int length, SnapshotNode root, long version, DocumentFormatting formatting)
     {
-        ArgumentNullException.ThrowIfNull(text);
-        ArgumentNullException.ThrowIfNull(root);
-        // The length counts the characters the snapshot was built with, so it can never exceed
-        // the text they were stored in.
-        if ((uint)length > (uint)text.Length)
-            throw new ArgumentOutOfRangeException(nameof(length), length, "The length must lie between 0 and the text length.");
-
         Text = text;
         Length = length;
         Root = root;

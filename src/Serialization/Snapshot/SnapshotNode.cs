@@ -20,7 +20,6 @@ public abstract class SnapshotNode
     /// <param name="length">The number of characters the node covers.</param>
     /// <param name="children">The child nodes in document order.</param>
     /// <param name="textElementFormatting">The formatting every text element has.</param>
-    /// <exception cref="ArgumentOutOfRangeException"><paramref name="startOffset"/> or <paramref name="length"/> is negative.</exception>
     protected SnapshotNode(
         TextDocumentNodeKind kind,
         int startOffset,
@@ -28,9 +27,6 @@ public abstract class SnapshotNode
         SnapshotNodeChildren children,
         TextElementFormatting textElementFormatting)
     {
-        ArgumentOutOfRangeException.ThrowIfNegative(startOffset);
-        ArgumentOutOfRangeException.ThrowIfNegative(length);
-
         Kind = kind;
         StartOffset = startOffset;
         Length = length;

@@ -25,18 +25,6 @@ public readonly struct SnapshotNodeChildren : IReadOnlyList<SnapshotNode>
     /// <param name="count">How many entries of <paramref name="nodes"/>, from the first, are children.</param>
     public SnapshotNodeChildren(SnapshotNode[] nodes, int count)
     {
-        ArgumentNullException.ThrowIfNull(nodes);
-        if ((uint)count > (uint)nodes.Length)
-            throw new ArgumentOutOfRangeException(nameof(count), count, "The count must lie between 0 and the array length.");
-
-        // Every counted entry is read as a node, so a hole would surface much later as a
-        // NullReferenceException while a document loads.
-        for (var i = 0; i < count; i++)
-        {
-            if (nodes[i] is null)
-                throw new ArgumentException($"The child at index {i} is null.", nameof(nodes));
-        }
-
         _nodes = nodes;
         _count = count;
     }

@@ -1,4 +1,3 @@
-using System;
 using System.ComponentModel;
 
 namespace Avalonia.Controls.Documents.TextModel.Formatting;
@@ -14,18 +13,8 @@ public readonly record struct TableColumnWidth
     /// </summary>
     /// <param name="value">The width: pixels, a star weight, or ignored for <see cref="GridUnitType.Auto"/>.</param>
     /// <param name="unitType">The unit of <paramref name="value"/>.</param>
-    /// <exception cref="ArgumentOutOfRangeException">
-    /// <paramref name="value"/> is negative or not finite, or <paramref name="unitType"/> is not a defined unit.
-    /// </exception>
     public TableColumnWidth(double value, GridUnitType unitType)
     {
-        // Checked here rather than when the table is made, because tables from a snapshot are
-        // made lazily during layout, far from the code that passed the bad width.
-        if (!double.IsFinite(value) || value < 0)
-            throw new ArgumentOutOfRangeException(nameof(value), value, "A column width must be finite and not negative.");
-        if (!Enum.IsDefined(unitType))
-            throw new ArgumentOutOfRangeException(nameof(unitType), unitType, "Unknown grid unit type.");
-
         Value = value;
         UnitType = unitType;
     }
