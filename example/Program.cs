@@ -75,7 +75,7 @@ public static class Program
                 new RichRun("O."),
                 new RichLineBreak(),
                 new RichRun("After a line break: "),
-                InlineFactory.Hyperlink("a link", new Uri("https://avaloniaui.net/")),
+                Link("a link", "https://avaloniaui.net/"),
                 new RichRun(" and an inline control "),
                 new RichInlineUIContainer(new Button { Content = "Button" }),
                 new RichRun(".")
@@ -118,6 +118,14 @@ public static class Program
         document.Blocks.Add(section);
         document.Blocks.Add(new BlockUIContainer(new Slider { Minimum = 0, Maximum = 100, Value = 40, Width = 300, HorizontalAlignment = HorizontalAlignment.Left }));
         return document;
+    }
+
+    private static RichHyperlink Link(string text, string uri)
+    {
+        var link = InlineFactory.Hyperlink(text, new Uri(uri));
+        link.Foreground = Brushes.RoyalBlue;
+        link.TextDecorations = TextDecorations.Underline;
+        return link;
     }
 
     private static ListItem Item(string text) => new() { Blocks = { new Paragraph { Inlines = { new RichRun(text) } } } };
