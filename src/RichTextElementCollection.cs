@@ -169,6 +169,9 @@ public class RichTextElementCollection<T> : AvaloniaList<T> where T : RichTextEl
 
             var nodeIndex = node.GetIndex();
             item.Detach();
+            // Text no leaf captured (a line break, an inline control's placeholder) leaves with the node.
+            if (node.Length > 0)
+                document.DeleteContent(node.DocumentStart, node.Length);
             parentNode.RemoveChild(node);
             (_owner as FlowDocument)?.RaiseChildIndexChanged(nodeIndex, 1, 0);
             document.RaiseNodeInvalidated(parentNode);

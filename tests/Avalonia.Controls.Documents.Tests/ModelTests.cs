@@ -139,6 +139,24 @@ public class ModelTests
         paragraph.Inlines.Insert(1, bold);
         Assert.Equal("a bold b", text.GetText(0, text.Length));
         Assert.Equal((2, 6), Offsets(bold));
+
+        var lineBreak = new RichLineBreak();
+        paragraph.Inlines.Add(lineBreak);
+        paragraph.Inlines.Move(3, 0);
+        Assert.Equal(Environment.NewLine + "a bold b", text.GetText(0, text.Length));
+        paragraph.Inlines.Remove(lineBreak);
+        Assert.Equal("a bold b", text.GetText(0, text.Length));
+
+        var section = new Section();
+        document.Blocks.Add(section);
+        document.Blocks.Remove(paragraph);
+        section.Blocks.Add(paragraph);
+        Assert.Equal("a bold b", text.GetText(0, text.Length));
+        paragraph.Inlines[0] = new RichRun("A ");
+        Assert.Equal("A bold b", text.GetText(0, text.Length));
+        paragraph.Inlines.Clear();
+        Assert.Equal(0, text.Length);
+        Assert.Equal(0, section.AttachedNode!.Length);
     }
 
     [AvaloniaFact]

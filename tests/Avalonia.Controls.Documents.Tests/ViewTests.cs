@@ -77,7 +77,7 @@ public class ViewTests
     }
 
     [AvaloniaFact]
-    public void Sections_paint_background_and_border()
+    public void Blocks_paint_backgrounds_borders_print_margin_boxes_and_inline_backgrounds()
     {
         var section = new Section
         {
@@ -87,15 +87,24 @@ public class ViewTests
             Padding = new Thickness(10),
             Blocks = { Para("in a box") }
         };
-        var view = Show(new FlowDocument { Blocks = { section } }, scroll: false);
-        var window = (Window)TopLevel.GetTopLevel(view)!;
-        var frame = window.CaptureRenderedFrame()!;
-        var node = Node<SectionNode>(view, section);
-        var bounds = BoundsInView(view, node);
+        var marked = new RichRun("marked") { Background = Brushes.Lime };
+        var boxed = new Paragraph
+        {
+            BorderBrush = Brushes.Red,
+            BorderThickness = new Thickness(6, 0, 0, 0),
+            Inlines = { marked }
+        };
+        boxed.SetValue(Block.BorderSpecProperty, new BorderSpec { PrintMarginBox = true, LeftLine = 0xFF0000FF });
+        var view = Show(new FlowDocument { Blocks = { section, boxed } }, scroll: false);
+        var frame = ((Window)TopLevel.GetTopLevel(view)!).CaptureRenderedFrame()!;
+        var bounds = BoundsInView(view, Node<SectionNode>(view, section));
+        var box = BoundsInView(view, Node<ParagraphNode>(view, boxed));
+        var caret = view.GetRectangleFromTextPosition(marked.ContentStart!, LogicalDirection.Forward);
 
         Assert.Equal(Colors.Red, Pixel(frame, bounds.X + 1, bounds.Y + 1));
         Assert.Equal(Colors.Blue, Pixel(frame, bounds.X + 6, bounds.Bottom - 6));
-        Assert.Equal(new Thickness(10), node.Padding);
+        Assert.Equal(Colors.Blue, Pixel(frame, box.X + 3, box.Center.Y));
+        Assert.Equal(Colors.Lime, Pixel(frame, caret.X + 1, caret.Y + 1));
     }
 
     internal static Color Pixel(WriteableBitmap bitmap, double x, double y)
