@@ -92,6 +92,45 @@ public class SnapshotTests
     }
 
     [AvaloniaFact]
+    public void Sections_and_containers_nest_and_carry_formatting_and_data()
+    {
+        var background = new TextElementFormatting { BackgroundArgb = 0xFF00FF00 };
+        var snapshot = DocumentSnapshotBuilder.Create()
+            .SetDocumentFormatMetadata("doc")
+            .StartSection(BlockFormatting.Default with { BorderThickness = new Thickness(1) }, background)
+            .SetContainerCustomData("section data")
+            .AddParagraph("in section".AsMemory())
+            .SetParagraphCustomData("para data")
+            .StartContainer(TextDocumentNodeKind.Section)
+            .AddParagraph().AddItalic("deep").AddUnderline("er")
+            .EndContainer()
+            .AddParagraph("after")
+            .EndSection()
+            .SetPendingParagraphTextElementFormatting(background)
+            .AddParagraph("top")
+            .Build();
+        var root = snapshot.Root;
+
+        Assert.Equal("doc", root.FormatMetadata);
+        Assert.Equal(2, root.Children.Count);
+        var section = (BlockSnapshotNode)root.Children[0];
+        Assert.Equal("section data", section.CustomData);
+        Assert.Equal(new Thickness(1), section.BlockFormatting.BorderThickness);
+        Assert.Equal(new[] { TextDocumentNodeKind.Paragraph, TextDocumentNodeKind.Section, TextDocumentNodeKind.Paragraph }, section.Children.Select(c => c.Kind));
+        Assert.Equal("para data", section.Children[0].CustomData);
+        var inner = section.Children[1];
+        Assert.Equal((10, 6), (inner.StartOffset, inner.Length));
+        Assert.Equal(new[] { TextDocumentNodeKind.Italic, TextDocumentNodeKind.Underline }, inner.Children[0].Children.Select(c => c.Kind));
+        Assert.Equal(0xFF00FF00u, root.Children[1].TextElementFormatting.BackgroundArgb);
+
+        var document = new FlowDocument();
+        document.Load(snapshot);
+        var made = (Section)document.Blocks[0];
+        Assert.Equal(Colors.Lime, ((ISolidColorBrush)made.Background!).Color);
+        Assert.IsType<RichItalic>(((Paragraph)((Section)made.Blocks[1]).Blocks[0]).Inlines[0]);
+    }
+
+    [AvaloniaFact]
     public void Builder_error_paths_throw()
     {
         Assert.Throws<InvalidOperationException>(() => DocumentSnapshotBuilder.Create().AddParagraphRange(0, 1));
