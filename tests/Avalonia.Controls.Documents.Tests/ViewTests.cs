@@ -167,6 +167,14 @@ public class ViewTests
         Relayout(view);
         Assert.True(Node<ListNode>(view, list).Bounds.Height < listHeight);
 
+        var rows = new TableRowGroup { Rows = { new TableRow { Cells = { new TableCell { Blocks = { Para("a") } } } } } };
+        document.Blocks.Add(new Table { RowGroups = { rows } });
+        Relayout(view);
+        var added = new TableCell { Blocks = { Para("added") } };
+        rows.Rows!.Add(new TableRow { Cells = { added } });
+        Relayout(view);
+        Assert.True(Node<TableCellNode>(view, added).Bounds.Height > 10);
+
         document.Blocks.Insert(0, Para("new first"));
         Relayout(view);
         Assert.Same(document.Blocks[0], Realized(view)[0].Element);
