@@ -42,7 +42,7 @@ internal partial class MarkerTextSource : ITextSource
         ["M\u20dd", "CDM", "XLC", "IVX"]
     };
 
-    private char[] _text = [];
+    private char[] _text;
     private TextRunProperties _properties;
     private readonly TextParagraphProperties _paragraphProperties;
     
