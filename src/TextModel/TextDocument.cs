@@ -385,12 +385,16 @@ public partial class TextDocument
     public TextPointer? GetNextContextPosition(TextPointer p)
     {
         var current = GetCaretBlock(p.Node);
-        var passed = false;
-        foreach (var block in EnumerateCaretBlocks())
+        if (current is null)
+            return FindFirstContextPosition(p);
+
+        for (TextNode? node = current; node != null && !node.IsRoot; node = node.Parent)
         {
-            if (current != null ? passed : block.DocumentStart > p.Offset)
-                return new TextPointer(this, block.DocumentStart, LogicalDirection.Forward, block);
-            passed |= ReferenceEquals(block, current);
+            for (var sibling = node.NextSibling; sibling != null; sibling = sibling.NextSibling)
+            {
+                if (FirstCaretBlockIn(sibling) is { } next)
+                    return new TextPointer(this, next.DocumentStart, LogicalDirection.Forward, next);
+            }
         }
 
         return null;
@@ -402,15 +406,45 @@ public partial class TextDocument
     public TextPointer? GetPreviousContextPosition(TextPointer p)
     {
         var current = GetCaretBlock(p.Node);
-        TextNode? previous = null;
-        foreach (var block in EnumerateCaretBlocks())
+        if (current is null)
+            return FindLastContextPosition(p);
+
+        for (TextNode? node = current; node != null && !node.IsRoot; node = node.Parent)
         {
-            if (current != null ? ReferenceEquals(block, current) : block.DocumentStart + block.Length >= p.Offset)
-                break;
-            previous = block;
+            for (var sibling = node.PreviousSibling; sibling != null; sibling = sibling.PreviousSibling)
+            {
+                if (LastCaretBlockIn(sibling) is { } previous)
+                    return CreatePositionAtNode(previous);
+            }
         }
 
-        return previous is null ? null : CreatePositionAtNode(previous);
+        return null;
+    }
+
+    private static TextNode? FirstCaretBlockIn(TextNode node)
+    {
+        if (!node.Kind.IsBlock)
+            return null;
+        foreach (var child in node.Children)
+        {
+            if (FirstCaretBlockIn(child) is { } found)
+                return found;
+        }
+
+        return HasBlockChildren(node) ? null : node;
+    }
+
+    private static TextNode? LastCaretBlockIn(TextNode node)
+    {
+        if (!node.Kind.IsBlock)
+            return null;
+        for (var i = node.Children.Count - 1; i >= 0; i--)
+        {
+            if (LastCaretBlockIn(node.Children[i]) is { } found)
+                return found;
+        }
+
+        return HasBlockChildren(node) ? null : node;
     }
 
     /// <summary>

@@ -19,11 +19,13 @@ public readonly record struct TextDocumentNodeKind
 
     private readonly int _id;
     private readonly string? _name;
+    private readonly bool _isBlock;
 
-    private TextDocumentNodeKind(int id, string name)
+    private TextDocumentNodeKind(int id, string name, bool isBlock)
     {
         _id = id;
         _name = name;
+        _isBlock = isBlock;
     }
 
     public static TextDocumentNodeKind Document { get; } = Register("Document", typeof(FlowDocument), () => new FlowDocument(), null);
@@ -62,7 +64,7 @@ public readonly record struct TextDocumentNodeKind
     /// <summary>
     /// True for the kinds the view lays out as blocks of their own.
     /// </summary>
-    internal bool IsBlock => GetHandler(this) != null || this == Block;
+    internal bool IsBlock => _isBlock;
 
     /// <summary>
     /// Finds the kind registered for exactly <paramref name="elementType"/>.
@@ -100,7 +102,7 @@ public readonly record struct TextDocumentNodeKind
     {
         lock (s_lock)
         {
-            var kind = new TextDocumentNodeKind(++s_nextId, name);
+            var kind = new TextDocumentNodeKind(++s_nextId, name, createNode != null || elementType == typeof(Block));
             s_kindsByType[elementType] = kind;
             s_entries[kind._id] = new Entry(create, createNode is null ? null : new TextDocumentNodeHandler(createNode));
             Interlocked.Increment(ref s_registryVersion);
