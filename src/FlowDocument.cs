@@ -82,7 +82,6 @@ public class FlowDocument : RichTextElement
     /// </summary>
     public void Load(DocumentSnapshot snapshot)
     {
-        ArgumentNullException.ThrowIfNull(snapshot);
         _blocks?.Clear();
         _blocks = null;
         LogicalChildren.Clear();

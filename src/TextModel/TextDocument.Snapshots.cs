@@ -19,7 +19,6 @@ public partial class TextDocument
     /// </exception>
     internal void LoadSnapshot(DocumentSnapshot snapshot)
     {
-        ArgumentNullException.ThrowIfNull(snapshot);
 
         var root = snapshot.Root;
         if (root.Kind != TextDocumentNodeKind.Document)
@@ -47,35 +46,21 @@ public partial class TextDocument
     /// </summary>
     internal static void RestoreElementFormatting(RichTextElement element, SnapshotNode snapshot)
     {
-        ArgumentNullException.ThrowIfNull(element);
-        ArgumentNullException.ThrowIfNull(snapshot);
 
         if (snapshot.TextElementFormatting.BackgroundArgb is { } background)
             element.Background = new SolidColorBrush(Color.FromUInt32(background));
 
-        if (snapshot is BlockSnapshotNode blockSnapshot)
+        // A table cell shares the block's box properties (they were added to it as owner), so one set
+        // of calls serves both.
+        if (snapshot is BlockSnapshotNode blockSnapshot && element is Block or TableCell)
         {
             var formatting = blockSnapshot.BlockFormatting;
-            // A table cell has the same box properties as a block without being one.
-            switch (element)
-            {
-                case Block block:
-                    if (formatting.Padding is { } padding)
-                        block.Padding = padding;
-                    if (formatting.BorderThickness is { } borderThickness)
-                        block.BorderThickness = borderThickness;
-                    if (formatting.BorderBrushArgb is { } borderBrush)
-                        block.BorderBrush = new SolidColorBrush(Color.FromUInt32(borderBrush));
-                    break;
-                case TableCell cell:
-                    if (formatting.Padding is { } cellPadding)
-                        cell.Padding = cellPadding;
-                    if (formatting.BorderThickness is { } cellBorderThickness)
-                        cell.BorderThickness = cellBorderThickness;
-                    if (formatting.BorderBrushArgb is { } cellBorderBrush)
-                        cell.BorderBrush = new SolidColorBrush(Color.FromUInt32(cellBorderBrush));
-                    break;
-            }
+            if (formatting.Padding is { } padding)
+                element.SetValue(Block.PaddingProperty, padding);
+            if (formatting.BorderThickness is { } borderThickness)
+                element.SetValue(Block.BorderThicknessProperty, borderThickness);
+            if (formatting.BorderBrushArgb is { } borderBrush)
+                element.SetValue(Block.BorderBrushProperty, new SolidColorBrush(Color.FromUInt32(borderBrush)));
         }
 
         switch (snapshot)
