@@ -204,4 +204,37 @@ public class SnapshotTests
         Harness.Relayout(view);
         Assert.Equal("p19999", ((RichRun)((Paragraph)Harness.Realized(view)[^1].Element!).Inlines[0]).Text);
     }
+
+    [AvaloniaFact]
+    public void A_loaded_document_lays_out_like_the_same_document_composed()
+    {
+        var loaded = new FlowDocument();
+        loaded.Load(DocumentSnapshotBuilder.Create()
+            .AddParagraph("Hello ").AddBold("bold world, wrapping at a narrow width")
+            .StartList(TextMarkerStyle.Decimal).AddListItem("one").AddListItem("two").EndList()
+            .StartTable().SetTableColumns(new[] { 60.0, 90.0 }).StartTableRow()
+            .StartTableCell().AddParagraph("left cell text").EndTableCell()
+            .StartTableCell().AddParagraph("right").EndTableCell().EndTableRow().EndTable()
+            .Build());
+        var composed = new FlowDocument
+        {
+            Blocks =
+            {
+                new Paragraph { Inlines = { new RichRun("Hello "), InlineFactory.Bold("bold world, wrapping at a narrow width") } },
+                new List { MarkerStyle = TextMarkerStyle.Decimal, ListItems = { new ListItem { Blocks = { Harness.Para("one") } }, new ListItem { Blocks = { Harness.Para("two") } } } },
+                new Table
+                {
+                    Columns = { new TableColumn { Width = new GridLength(60) }, new TableColumn { Width = new GridLength(90) } },
+                    RowGroups = { new TableRowGroup { Rows = { new TableRow { Cells = { new TableCell { Blocks = { Harness.Para("left cell text") } }, new TableCell { Blocks = { Harness.Para("right") } } } } } } }
+                }
+            }
+        };
+
+        var loadedBounds = Harness.Realized(Harness.Show(loaded, 160)).Select(n => n.Bounds).ToList();
+        var composedBounds = Harness.Realized(Harness.Show(composed, 160)).Select(n => n.Bounds).ToList();
+
+        Assert.Equal(3, loadedBounds.Count);
+        Assert.Equal(composedBounds, loadedBounds);
+        Assert.Equal(composed.TextDocument!.GetText(0, composed.TextDocument.Length), loaded.TextDocument!.GetText(0, loaded.TextDocument.Length));
+    }
 }
