@@ -26,8 +26,13 @@ public class ViewTests
         var under = InlineFactory.Underline("under");
         var wrapped = Para(Long + Long);
         var centered = new Paragraph { TextAlignment = TextAlignment.Center, Inlines = { bold, super, under, new RichLineBreak(), new RichRun("x") } };
-        var document = new FlowDocument { Blocks = { wrapped, centered } };
+        var tall = new Paragraph { LineHeight = 40, FlowDirection = FlowDirection.RightToLeft, Inlines = { new RichRun("tall") } };
+        var document = new FlowDocument { Blocks = { wrapped, centered, tall } };
         var view = Show(document, 200);
+
+        var tallLine = Node<ParagraphNode>(view, tall).TextLayout!.TextLines[0];
+        Assert.Equal(40, tallLine.Height, 1);
+        Assert.True(tallLine.Start > 100);
 
         var wrappedLayout = Node<ParagraphNode>(view, wrapped).TextLayout!;
         Assert.True(wrappedLayout.TextLines.Count > 4);
