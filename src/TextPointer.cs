@@ -39,8 +39,6 @@ public class TextPointer
     /// </summary>
     internal TextNode? Segment => Node;
 
-    internal TextDocument Document => _document;
-
     /// <summary>
     /// Creates a position at <paramref name="offset"/> inside the same block as this one, so that a
     /// caret kept on one line can change only its direction.

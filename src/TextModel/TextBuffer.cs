@@ -68,6 +68,4 @@ internal class TextBuffer
     /// Copies a range so it can be restored after it is deleted.
     /// </summary>
     public DetachedRange Capture(int offset, int count) => new(_text.ToString(offset, count));
-
-    public override string ToString() => _text.ToString();
 }
