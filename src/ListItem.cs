@@ -17,6 +17,15 @@ public class ListItem : RichTextElement
     public static readonly AttachedProperty<double> LineHeightProperty =
         Block.LineHeightProperty.AddOwner<ListItem>();
 
+    public static readonly StyledProperty<Thickness> PaddingProperty =
+        Block.PaddingProperty.AddOwner<ListItem>();
+
+    public static readonly StyledProperty<Thickness> BorderThicknessProperty =
+        Block.BorderThicknessProperty.AddOwner<ListItem>();
+
+    public static readonly StyledProperty<IBrush?> BorderBrushProperty =
+        Block.BorderBrushProperty.AddOwner<ListItem>();
+
     private BlockCollection? _blocks;
 
     /// <summary>
@@ -44,6 +53,27 @@ public class ListItem : RichTextElement
     {
         get => GetValue(LineHeightProperty);
         set => SetValue(LineHeightProperty, value);
+    }
+
+    /// <summary>Gets or sets the space between the item's border and its content.</summary>
+    public Thickness Padding
+    {
+        get => GetValue(PaddingProperty);
+        set => SetValue(PaddingProperty, value);
+    }
+
+    /// <summary>Gets or sets the thickness of the item's border.</summary>
+    public Thickness BorderThickness
+    {
+        get => GetValue(BorderThicknessProperty);
+        set => SetValue(BorderThicknessProperty, value);
+    }
+
+    /// <summary>Gets or sets the brush the item's border is painted with.</summary>
+    public IBrush? BorderBrush
+    {
+        get => GetValue(BorderBrushProperty);
+        set => SetValue(BorderBrushProperty, value);
     }
 
     internal override int GetDetachedLength() => _blocks?.ComputeLength() ?? 0;

@@ -30,15 +30,20 @@ public abstract class RichTextElement : TextElement, ILogicalChildHost
 
     /// <summary>
     /// Gets the position at the start of the element's content, or null while it is detached.
+    /// The document element's is the document's own, on the innermost node there, as the view places it.
     /// </summary>
     public TextPointer? ContentStart =>
-        IsAttachedToDocument ? new TextPointer(_textDocument!, _attachedNode!.DocumentStart, LogicalDirection.Forward, _attachedNode) : null;
+        !IsAttachedToDocument ? null
+        : _attachedNode!.IsRoot ? _textDocument!.ContentStart
+        : new TextPointer(_textDocument!, _attachedNode.DocumentStart, LogicalDirection.Forward, _attachedNode);
 
     /// <summary>
     /// Gets the position at the end of the element's content, or null while it is detached.
     /// </summary>
     public TextPointer? ContentEnd =>
-        IsAttachedToDocument ? new TextPointer(_textDocument!, _attachedNode!.DocumentEnd, LogicalDirection.Backward, _attachedNode) : null;
+        !IsAttachedToDocument ? null
+        : _attachedNode!.IsRoot ? _textDocument!.ContentEnd
+        : new TextPointer(_textDocument!, _attachedNode.DocumentEnd, LogicalDirection.Backward, _attachedNode);
 
     /// <summary>
     /// Gets the range of the element's content, or null while it is detached.

@@ -50,9 +50,9 @@ public partial class TextDocument
         if (snapshot.TextElementFormatting.BackgroundArgb is { } background)
             element.Background = new SolidColorBrush(Color.FromUInt32(background));
 
-        // A table cell shares the block's box properties (they were added to it as owner), so one set
-        // of calls serves both.
-        if (snapshot is BlockSnapshotNode blockSnapshot && element is Block or TableCell)
+        // Table cells and list items share the block's box properties (they were added to them as
+        // owner), so one set of calls serves all three.
+        if (snapshot is BlockSnapshotNode blockSnapshot && element is Block or TableCell or ListItem)
         {
             var formatting = blockSnapshot.BlockFormatting;
             if (formatting.Padding is { } padding)

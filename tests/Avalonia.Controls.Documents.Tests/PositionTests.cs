@@ -123,12 +123,22 @@ public class PositionTests
         document.Blocks.Add(new BlockUIContainer(button));
         var view = Show(document, 300, 200);
         var scrollable = (Avalonia.Controls.Primitives.ILogicalScrollable)view;
+        // The document element's own ends are placed like the text document's.
+        Assert.Same(view.GetLineFromPosition(document.TextDocument!.ContentStart)!.ContainingElement, view.GetLineFromPosition(document.ContentStart!)!.ContainingElement);
 
         view.EnsurePositionVisible(document.Blocks[150].ContentStart!);
         Relayout(view);
         Assert.True(scrollable.Offset.Y > 0);
         var rect = view.GetRectangleFromTextPosition(document.Blocks[150].ContentStart!, LogicalDirection.Forward);
         Assert.InRange(rect.Top, -0.5, scrollable.Viewport.Height);
+
+        var before = scrollable.Offset.Y;
+        view.EnsurePositionVisible(document.ContentEnd!);
+        Relayout(view);
+        Assert.True(scrollable.Offset.Y > before + 500);
+        var end = view.GetRectangleFromTextPosition(document.ContentEnd!, LogicalDirection.Backward);
+        Assert.Equal(view.GetRectangleFromTextPosition(document.TextDocument!.ContentEnd, LogicalDirection.Backward), end);
+        Assert.True(end.Height > 10);
 
         view.EnsurePositionVisible(document.Blocks[198].ContentStart!);
         Relayout(view);

@@ -5,6 +5,7 @@ using Avalonia.Controls.Documents.Serialization.Authoring;
 using Avalonia.Controls.Documents.Serialization.Snapshot;
 using Avalonia.Controls.Documents.TextModel;
 using Avalonia.Controls.Documents.TextModel.Formatting;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using Xunit;
@@ -108,11 +109,14 @@ public class SnapshotTests
             .EndSection()
             .SetPendingParagraphTextElementFormatting(background)
             .AddParagraph("top")
+            .StartList().AddListItem("apples")
+            .SetListItemFormatting(new BlockFormatting { Padding = new Thickness(6), BorderThickness = new Thickness(2), BorderBrushArgb = 0xFFC02020 })
+            .AddListItem("pears").EndList()
             .Build();
         var root = snapshot.Root;
 
         Assert.Equal("doc", root.FormatMetadata);
-        Assert.Equal(2, root.Children.Count);
+        Assert.Equal(3, root.Children.Count);
         var section = (BlockSnapshotNode)root.Children[0];
         Assert.Equal("section data", section.CustomData);
         Assert.Equal(new Thickness(1), section.BlockFormatting.BorderThickness);
@@ -128,6 +132,16 @@ public class SnapshotTests
         var made = (Section)document.Blocks[0];
         Assert.Equal(Colors.Lime, ((ISolidColorBrush)made.Background!).Color);
         Assert.IsType<RichItalic>(((Paragraph)((Section)made.Blocks[1]).Blocks[0]).Inlines[0]);
+
+        // The list item's box shows: its border is painted and its text is inset by border and padding.
+        var view = Harness.Show(document, scroll: false);
+        var frame = ((Window)TopLevel.GetTopLevel(view)!).CaptureRenderedFrame()!;
+        var items = Harness.AllNodes(view).OfType<ListItemNode>().ToList();
+        var apples = Harness.BoundsInView(view, items[0]);
+        Assert.Equal(Color.FromUInt32(0xFFC02020), ViewTests.Pixel(frame, apples.X + 1, apples.Center.Y));
+        var texts = items.Select(i => Harness.BoundsInView(view, i.ChildNodes[0])).ToList();
+        Assert.Equal(texts[1].X + 8, texts[0].X, 3);
+        Assert.Equal(apples.Y + 8, texts[0].Y, 3);
     }
 
     [AvaloniaFact]

@@ -33,10 +33,9 @@ internal struct ElementStyleInfo
     public Thickness BlockMargin { get; set; }
 
     /// <summary>
-    /// Reads the box properties of <paramref name="element"/>. Blocks and table cells carry
-    /// padding, border thickness and border brush; other elements (list items, row groups,
-    /// rows) have none. The model has no corner radius or margin property, so those stay at
-    /// their defaults.
+    /// Reads the box properties of <paramref name="element"/>. Blocks, table cells and list items
+    /// carry padding, border thickness and border brush; other elements (row groups, rows) have
+    /// none. The model has no corner radius or margin property, so those stay at their defaults.
     /// </summary>
     public static ElementStyleInfo Resolve(RichTextElement? element)
     {
@@ -52,6 +51,11 @@ internal struct ElementStyleInfo
                 info.Padding = cell.Padding;
                 info.BorderThickness = cell.BorderThickness;
                 info.BorderBrush = cell.BorderBrush;
+                break;
+            case ListItem item:
+                info.Padding = item.Padding;
+                info.BorderThickness = item.BorderThickness;
+                info.BorderBrush = item.BorderBrush;
                 break;
         }
 
