@@ -40,23 +40,13 @@ internal struct ElementStyleInfo
     public static ElementStyleInfo Resolve(RichTextElement? element)
     {
         var info = new ElementStyleInfo();
-        switch (element)
+        // Table cells and list items own the block's box properties (added to them as owner), so one
+        // set of reads serves all three.
+        if (element is Block or TableCell or ListItem)
         {
-            case Block block:
-                info.Padding = block.Padding;
-                info.BorderThickness = block.BorderThickness;
-                info.BorderBrush = block.BorderBrush;
-                break;
-            case TableCell cell:
-                info.Padding = cell.Padding;
-                info.BorderThickness = cell.BorderThickness;
-                info.BorderBrush = cell.BorderBrush;
-                break;
-            case ListItem item:
-                info.Padding = item.Padding;
-                info.BorderThickness = item.BorderThickness;
-                info.BorderBrush = item.BorderBrush;
-                break;
+            info.Padding = element.GetValue(Block.PaddingProperty);
+            info.BorderThickness = element.GetValue(Block.BorderThicknessProperty);
+            info.BorderBrush = element.GetValue(Block.BorderBrushProperty);
         }
 
         return info;
