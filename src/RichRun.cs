@@ -150,6 +150,9 @@ namespace Avalonia.Controls.Documents
                     }
                     catch
                     {
+                        // The text is still in the document, so nothing is kept to restore.
+                        _deletedText = default;
+                        throw;
                     }
                 }
             }

@@ -26,7 +26,7 @@ internal sealed class TextNode
 
     // Cached offset of the node inside the document, keyed by the document version.
     private int _cachedOffset;
-    private long _cachedOffsetVersion = -1;
+    private long _cachedOffsetVersion = long.MinValue;
 
     // Cached offset of the node inside its parent, keyed by the document version.
     private int _cachedStartOffset;
@@ -164,7 +164,7 @@ internal sealed class TextNode
             var doc = _document;
             var currentVersion = doc?.Version ?? -1L;
             // A detached node has version -1, so once computed it keeps returning the cached value
-            // until InvalidateOffsets or Invalidate resets the cached version to -1.
+            // until InvalidateOffsets or Invalidate resets the cached version to long.MinValue.
             if (_cachedOffsetVersion == currentVersion)
             {
                 return _cachedOffset;
@@ -610,7 +610,7 @@ internal sealed class TextNode
             return;
         }
 
-        _cachedOffsetVersion = -1;
+        _cachedOffsetVersion = long.MinValue;
 
         if (_childNodes is null)
         {
@@ -729,7 +729,7 @@ internal sealed class TextNode
             return;
         }
 
-        _cachedOffsetVersion = -1;
+        _cachedOffsetVersion = long.MinValue;
     }
 
     internal void Refresh()

@@ -789,7 +789,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 _positionsDirty = true;
             }
 
-            // empty document — return padding-only size
+            // empty document — paddings and one empty line; a finite width is taken whole
             if (_layout == null || _capacity == 0)
             {
                 pagePadding = PagePadding;
@@ -811,9 +811,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 MeasureContentHost(
                     new Size(widthPadding, vertInfinite ? totalHeight : availableSize.Height));
 
-                return new Size(
-                    horizInfinite ? widthPadding : padding.Left + padding.Right,
-                    totalHeight);
+                return new Size(widthPadding, totalHeight);
             }
 
             EnsurePositionsValid();
@@ -917,9 +915,9 @@ namespace Avalonia.Controls.Documents.Primitives
             
             var resultPadding = PagePadding;
             double resultWidth = horizInfinite ? maxAvailableWidth + resultPadding.Left + resultPadding.Right + padding.Left + padding.Right : availableSize.Width;
-            // With a finite height the control never asks for more than the content height, so a
-            // short document can take less space.
-            double resultHeight = vertInfinite ? _extent.Height + padding.Top + padding.Bottom : Math.Min(availableSize.Height, _extent.Height);
+            // With a finite height the control never asks for more than the content height and its
+            // padding, so a short document can take less space.
+            double resultHeight = vertInfinite ? _extent.Height + padding.Top + padding.Bottom : Math.Min(availableSize.Height, _extent.Height + padding.Top + padding.Bottom);
 
             MeasureContentHost(new Size(
                 horizInfinite ? resultWidth : availableSize.Width,

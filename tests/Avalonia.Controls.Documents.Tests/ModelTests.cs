@@ -187,6 +187,13 @@ public class ModelTests
         document.TextDocument.ReplaceText(0, 4, "NEW".AsMemory());
         Assert.Equal("NEW", document.TextDocument.GetText(0, 3));
         Assert.Equal((13, 18), Offsets(after));
+
+        // A node with no document still sums its earlier siblings' lengths.
+        var parent = TextNodeFactory.CreateNode(TextDocumentNodeKind.Paragraph, 0, 0);
+        var second = TextNodeFactory.CreateNode(TextDocumentNodeKind.Run, 0, 4);
+        parent.AppendChild(TextNodeFactory.CreateNode(TextDocumentNodeKind.Run, 0, 3));
+        parent.AppendChild(second);
+        Assert.Equal(3, second.DocumentStart);
     }
 
     [AvaloniaFact]

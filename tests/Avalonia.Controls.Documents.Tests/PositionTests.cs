@@ -175,8 +175,9 @@ public class PositionTests
     public void Pressing_a_link_raises_its_events_and_hovering_shows_the_tip()
     {
         var link = InlineFactory.Hyperlink("a link", new Uri("https://example.com/"));
-        var document = new FlowDocument { Blocks = { new Paragraph { Inlines = { new RichRun("Go to "), link } } } };
-        var view = Show(document, 400, 200, scroll: false);
+        // Padding and a border shift the text; the pointer still finds the link.
+        var paragraph = new Paragraph { Padding = new Thickness(60, 20, 0, 0), BorderThickness = new Thickness(2), Inlines = { new RichRun("Go to "), link } };
+        var view = Show(new FlowDocument { Blocks = { paragraph } }, 400, 200, scroll: false);
         var window = (Window)TopLevel.GetTopLevel(view)!;
         var order = new List<string>();
         link.RequestNavigate += (_, e) => order.Add("link " + e.Uri);
@@ -193,6 +194,13 @@ public class PositionTests
         window.MouseUp(point, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
         Assert.Equal(new[] { "link https://example.com/", "routed" }, order);
+
+        // Moving onto plain text in the same paragraph clears the hand cursor.
+        var node = Node<ParagraphNode>(view, paragraph);
+        Assert.NotNull(node.Cursor);
+        var plain = view.GetRectangleFromTextPosition(paragraph.ContentStart!, LogicalDirection.Forward);
+        window.MouseMove(view.TranslatePoint(new Point(plain.X + 5, plain.Center.Y), window)!.Value);
+        Assert.Null(node.Cursor);
 
         window.MouseMove(new Point(point.X, 190));
         window.MouseMove(new Point(390, 190));

@@ -127,6 +127,12 @@ public class SnapshotTests
         Assert.Equal(new[] { TextDocumentNodeKind.Italic, TextDocumentNodeKind.Underline }, inner.Children[0].Children.Select(c => c.Kind));
         Assert.Equal(0xFF00FF00u, root.Children[1].TextElementFormatting.BackgroundArgb);
 
+        // Build closes a list or table left open inside a section into that section.
+        var open = DocumentSnapshotBuilder.Create().StartSection().AddParagraph("p").StartList().AddListItem("i").Build();
+        Assert.Equal(new[] { TextDocumentNodeKind.Paragraph, TextDocumentNodeKind.List }, open.Root.Children.Single().Children.Select(c => c.Kind));
+        open = DocumentSnapshotBuilder.Create().StartContainer(TextDocumentNodeKind.Section).StartTableCell().AddText("c").Build();
+        Assert.Equal(TextDocumentNodeKind.Table, open.Root.Children.Single().Children.Single().Kind);
+
         var document = new FlowDocument();
         document.Load(snapshot);
         var made = (Section)document.Blocks[0];

@@ -714,7 +714,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
 
             link.HandlePointerEntered(this, e);
 
-            // The hand cursor is set only while over a link; it is cleared on exit.
+            // The hand cursor is set only while over a link; it is cleared off a link and on exit.
             SetCurrentValue(CursorProperty, new Cursor(StandardCursorType.Hand));
         }
 
@@ -725,7 +725,11 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
             var link = this.GetRunAtPoint<RichHyperlink>(e.GetPosition(this));
 
             if (link == null)
+            {
+                // Off a link the hand cursor set over one no longer applies.
+                ClearValue(CursorProperty);
                 return;
+            }
 
             link.HandlePointerMoved(this, e);
 
@@ -899,7 +903,11 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
                 return null;
             }
 
-            var textPosition = _textLayout.HitTestPoint(ref point).TextPosition;
+            // The layout starts inside the border and padding, as in HitTestPosition.
+            var localPoint = new Point(
+                point.X - BorderThickness.Left - Padding.Left,
+                point.Y - BorderThickness.Top - Padding.Top);
+            var textPosition = _textLayout.HitTestPoint(ref localPoint).TextPosition;
 
             // Hit positions at or beyond ContentLength mean the pointer is past the last
             // character.

@@ -876,19 +876,19 @@ public sealed class DocumentSnapshotBuilder
     public DocumentSnapshot Build()
     {
         FlushCurrentBlock();
-        EndClosedSection();
-        // Build closes sections innermost first, then the open table, then any open lists, so each
+        // Build closes the open table, then any open lists, then sections innermost first, so each
         // finished node lands in whatever holder is still open.
+        if (currentTable != null)
+            EndTable();
+        while (listStack.Count > 0)
+            EndList();
+
+        EndClosedSection();
         while (sectionStack.Count > 0)
         {
             currentSection = sectionStack.Pop();
             EndClosedSection();
         }
-
-        if (currentTable != null)
-            EndTable();
-        while (listStack.Count > 0)
-            EndList();
 
         var rootNode = rootBuilder.Build2();
         if (documentFormatMetadata != null)
