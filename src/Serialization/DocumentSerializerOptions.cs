@@ -30,4 +30,4 @@ public sealed class DocumentSerializerOptions
     /// True for every mode other than Portable, including an unset mode.
     /// </summary>
     internal bool IsNotPortable => ExportMode is not DocumentExportMode.Portable;
-};
+}

@@ -22,9 +22,6 @@ public class BlockSnapshotNode : SnapshotNode
         TextElementFormatting textElementFormatting = default
     ) : base(kind, startOffset, length, children, textElementFormatting)
     {
-        // Stored as passed, without checks. The kind, range, children and element formatting go to
-        // the base constructor instead, and omitting textElementFormatting passes its default
-        // value there.
         BlockFormatting = blockFormatting;
     }
 

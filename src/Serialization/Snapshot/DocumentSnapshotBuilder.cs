@@ -64,7 +64,7 @@ public sealed class DocumentSnapshotBuilder
             children[childCount++] = node;
         }
 
-        public SnapshotNode Build2()
+        public SnapshotNode Build()
         {
             // A childless node shares SnapshotNode.Empty instead of allocating a child array.
             SnapshotNodeChildren nodeChildren = childCount == 0
@@ -460,7 +460,7 @@ public sealed class DocumentSnapshotBuilder
         FlushCurrentBlock();
         // Starting a section closes the open one first, so sections do not nest through this call;
         // StartContainer is the way to nest.
-        EndClosedSection();
+        FlushCurrentSection();
         currentSection = new SnapshotNodeBuilder(TextDocumentNodeKind.Section, totalCharacterOffsetTracker)
         {
             BlockFormatting = formatting,
@@ -473,7 +473,7 @@ public sealed class DocumentSnapshotBuilder
     public DocumentSnapshotBuilder EndSection()
     {
         FlushCurrentBlock();
-        EndClosedSection();
+        FlushCurrentSection();
         return this;
     }
 
@@ -505,7 +505,7 @@ public sealed class DocumentSnapshotBuilder
     public DocumentSnapshotBuilder EndContainer()
     {
         FlushCurrentBlock();
-        EndClosedSection();
+        FlushCurrentSection();
         // After closing, the outer container becomes current again.
         currentSection = sectionStack.Count > 0 ? sectionStack.Pop() : null;
         return this;
@@ -560,9 +560,9 @@ public sealed class DocumentSnapshotBuilder
         // Flush any in-progress list item before starting a new list
         FlushCurrentListItem();
 
-        // With preferList false, a new top-level list attaches to the open cell, section or root,
+        // With includeListItem false, a new top-level list attaches to the open cell, section or root,
         // never to a list item.
-        var parent = currentSectionOrRoot(preferList: false);
+        var parent = GetCurrentHolder(includeListItem: false);
         var list = new SnapshotNodeBuilder(
             TextDocumentNodeKind.List, totalCharacterOffsetTracker)
         {
@@ -684,7 +684,7 @@ public sealed class DocumentSnapshotBuilder
         // A list is built only here. It is added to the parent recorded when it started, not to
         // whatever holder is current now.
         var context = listStack.Pop();
-        var listNode = context.List.Build2();
+        var listNode = context.List.Build();
         context.Parent.AddChild(listNode);
 
         currentList = listStack.Count > 0 ? listStack.Peek().List : null;
@@ -739,7 +739,7 @@ public sealed class DocumentSnapshotBuilder
         return this;
     }
 
-    internal DocumentSnapshotBuilder SetTableColumns2(IReadOnlyList<TableColumnWidth> widths)
+    internal DocumentSnapshotBuilder SetTableColumns(IReadOnlyList<TableColumnWidth> widths)
     {
         if (currentTable == null || widths == null || widths.Count == 0)
             return this;
@@ -759,7 +759,7 @@ public sealed class DocumentSnapshotBuilder
             StartTable();
 
         FlushCurrentBlock();
-        EndClosedRow();
+        FlushCurrentRow();
 
         if (currentRowGroup == null)
         {
@@ -779,7 +779,7 @@ public sealed class DocumentSnapshotBuilder
             StartTableRow();
 
         FlushCurrentBlock();
-        EndClosedCell();
+        FlushCurrentCell();
 
         currentCell = new SnapshotNodeBuilder(
             TextDocumentNodeKind.TableCell, totalCharacterOffsetTracker);
@@ -836,7 +836,7 @@ public sealed class DocumentSnapshotBuilder
     public DocumentSnapshotBuilder EndTableCell()
     {
         FlushCurrentBlock();
-        EndClosedCell();
+        FlushCurrentCell();
         return this;
     }
 
@@ -852,7 +852,7 @@ public sealed class DocumentSnapshotBuilder
     public DocumentSnapshotBuilder EndTableRow()
     {
         FlushCurrentBlock();
-        EndClosedRow();
+        FlushCurrentRow();
         return this;
     }
 
@@ -862,11 +862,11 @@ public sealed class DocumentSnapshotBuilder
         // The cell, row and group are closed before the table is built, so the table's length
         // includes them.
         FlushCurrentBlock();
-        EndClosedTable();
+        FlushCurrentRowGroup();
         if (currentTable != null)
         {
-            var tableNode = currentTable.Build2();
-            addToParent(tableNode);
+            var tableNode = currentTable.Build();
+            AddToParent(tableNode);
             currentTable = null;
         }
         return this;
@@ -883,14 +883,14 @@ public sealed class DocumentSnapshotBuilder
         while (listStack.Count > 0)
             EndList();
 
-        EndClosedSection();
+        FlushCurrentSection();
         while (sectionStack.Count > 0)
         {
             currentSection = sectionStack.Pop();
-            EndClosedSection();
+            FlushCurrentSection();
         }
 
-        var rootNode = rootBuilder.Build2();
+        var rootNode = rootBuilder.Build();
         if (documentFormatMetadata != null)
             rootNode.FormatMetadata = documentFormatMetadata;
 
@@ -927,23 +927,23 @@ public sealed class DocumentSnapshotBuilder
     private void FlushCurrentBlock()
     {
         if (currentBlock == null) return;
-        var node = currentBlock.Build2();
-        addToParent(node);
+        var node = currentBlock.Build();
+        AddToParent(node);
         currentBlock = null;
     }
 
     private void FlushCurrentListItem()
     {
         if (currentListItem == null || currentList == null) return;
-        var itemNode = currentListItem.Build2();
+        var itemNode = currentListItem.Build();
         currentList.AddChild(itemNode);
         currentListItem = null;
     }
 
-    private void EndClosedCell()
+    private void FlushCurrentCell()
     {
         if (currentCell == null || currentRow == null) return;
-        var cellNode = currentCell.Build2();
+        var cellNode = currentCell.Build();
         currentRow.AddChild(cellNode);
         currentCell = null;
     }
@@ -952,11 +952,11 @@ public sealed class DocumentSnapshotBuilder
     /// A row goes to the row group when one is open. StartTableRow always creates a group, so the
     /// table usually holds a single row group.
     /// </summary>
-    private void EndClosedRow()
+    private void FlushCurrentRow()
     {
-        EndClosedCell();
+        FlushCurrentCell();
         if (currentRow == null) return;
-        var rowNode = currentRow.Build2();
+        var rowNode = currentRow.Build();
 
         if (currentRowGroup != null)
             currentRowGroup.AddChild(rowNode);
@@ -966,29 +966,29 @@ public sealed class DocumentSnapshotBuilder
         currentRow = null;
     }
 
-    private void EndClosedTable()
+    private void FlushCurrentRowGroup()
     {
-        EndClosedRow();
+        FlushCurrentRow();
         // The row group is added to the table only after its last row has been closed.
         if (currentRowGroup == null || currentTable == null) return;
-        var groupNode = currentRowGroup.Build2();
+        var groupNode = currentRowGroup.Build();
         currentTable.AddChild(groupNode);
         currentRowGroup = null;
     }
 
-    private void addToParent(SnapshotNode node)
+    private void AddToParent(SnapshotNode node)
     {
-        var target = currentSectionOrRoot(preferList: true);
+        var target = GetCurrentHolder(includeListItem: true);
         target.AddChild(node);
     }
 
     /// <summary>
-    /// The holders are checked in this order: list item (only when preferList is set), cell,
+    /// The holders are checked in this order: list item (only when includeListItem is set), cell,
     /// section, root.
     /// </summary>
-    private SnapshotNodeBuilder currentSectionOrRoot(bool preferList)
+    private SnapshotNodeBuilder GetCurrentHolder(bool includeListItem)
     {
-        if (preferList && currentListItem != null)
+        if (includeListItem && currentListItem != null)
             return currentListItem;
         if (currentCell != null)
             return currentCell;
@@ -998,10 +998,10 @@ public sealed class DocumentSnapshotBuilder
         return rootBuilder;
     }
 
-    private void EndClosedSection()
+    private void FlushCurrentSection()
     {
         if (currentSection == null) return;
-        var sectionNode = currentSection.Build2();
+        var sectionNode = currentSection.Build();
         currentSection = null;
 
         // A closed section goes into the enclosing container still on the stack, or into the root
@@ -1014,17 +1014,17 @@ public sealed class DocumentSnapshotBuilder
 
     private SnapshotNode BuildInlineNode(InlineDraft inline)
     {
-        if (inline is RunInlineDraft r)
+        if (inline is RunInlineDraft run)
         {
             int start = totalCharacterOffsetTracker;
-            if (!string.IsNullOrEmpty(r.Text))
+            if (!string.IsNullOrEmpty(run.Text))
             {
-                charAccum.Append(start, r.Text.AsMemory());
-                totalCharacterOffsetTracker += r.Text.Length;
+                charAccum.Append(start, run.Text.AsMemory());
+                totalCharacterOffsetTracker += run.Text.Length;
             }
             // The length is taken from the text even when nothing was appended, so a null or empty
             // run gets length 0 at the current offset.
-            return new RunSnapshotNode(start, r.Text.Length, r.Formatting, SnapshotNode.Empty, r.ElementFormatting) { FormatMetadata = r.FormatMetadata, CustomData = r.CustomData };
+            return new RunSnapshotNode(start, run.Text.Length, run.Formatting, SnapshotNode.Empty, run.ElementFormatting) { FormatMetadata = run.FormatMetadata, CustomData = run.CustomData };
         }
 
         if (inline is LineBreakInlineDraft lb)
@@ -1047,7 +1047,7 @@ public sealed class DocumentSnapshotBuilder
             return lbNode;
         }
 
-        int start2 = totalCharacterOffsetTracker;
+        int containerStart = totalCharacterOffsetTracker;
         SnapshotNodeChildren children;
         if (inline.Inlines.Count == 0)
         {
@@ -1063,24 +1063,24 @@ public sealed class DocumentSnapshotBuilder
         // The length of a container inline is measured as the text its children appended, read
         // from the offset tracker before and after the recursion. For example, starting at offset
         // 10, a bold wrapping runs "ab" and "cde" ends at 15 and gets length 5.
-        int length2 = totalCharacterOffsetTracker - start2;
+        int containerLength = totalCharacterOffsetTracker - containerStart;
 
         if (inline is HyperlinkInlineDraft link)
         {
-            return new HyperlinkSnapshotNode(start2, length2, inline.Formatting, children, link.NavigateUri ?? string.Empty, inline.ElementFormatting) { FormatMetadata = inline.FormatMetadata, CustomData = inline.CustomData };
+            return new HyperlinkSnapshotNode(containerStart, containerLength, inline.Formatting, children, link.NavigateUri ?? string.Empty, inline.ElementFormatting) { FormatMetadata = inline.FormatMetadata, CustomData = inline.CustomData };
         }
 
         // Only a custom inline that produced no text and asks for it gets a placeholder. The
         // placeholder adds exactly one character to the buffer, gives the node length 1, and
         // shifts every later offset by one.
-        if (length2 == 0 && inline is CustomInlineDraft ci && ci.InsertObjectReplacementCharacter)
+        if (containerLength == 0 && inline is CustomInlineDraft customInline && customInline.InsertObjectReplacementCharacter)
         {
-            charAccum.Append(start2, "￼".AsMemory());
+            charAccum.Append(containerStart, "￼".AsMemory());
             totalCharacterOffsetTracker += 1;
-            length2 = 1;
+            containerLength = 1;
         }
 
-        var node = new InlineSnapshotNode(inline.Kind, start2, length2, inline.Formatting, children, inline.ElementFormatting);
+        var node = new InlineSnapshotNode(inline.Kind, containerStart, containerLength, inline.Formatting, children, inline.ElementFormatting);
 
         if (inline.FormatMetadata != null)
             node.FormatMetadata = inline.FormatMetadata;

@@ -30,4 +30,4 @@ public readonly record struct BlockFormatting
     /// This property can be <see langword="null"/> if it's not set by the block container.
     /// </summary>
     public Thickness? Padding { get; init; }
-};
+}

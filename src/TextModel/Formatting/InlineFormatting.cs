@@ -16,4 +16,4 @@ public readonly record struct InlineFormatting
     /// Gets the default inline formatting.
     /// </summary>
     public static InlineFormatting Default => default;
-};
+}

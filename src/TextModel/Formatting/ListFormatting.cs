@@ -26,4 +26,4 @@ public readonly record struct ListFormatting
     /// This property can be <see langword="null"/> if it's not set by the list container.
     /// </summary>
     public int? StartIndex { get; init; }
-};
+}

@@ -28,4 +28,4 @@ public readonly record struct TableColumnWidth
     /// Gets the unit of <see cref="Value"/>.
     /// </summary>
     public GridUnitType UnitType { get; }
-};
+}

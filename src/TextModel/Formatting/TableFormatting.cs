@@ -1,7 +1,7 @@
 namespace Avalonia.Controls.Documents.TextModel.Formatting;
 
 /// <summary>
-/// Contains table cell formatting properties.
+/// Contains table formatting properties.
 /// </summary>
 public readonly record struct TableFormatting
 {
@@ -11,7 +11,7 @@ public readonly record struct TableFormatting
     public TableColumnWidth[]? Columns { get; init; }
 
     /// <summary>
-    /// Gets the default table cell formatting.
+    /// Gets the default table formatting.
     /// </summary>
     public static TableFormatting Default { get; }
-};
+}

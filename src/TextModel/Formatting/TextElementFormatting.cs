@@ -13,4 +13,4 @@ public readonly record struct TextElementFormatting
     /// This property can be <see langword="null"/> if it's not set by the element.
     /// </summary>
     public uint? BackgroundArgb { get; init; }
-};
+}
