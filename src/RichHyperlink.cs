@@ -87,11 +87,11 @@ namespace Avalonia.Controls.Documents
         internal void HandlePointerEntered(object? sender, PointerEventArgs e)
         {
             _isPointerOver = true;
-            PesudoClassesUpdate();
+            UpdatePseudoClasses();
 
             // Set ToolTip if possible
-            var element = sender as DocumentNode;
-            var control = element?.TextView as Control;
+            var node = sender as DocumentNode;
+            var control = node?.TextView as Control;
             var toolTipValue = ToolTip ?? NavigateUri;
             if (control != null && toolTipValue != null)
                 Avalonia.Controls.ToolTip.SetTip(control, toolTipValue);
@@ -100,7 +100,7 @@ namespace Avalonia.Controls.Documents
         internal void HandlePointerMoved(object? sender, PointerEventArgs e)
         {
             _isPointerOver = true;
-            PesudoClassesUpdate();
+            UpdatePseudoClasses();
         }
 
         /// <summary>
@@ -110,10 +110,10 @@ namespace Avalonia.Controls.Documents
         internal void HandlePointerExited(object? sender, PointerEventArgs e)
         {
             _isPointerOver = false;
-            PesudoClassesUpdate();
+            UpdatePseudoClasses();
 
-            var element = sender as DocumentNode;
-            var control = element?.TextView as Control;
+            var node = sender as DocumentNode;
+            var control = node?.TextView as Control;
             if (control != null)
                 Avalonia.Controls.ToolTip.SetTip(control, null);
         }
@@ -126,13 +126,13 @@ namespace Avalonia.Controls.Documents
         internal void HandlePointerPressed(object? sender, PointerPressedEventArgs e)
         {
             _isPressed = true;
-            PesudoClassesUpdate();
+            UpdatePseudoClasses();
 
-            // get the Interactive from the element to RaiseEvent later on
-            var element = sender as DocumentNode;
+            // get the Interactive from the node to RaiseEvent later on
+            var node = sender as DocumentNode;
             // Without a DocumentNode sender there is no text view to route through or launch from,
             // so only the pressed state is kept.
-            if (element == null)
+            if (node == null)
                 return;
 
             var navigateUri = NavigateUri;
@@ -141,7 +141,7 @@ namespace Avalonia.Controls.Documents
             if (navigateUri == null)
                 return;
 
-            var iInteractive = element.TextView as Interactive;
+            var interactive = node.TextView as Interactive;
 
             var navigateArgs = new RequestNavigateEventArgs(navigateUri)
             {
@@ -151,18 +151,18 @@ namespace Avalonia.Controls.Documents
             OnRequestNavigate(navigateArgs);
 
             // only tell the text view to raise an event if the event wasn't handled
-            if (!navigateArgs.Handled && iInteractive is not null)
+            if (!navigateArgs.Handled && interactive is not null)
             {
                 // The event bubbles from the text view, so handlers higher in the visual tree can
                 // take over navigation.
-                iInteractive.RaiseEvent(navigateArgs);
+                interactive.RaiseEvent(navigateArgs);
             }
 
             // we already handled things, so don't do anything anymore
             if (navigateArgs.Handled)
                 return;
 
-            var control = iInteractive as Control;
+            var control = interactive as Control;
             if (control == null)
                 return;
 
@@ -184,7 +184,7 @@ namespace Avalonia.Controls.Documents
                 if (launchResult)
                     SetCurrentValue(IsVisitedProperty, true);
 
-                PesudoClassesUpdate();
+                UpdatePseudoClasses();
             });
         }
 
@@ -196,14 +196,14 @@ namespace Avalonia.Controls.Documents
         internal void HandlePointerReleased(object? sender, PointerReleasedEventArgs e)
         {
             _isPressed = false;
-            PesudoClassesUpdate();
+            UpdatePseudoClasses();
         }
 
         /// <summary>
         /// All three pseudo-classes are rewritten together so each always matches its state after
         /// any single change.
         /// </summary>
-        private void PesudoClassesUpdate()
+        private void UpdatePseudoClasses()
         {
             PseudoClasses.Set(PointerOver, _isPointerOver);
             PseudoClasses.Set(Pressed, _isPressed);
@@ -218,7 +218,7 @@ namespace Avalonia.Controls.Documents
             // must follow it here too.
             if (change.Property == IsVisitedProperty)
             {
-                PesudoClassesUpdate();
+                UpdatePseudoClasses();
             }
         }
 

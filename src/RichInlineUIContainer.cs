@@ -65,9 +65,9 @@ namespace Avalonia.Controls.Documents
         {
             base.OnAttached(document);
 
-            if (AttachedNode is { } start)
+            if (AttachedNode is { } node)
             {
-                document.InsertText(start, ObjectReplacementCharacter.AsMemory());
+                document.InsertText(node, ObjectReplacementCharacter.AsMemory());
             }
         }
     }

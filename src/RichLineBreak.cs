@@ -21,9 +21,9 @@ namespace Avalonia.Controls.Documents
         {
             base.OnAttached(document);
 
-            if (AttachedNode is { } start)
+            if (AttachedNode is { } node)
             {
-                document.InsertText(start, Environment.NewLine.AsMemory());
+                document.InsertText(node, Environment.NewLine.AsMemory());
             }
         }
     }

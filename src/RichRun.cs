@@ -37,15 +37,15 @@ namespace Avalonia.Controls.Documents
                     return _text ?? (_deletedText.InsertedLength > 0 ? _deletedText.ToString() : string.Empty);
                 }
 
-                var contentStart = AttachedNode;
-                if (contentStart.Span.Length == 0)
+                var node = AttachedNode;
+                if (node.Span.Length == 0)
                 {
                     return string.Empty;
                 }
 
                 var textDocument = TextDocument;
-                var offset = contentStart.DocumentStart;
-                var count = contentStart.Span.Length;
+                var offset = node.DocumentStart;
+                var count = node.Span.Length;
 
                 // Guards against a node whose start lies past the current document end.
                 return offset >= textDocument.Length || count <= 0
@@ -65,9 +65,9 @@ namespace Avalonia.Controls.Documents
                 }
 
                 var textDocument = TextDocument;
-                var contentStart = AttachedNode;
+                var node = AttachedNode;
 
-                if (textDocument != null && contentStart != null)
+                if (textDocument != null && node != null)
                 {
                     if (value == null)
                     {
@@ -75,8 +75,8 @@ namespace Avalonia.Controls.Documents
                         value = string.Empty;
                     }
 
-                    var offset = contentStart.DocumentStart;
-                    var count = contentStart.Span.Length;
+                    var offset = node.DocumentStart;
+                    var count = node.Span.Length;
 
                     textDocument.ReplaceText(offset, count, value.AsMemory());
                 }
@@ -92,18 +92,16 @@ namespace Avalonia.Controls.Documents
         {
             base.OnAttached(document);
 
-            var start = AttachedNode;
+            var node = AttachedNode;
 
-            if (start is null)
+            if (node is null)
                 return;
-
-            string? text;
 
             // Captured text is restored first and takes priority over _text. Once in the document,
             // the local copy is cleared so the document holds the only copy.
             if (_deletedText.InsertedLength > 0)
             {
-                document.UndoDelete(start, _deletedText);
+                document.UndoDelete(node, _deletedText);
 
                 _deletedText = default;
 
@@ -116,11 +114,11 @@ namespace Avalonia.Controls.Documents
                 return;
             }
 
-            text = _text;
+            var text = _text;
 
             if (!string.IsNullOrEmpty(text))
             {
-                document.InsertText(start, text.AsMemory());
+                document.InsertText(node, text.AsMemory());
                 
                 var old = _text;
                 _text = null;
@@ -132,21 +130,21 @@ namespace Avalonia.Controls.Documents
         internal override void OnDetaching()
         {
             var document = TextDocument;
-            var contentStart = AttachedNode;
+            var node = AttachedNode;
 
-            if (document != null && contentStart != null)
+            if (document != null && node != null)
             {
-                if (contentStart.Span.Length > 0)
+                if (node.Span.Length > 0)
                 {
-                    var count = contentStart.Span.Length;
+                    var count = node.Span.Length;
 
                     // Capture runs before deletion so the text can come back if the run is
                     // reattached.
-                    _deletedText = document.RawTextContent.Capture(contentStart.DocumentStart, count);
+                    _deletedText = document.RawTextContent.Capture(node.DocumentStart, count);
 
                     try
                     {
-                        document.DeleteContent(contentStart.DocumentStart, count);
+                        document.DeleteContent(node.DocumentStart, count);
                     }
                     catch
                     {

@@ -67,11 +67,11 @@ public class Table : Block, IAddChild
         _rowGroups?.AttachPendingItems();
     }
 
-    void IAddChild.AddChild(object o)
+    void IAddChild.AddChild(object child)
     {
         // Any child that is neither a row group nor a column is silently ignored rather than
         // rejected.
-        switch (o)
+        switch (child)
         {
             case TableRowGroup rowGroup:
                 RowGroups.Add(rowGroup);

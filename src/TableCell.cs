@@ -64,7 +64,7 @@ public class TableCell : RichTextElement, IAddChild<Block>, IAddChild<Control>
         Block.LineHeightProperty.AddOwner<TableCell>();
 
     /// <summary>
-    /// Both collections start null and are created lazily, so an empty cell costs no collection.
+    /// The collection starts null and is created lazily, so an empty cell costs no collection.
     /// </summary>
     private BlockCollection? _blocks;
     /// <summary>
@@ -74,7 +74,7 @@ public class TableCell : RichTextElement, IAddChild<Block>, IAddChild<Control>
 
     /// <summary>
     /// Registers option metadata for every table cell property here; PaddingProperty and
-    /// BorderThicknessProperty share one entry, and BorderBrushProperty takes its own.
+    /// BorderThicknessProperty share the Spacing kind, and BorderBrushProperty takes Border.
     /// </summary>
     static TableCell()
     {

@@ -2,18 +2,19 @@ using System;
 using System.Collections.Generic;
 using Avalonia;
 using Avalonia.Collections;
-using Avalonia.Controls.Documents;
 using Avalonia.Controls.Documents.Serialization.Snapshot;
 using Avalonia.Controls.Documents.TextModel;
 using Avalonia.Controls.Documents.TextModel.Formatting;
 using Avalonia.LogicalTree;
+
+namespace Avalonia.Controls.Documents;
 
 internal sealed class TextNode
 {
     private static readonly IReadOnlyList<TextNode> s_emptyChildren = Array.Empty<TextNode>();
 
     private readonly TextDocumentNodeKind _kind;
-    private WeakReference<AvaloniaObject?>? _ref;
+    private WeakReference<AvaloniaObject?>? _ownerRef;
     private int _length;
     private int _indexInParent = -1;
     private TextNode? _parent;
@@ -73,16 +74,16 @@ internal sealed class TextNode
                 return 0;
             }
 
-            var doc = _document?.Version ?? -1L;
+            var currentVersion = _document?.Version ?? -1L;
             // A sibling's cached start is only reused when the owning document exists and its
             // version matches; detached nodes recompute on every call.
-            if (_document is not null && _cachedStartOffsetVersion == doc)
+            if (_document is not null && _cachedStartOffsetVersion == currentVersion)
             {
                 return _cachedStartOffset;
             }
 
             var parentChildNodes = Parent.Children;
-            var idx = 0;
+            var offset = 0;
             var searchStartIndex = 0;
             var searchEndIndex = _indexInParent;
 
@@ -94,10 +95,10 @@ internal sealed class TextNode
                 for (var i = _indexInParent - 1; i >= 0; i--)
                 {
                     var sibling = parentChildNodes[i];
-                    if (sibling._cachedStartOffsetVersion == doc)
+                    if (sibling._cachedStartOffsetVersion == currentVersion)
                     {
                         searchStartIndex = i;
-                        idx = sibling._cachedStartOffset;
+                        offset = sibling._cachedStartOffset;
                         break;
                     }
                 }
@@ -106,16 +107,16 @@ internal sealed class TextNode
             for (var i = searchStartIndex; i < searchEndIndex; i++)
             {
                 var child = parentChildNodes[i];
-                idx += child.Length;
+                offset += child.Length;
             }
 
             if (_document is not null)
             {
-                _cachedStartOffset = idx;
-                _cachedStartOffsetVersion = doc;
+                _cachedStartOffset = offset;
+                _cachedStartOffsetVersion = currentVersion;
             }
 
-            return idx;
+            return offset;
         }
     }
 
@@ -218,7 +219,7 @@ internal sealed class TextNode
     {
         get
         {
-            if (_ref?.TryGetTarget(out var result) ?? false)
+            if (_ownerRef?.TryGetTarget(out var result) ?? false)
             {
                 return result;
             }
@@ -271,7 +272,7 @@ internal sealed class TextNode
 
     internal void SetOwner(AvaloniaObject owner)
     {
-        _ref = new WeakReference<AvaloniaObject?>(owner);
+        _ownerRef = new WeakReference<AvaloniaObject?>(owner);
     }
 
     internal void SetPendingSnapshot(
@@ -337,11 +338,11 @@ internal sealed class TextNode
     {
         // An owner that is still alive is reused, so an element is created at most once for as
         // long as the owner stays reachable.
-        if (_ref?.TryGetTarget(out var owner) ?? false)
+        if (_ownerRef?.TryGetTarget(out var owner) ?? false)
         {
-            if (owner is RichTextElement richRun)
+            if (owner is RichTextElement ownerElement)
             {
-                return richRun;
+                return ownerElement;
             }
         }
 
@@ -419,8 +420,8 @@ internal sealed class TextNode
 
     private int ComputeInsertionIndex(IList<ILogical> parentLogical)
     {
-        var parentIndex = GetIndex();
-        if (parentIndex < 0)
+        var index = GetIndex();
+        if (index < 0)
         {
             return parentLogical.Count;
         }
@@ -428,7 +429,7 @@ internal sealed class TextNode
         // The element is inserted before the first later sibling whose element is already in the
         // logical children, which keeps logical order matching node order even when elements are
         // created lazily.
-        for (var i = parentIndex + 1; i < Parent!.Children.Count; i++)
+        for (var i = index + 1; i < Parent!.Children.Count; i++)
         {
             var sibling = Parent.Children[i];
             if (sibling.Owner is RichTextElement siblingElement)
@@ -671,7 +672,7 @@ internal sealed class TextNode
     }
 
     internal TextNode? FindChildAt(
-        int index,
+        int offset,
         bool snapToParent = false)
     {
         var low = 0;
@@ -681,11 +682,11 @@ internal sealed class TextNode
             var mid = (low + high) / 2;
             var node = Children[mid];
 
-            if (index < node.StartOffset)
+            if (offset < node.StartOffset)
             {
                 high = mid - 1;
             }
-            else if (index > node.EndOffset || (!snapToParent && index == node.EndOffset && node.Length > 0))
+            else if (offset > node.EndOffset || (!snapToParent && offset == node.EndOffset && node.Length > 0))
             {
                 low = mid + 1;
             }

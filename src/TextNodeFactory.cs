@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Avalonia.Controls.Documents;
 using Avalonia.Controls.Documents.TextModel;
+
+namespace Avalonia.Controls.Documents;
 
 internal static class TextNodeFactory
 {
     internal static TextNode CreateRoot()
     {
-        var node = new TextNode(TextDocumentNodeKind.Document, TextLengthInfo.Empty);
-        return node;
+        return new TextNode(TextDocumentNodeKind.Document, TextLengthInfo.Empty);
     }
 
     internal static TextNode CreateNode(TextDocumentNodeKind kind, int offset, int length)
@@ -31,8 +31,8 @@ internal static class TextNodeFactory
         var registryVersion = TextDocumentNodeKind.RegistryVersion;
         // Fast path without a lock: the cache is used only if it was built against the current
         // registry version.
-        if (Volatile.Read(ref _nodeKindCacheVersion) == registryVersion
-            && Volatile.Read(ref _nodeKindCache).TryGetValue(elementType, out var cachedKind))
+        if (Volatile.Read(ref s_nodeKindCacheVersion) == registryVersion
+            && Volatile.Read(ref s_nodeKindCache).TryGetValue(elementType, out var cachedKind))
         {
             return cachedKind;
         }
@@ -73,14 +73,14 @@ internal static class TextNodeFactory
 
         // Write-time immutable-swap so concurrent reader sees only a fully-
         // initialized dictionary.
-        lock (_nodeKindCacheLock)
+        lock (s_nodeKindCacheLock)
         {
-            var currentDict = _nodeKindCache;
+            var currentDict = s_nodeKindCache;
             var currentVersion = TextDocumentNodeKind.RegistryVersion;
 
             // If the registry changed since the last write, the old entries are discarded rather
             // than merged.
-            if (_nodeKindCacheVersion != currentVersion)
+            if (s_nodeKindCacheVersion != currentVersion)
             {
                 currentDict = new Dictionary<Type, TextDocumentNodeKind>();
             }
@@ -103,10 +103,10 @@ internal static class TextNodeFactory
             {
                 [elementType] = kind
             };
-            Volatile.Write(ref _nodeKindCache, newDict);
+            Volatile.Write(ref s_nodeKindCache, newDict);
             // The version is written after the dictionary, so a reader that sees the new version
             // also sees the new dictionary.
-            Volatile.Write(ref _nodeKindCacheVersion, currentVersion);
+            Volatile.Write(ref s_nodeKindCacheVersion, currentVersion);
         }
         return kind;
     }
@@ -126,7 +126,7 @@ internal static class TextNodeFactory
 
     // Readers use Volatile.Read on the cache fields without taking the lock;
     // writers swap in a new immutable dictionary under the lock.
-    private static readonly object _nodeKindCacheLock = new();
-    private static int _nodeKindCacheVersion = -1;
-    private static Dictionary<Type, TextDocumentNodeKind> _nodeKindCache = new();
+    private static readonly object s_nodeKindCacheLock = new();
+    private static int s_nodeKindCacheVersion = -1;
+    private static Dictionary<Type, TextDocumentNodeKind> s_nodeKindCache = new();
 }
