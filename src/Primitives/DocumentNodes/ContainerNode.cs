@@ -23,7 +23,7 @@ public abstract class ContainerNode : DocumentNode
     /// <summary>
     /// Gets an enumerable of the underlying models of the child nodes.
     /// </summary>
-    protected abstract IEnumerable<RichTextElement> GetEnumerable();
+    protected abstract IEnumerable<RichTextElement> GetChildElements();
 
     /// <summary>
     /// Gets the child nodes as a read-only collection.
@@ -94,9 +94,9 @@ public abstract class ContainerNode : DocumentNode
                 && child.NextSibling is not null
                 && !IsAncestorOrSelf(position.Segment, child.TextNode))
                 continue;
-            var r = child.GetRectFromTextPointer(position, direction);
-            if (r != null)
-                return r.Value.Translate(new Vector(child.Bounds.X, child.Bounds.Y));
+            var rect = child.GetRectFromTextPointer(position, direction);
+            if (rect != null)
+                return rect.Value.Translate(new Vector(child.Bounds.X, child.Bounds.Y));
         }
 
         if (ChildNodes.Count == 0 && EmitsSyntheticLineWhenChildless && ContentContainsPosition(position))
@@ -113,12 +113,12 @@ public abstract class ContainerNode : DocumentNode
         {
             if (child.ContentRange is not { } childRange)
                 continue;
-            var pos = position.Offset;
-            if (pos < childRange.Start.Offset || pos > childRange.End.Offset)
+            var offset = position.Offset;
+            if (offset < childRange.Start.Offset || offset > childRange.End.Offset)
                 continue;
             // Only a forward-leaning position at a shared boundary is passed on to the next
             // sibling. A backward-leaning one stays on the line that ends there.
-            if (pos == childRange.End.Offset
+            if (offset == childRange.End.Offset
                 && position.LogicalDirection == LogicalDirection.Forward
                 && child.NextSibling is not null
                 && !IsAncestorOrSelf(position.Segment, child.TextNode))
@@ -262,7 +262,7 @@ public abstract class ContainerNode : DocumentNode
         bool anyChange = false;
         // Touch/create nodes in document order so ChildIndex stays correct as
         // newly created nodes are appended to the avalonia collections.
-        foreach (var model in GetEnumerable())
+        foreach (var model in GetChildElements())
         {
             DocumentNode node;
             // A slot past the current end is appended. A slot holding a different element is
@@ -297,9 +297,9 @@ public abstract class ContainerNode : DocumentNode
             node.ChildIndex = count;
             node.TextView = TextView;
             // A model without a text node leaves the node's existing text node in place.
-            if (model is { } modelElement && modelElement.AttachedNode is not null)
+            if (model.AttachedNode is not null)
             {
-                node.TextNode = modelElement.AttachedNode;
+                node.TextNode = model.AttachedNode;
             }
 
             count++;

@@ -150,17 +150,17 @@ public abstract class DocumentNode : InputElement
 
     /// <summary>
     /// Hit-test this node and its descendants for the nearest text position
-    /// under <paramref name="p"/> (in the parent's coordinates).
+    /// under <paramref name="point"/> (in the parent's coordinates).
     /// </summary>
-    public virtual TextPointer? HitTestPoint(Point p)
+    public virtual TextPointer? HitTestPoint(Point point)
     {
         var bounds = Bounds;
         // The point is in the parent's coordinates, so it is tested against Bounds before being
         // made local. HitTestPosition receives a point relative to this node's top-left corner.
-        if (!bounds.Contains(p))
+        if (!bounds.Contains(point))
             return null;
 
-        var local = p - bounds.Position;
+        var local = point - bounds.Position;
         return HitTestPosition(local);
     }
 
@@ -191,17 +191,17 @@ public abstract class DocumentNode : InputElement
         var nodeEnd = ContentEnd;
         if (nodeStart is null || nodeEnd is null)
             return false;
-        var p = position.Offset;
-        var s = nodeStart.Offset;
-        var e = nodeEnd.Offset;
+        var offset = position.Offset;
+        var start = nodeStart.Offset;
+        var end = nodeEnd.Offset;
         // An empty node has start equal to end, which may equal a neighbour's boundary offset.
         // Requiring the position's segment to sit under this node's text node stops two adjacent
         // empty nodes from both claiming the same offset.
-        if (s == e)
-            return p == s && IsAncestorOrSelf(position.Segment, _textNode);
+        if (start == end)
+            return offset == start && IsAncestorOrSelf(position.Segment, _textNode);
         // Both ends are inclusive, so a position at a shared boundary matches the node on either
         // side. Callers break such ties using sibling and segment checks.
-        return p >= s && p <= e;
+        return offset >= start && offset <= end;
     }
 
     private protected static bool IsAncestorOrSelf(TextNode? candidate, TextNode? target)
@@ -236,11 +236,7 @@ public abstract class DocumentNode : InputElement
     /// <inheritdoc />
     public override void Render(DrawingContext context)
     {
-        var background = default(IBrush);
-        if (Element is RichTextElement element)
-        {
-            background = element.Background;
-        }
+        var background = Element?.Background;
 
         var backgroundSize = BackgroundSize;
         var borderThickness = BorderThickness;
@@ -254,10 +250,10 @@ public abstract class DocumentNode : InputElement
             // The print-margin path draws its own background and returns early, so the helper
             // below never paints over it.
             if (Element is Block block
-                && block.GetValue(Block.BorderSpecProperty) is { } print
-                && print.PrintMarginBox)
+                && block.GetValue(Block.BorderSpecProperty) is { } borderSpec
+                && borderSpec.PrintMarginBox)
             {
-                RenderPrintMarginBoxBorder(context, backgroundSize, borderThickness, borderBrush, background, cornerRadius, print);
+                RenderPrintMarginBoxBorder(context, backgroundSize, borderThickness, borderBrush, background, cornerRadius, borderSpec);
                 return;
             }
 
@@ -284,7 +280,7 @@ public abstract class DocumentNode : InputElement
     /// </summary>
     private static void RenderPrintMarginBoxBorder(
         DrawingContext context, Size size, Thickness thickness, IBrush defaultBrush,
-        IBrush? background, CornerRadius cornerRadius, BorderSpec render)
+        IBrush? background, CornerRadius cornerRadius, BorderSpec borderSpec)
     {
         // The background fills only the area inside the border.
         var rect = new Rect(
@@ -295,15 +291,15 @@ public abstract class DocumentNode : InputElement
 
         if (background is not null && rect.Width > 0 && rect.Height > 0)
         {
-            context.DrawRectangle(background, null, new Rect(rect.X, rect.Y, rect.Width, rect.Height));
+            context.DrawRectangle(background, null, rect);
         }
 
         if (thickness.Left > 0)
         {
-            var brush = render.LeftLine is { } c
+            var brush = borderSpec.LeftLine is { } c
                 ? new SolidColorBrush(Color.FromUInt32(c))
                 : defaultBrush;
-            var pen = MakeBorderPen(brush, thickness.Left, render.LeftStyle);
+            var pen = MakeBorderPen(brush, thickness.Left, borderSpec.LeftStyle);
             // A pen strokes centred on its line, so the line sits half the thickness in from the
             // edge. A 4-wide left border is drawn at x = 2 and covers 0..4.
             var x = thickness.Left * 0.5;
@@ -312,30 +308,30 @@ public abstract class DocumentNode : InputElement
 
         if (thickness.Top > 0)
         {
-            var brush = render.TopLine is { } c
+            var brush = borderSpec.TopLine is { } c
                 ? new SolidColorBrush(Color.FromUInt32(c))
                 : defaultBrush;
-            var pen = MakeBorderPen(brush, thickness.Top, render.TopStyle);
+            var pen = MakeBorderPen(brush, thickness.Top, borderSpec.TopStyle);
             var y = thickness.Top * 0.5;
             context.DrawLine(pen, new Point(0, y), new Point(size.Width, y));
         }
 
         if (thickness.Right > 0)
         {
-            var brush = render.RightLine is { } c
+            var brush = borderSpec.RightLine is { } c
                 ? new SolidColorBrush(Color.FromUInt32(c))
                 : defaultBrush;
-            var pen = MakeBorderPen(brush, thickness.Right, render.RightStyle);
+            var pen = MakeBorderPen(brush, thickness.Right, borderSpec.RightStyle);
             var x = thickness.Right * 0.5;
             context.DrawLine(pen, new Point(size.Width - x, 0), new Point(size.Width - x, size.Height));
         }
 
         if (thickness.Bottom > 0)
         {
-            var brush = render.BottomLine is { } c
+            var brush = borderSpec.BottomLine is { } c
                 ? new SolidColorBrush(Color.FromUInt32(c))
                 : defaultBrush;
-            var pen = MakeBorderPen(brush, thickness.Bottom, render.BottomStyle);
+            var pen = MakeBorderPen(brush, thickness.Bottom, borderSpec.BottomStyle);
             var y = thickness.Bottom * 0.5;
             context.DrawLine(pen, new Point(0, size.Height - y), new Point(size.Width, size.Height - y));
         }
@@ -383,8 +379,7 @@ public abstract class DocumentNode : InputElement
         CornerRadius = properties.CornerRadius;
         // Subclasses may alter the block margin before it becomes the layout Margin. This runs on
         // every text-node change and every refresh.
-        Thickness margin = CollapseMargin(properties.BlockMargin);
-        Margin = margin;
+        Margin = CollapseMargin(properties.BlockMargin);
     }
 
     /// <summary>
@@ -434,10 +429,10 @@ public abstract class DocumentNode : InputElement
         var elementSize = MeasureContent(contentSize).Inflate(padding);
         // Nodes that don't stretch keep their background and border
         // to the width of their content.
-        double bgWidth = StretchBackgroundToAvailableWidth
+        double backgroundWidth = StretchBackgroundToAvailableWidth
             ? availableSize.Width
             : elementSize.Width;
-        BackgroundSize = new Size(bgWidth, elementSize.Height);
+        BackgroundSize = new Size(backgroundWidth, elementSize.Height);
         // The size is rounded up, never down, so a fractional background cannot leave a one-pixel
         // gap before the next block.
         if (UseLayoutRounding)

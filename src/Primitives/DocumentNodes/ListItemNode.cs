@@ -31,7 +31,7 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
     {
         // The marker cache is cleared before the base refresh, so the next measure rebuilds the
         // marker text from current list state.
-        RebuildMarker();
+        ResetMarker();
         base.RefreshLayout();
         // The child sync drops visual children beyond the item's blocks,
         // which removes the marker visual; add it back.
@@ -44,7 +44,7 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
     /// <inheritdoc />
     internal override void RefreshMeasureState()
     {
-        RebuildMarker();
+        ResetMarker();
         base.RefreshMeasureState();
     }
 
@@ -54,26 +54,26 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
     /// <see cref="TextLayout"/> from the current list state. The
     /// <see cref="_markerNode"/> instance is left in place.
     /// </summary>
-    private void RebuildMarker()
+    private void ResetMarker()
     {
         _markerNode?.SetLayout(null);
         _markerStyle = TextMarkerStyle.None;
         _markerNumber = -1;
-        _markerListIndex = -1;
+        _markerNestingDepth = -1;
     }
 
     internal virtual double MeasureMarker()
     {
         if (IgnoresListMarker)
         {
-            RebuildMarker();
+            ResetMarker();
             return 0;
         }
 
         // An item outside a list node draws no marker and reports a width of zero.
         if (ParentNode is not ListNode parentNode)
         {
-            RebuildMarker();
+            ResetMarker();
             return 0;
         }
 
@@ -82,7 +82,7 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
 
         if (markerStyle == TextMarkerStyle.None)
         {
-            RebuildMarker();
+            ResetMarker();
             return 0;
         }
 
@@ -94,16 +94,16 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
         // The number is the list's start index plus the item's position. With a start of 3, the
         // third item (index 2) shows 5.
         int number = list.StartIndex + itemIndex;
-        int listIndex = parentNode.ListIndex;
+        int nestingDepth = parentNode.NestingDepth;
 
         var markerNode = GetOrCreateMarkerNode();
 
-        // The layout is rebuilt only when the style, number or list index changed, or when it was
+        // The layout is rebuilt only when the style, number or nesting depth changed, or when it was
         // dropped. Otherwise the cached layout is only re-measured.
         if (!markerNode.HasLayout
             || _markerStyle != markerStyle
             || _markerNumber != number
-            || _markerListIndex != listIndex)
+            || _markerNestingDepth != nestingDepth)
         {
             // Use the first block as the anchor for resolving marker text
             // properties, or the item itself when it has no blocks.
@@ -123,11 +123,11 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
                 0,
                 0);
 
-            var textSource = new MarkerLayoutBuilder(list, anchorBlock, number, listIndex);
+            var markerBuilder = new MarkerLayoutBuilder(list, anchorBlock, number, nestingDepth);
 
             // An infinite width means the marker is never wrapped.
             var layout = new TextLayout(
-                textSource.CreateFormattedText(paragraphProperties).TextSource,
+                markerBuilder.CreateLayoutInfo(paragraphProperties).TextSource,
                 paragraphProperties,
                 null,
                 double.PositiveInfinity,
@@ -138,7 +138,7 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
 
             _markerStyle = markerStyle;
             _markerNumber = number;
-            _markerListIndex = listIndex;
+            _markerNestingDepth = nestingDepth;
         }
 
         markerNode.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
@@ -149,33 +149,33 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
     {
         if (ParentNode is not ListNode parentNode)
         {
-            RebuildMarker();
+            ResetMarker();
             return default;
         }
 
         // The marker indent is reserved even when the marker itself is empty, so item content
         // aligns across the list.
-        double margin = parentNode.MarkerIndent;
+        double markerIndent = parentNode.MarkerIndent;
         MeasureMarker();
         // The marker paints itself in the indent; child node layouts
-        // start `margin` past the item's left edge.
+        // start `markerIndent` past the item's left edge.
         Size childConstraint = new Size(
-            System.Math.Max(0, contentSize.Width - margin),
+            System.Math.Max(0, contentSize.Width - markerIndent),
             contentSize.Height);
         Size size = base.MeasureContent(childConstraint);
         // The indent is added back so the item's reported width includes the marker column.
-        return new Size(size.Width + margin, size.Height);
+        return new Size(size.Width + markerIndent, size.Height);
     }
 
     protected override void ArrangeContent(Rect contentRect)
     {
-        double margin = ParentNode is ListNode parentNode ? parentNode.MarkerIndent : 0;
-        if (margin > 0)
+        double markerIndent = ParentNode is ListNode parentNode ? parentNode.MarkerIndent : 0;
+        if (markerIndent > 0)
         {
             Rect shifted = new Rect(
-                contentRect.X + margin,
+                contentRect.X + markerIndent,
                 contentRect.Y,
-                System.Math.Max(0, contentRect.Width - margin),
+                System.Math.Max(0, contentRect.Width - markerIndent),
                 contentRect.Height);
             base.ArrangeContent(shifted);
         }
@@ -187,7 +187,7 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
         // Right-align the marker in the indent, leaving a gap of a sixth
         // of the indent, and centre it on the first child's midline
         // (or on the content rect's midline when there are no children).
-        if (margin > 0
+        if (markerIndent > 0
             && _markerNode is not null
             && _markerNode.HasLayout)
         {
@@ -195,15 +195,15 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
             double markerHeight = _markerNode.DesiredSize.Height;
             // For example, an indent of 30 gives a gap of 5, so a marker 10 wide spans x 15..25
             // within the indent.
-            double gap = margin / 6;
-            double markerX = contentRect.X + margin - markerWidth - gap;
+            double gap = markerIndent / 6;
+            double markerX = contentRect.X + markerIndent - markerWidth - gap;
             double midline = contentRect.Y + contentRect.Height * 0.5;
             if (ChildNodes.Count > 0)
             {
-                var firstRow = ChildNodes[0];
+                var firstChild = ChildNodes[0];
                 // The first child's bounds are already arranged at this point. Centring the marker
                 // on that child's midline aligns it with the first row, not with the whole item.
-                midline = firstRow.Bounds.Y + firstRow.GetMidlineOffset();
+                midline = firstChild.Bounds.Y + firstChild.GetMidlineOffset();
             }
 
             double markerY = midline - markerHeight * 0.5;
@@ -211,7 +211,7 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
         }
     }
 
-    protected override IEnumerable<RichTextElement> GetEnumerable() => element.Blocks;
+    protected override IEnumerable<RichTextElement> GetChildElements() => element.Blocks;
 
     private ListItemNodeMarker GetOrCreateMarkerNode()
     {
@@ -228,6 +228,6 @@ internal class ListItemNode(ListItem element) : StackLayoutNode(element)
 
     private TextMarkerStyle _markerStyle = TextMarkerStyle.None;
     private int _markerNumber = -1;
-    private int _markerListIndex = -1;
+    private int _markerNestingDepth = -1;
     private ListItemNodeMarker? _markerNode;
 }

@@ -29,7 +29,7 @@ internal class ListNode(List list) : StackLayoutNode(list)
     /// Gets the number of lists enclosing this one: 0 for an outermost list, 1 for a list inside
     /// one of its items, and so on. Bullets vary with it.
     /// </summary>
-    public int ListIndex
+    public int NestingDepth
     {
         get
         {
@@ -50,7 +50,7 @@ internal class ListNode(List list) : StackLayoutNode(list)
     /// </summary>
     public double MarkerIndent { get; private set; }
 
-    protected override IEnumerable<RichTextElement> GetEnumerable() => list.ListItems;
+    protected override IEnumerable<RichTextElement> GetChildElements() => list.ListItems;
 
     internal override void RefreshLayout()
     {
@@ -69,7 +69,7 @@ internal class ListNode(List list) : StackLayoutNode(list)
     private double ComputeMarkerIndent()
     {
         var properties = ParagraphNode.GetTextRunProperties(list);
-        var key = (list.MarkerStyle, list.StartIndex, list.ListItems.Count, ListIndex,
+        var key = (list.MarkerStyle, list.StartIndex, list.ListItems.Count, NestingDepth,
             properties.FontRenderingEmSize, properties.Typeface.FontFamily);
         if (_indentKey == key)
             return MarkerIndent;
@@ -77,7 +77,7 @@ internal class ListNode(List list) : StackLayoutNode(list)
 
         var paragraphProperties = new GenericTextParagraphProperties(
             list.FlowDirection, list.TextAlignment, true, false, properties, TextWrapping.NoWrap, list.LineHeight, 0, 0);
-        var depth = ListIndex;
+        var depth = NestingDepth;
         int count = Math.Max(1, list.ListItems.Count);
         double indent = 0;
         // Bullets do not depend on the number, so one marker is enough for them.
@@ -95,7 +95,7 @@ internal class ListNode(List list) : StackLayoutNode(list)
 
     private double MarkerIndentFor(int number, int depth, TextParagraphProperties paragraphProperties)
     {
-        var info = new MarkerLayoutBuilder(list, list, number, depth).CreateFormattedText(paragraphProperties);
+        var info = new MarkerLayoutBuilder(list, list, number, depth).CreateLayoutInfo(paragraphProperties);
         return info.Indent;
     }
 }

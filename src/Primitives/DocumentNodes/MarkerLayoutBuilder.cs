@@ -16,19 +16,19 @@ internal class MarkerLayoutBuilder
     private readonly List _list;
     private readonly RichTextElement _anchor;
     private readonly int _number;
-    private readonly int _listIndex;
+    private readonly int _nestingDepth;
 
     /// <summary>
     /// Initializes a new builder for the marker of item <paramref name="number"/> of
-    /// <paramref name="list"/>, nested in <paramref name="listIndex"/> lists; the font of
+    /// <paramref name="list"/>, nested in <paramref name="nestingDepth"/> lists; the font of
     /// <paramref name="anchor"/> sets the default indent.
     /// </summary>
-    public MarkerLayoutBuilder(List list, RichTextElement anchor, int number, int listIndex)
+    public MarkerLayoutBuilder(List list, RichTextElement anchor, int number, int nestingDepth)
     {
         _list = list;
         _anchor = anchor;
         _number = number;
-        _listIndex = listIndex;
+        _nestingDepth = nestingDepth;
     }
 
     /// <summary>
@@ -36,18 +36,18 @@ internal class MarkerLayoutBuilder
     /// the indent with a gap of a sixth of the indent, so the indent is six fifths of the
     /// marker's width, and never less than the font-based default.
     /// </summary>
-    public MarkerLayoutInfo CreateFormattedText(TextParagraphProperties paragraphProperties)
+    public MarkerLayoutInfo CreateLayoutInfo(TextParagraphProperties paragraphProperties)
     {
         var style = _list.MarkerStyle;
         var indent = _anchor.FontSize * DefaultIndentEms;
         if (style != TextMarkerStyle.None)
         {
-            var measured = new MarkerTextSource(paragraphProperties, style, _number, _listIndex);
-            using var layout = new TextLayout(measured, paragraphProperties, null,
+            var markerSource = new MarkerTextSource(paragraphProperties, style, _number, _nestingDepth);
+            using var layout = new TextLayout(markerSource, paragraphProperties, null,
                 double.PositiveInfinity, double.PositiveInfinity, 0);
             indent = Math.Max(indent, layout.WidthIncludingTrailingWhitespace * 6 / 5);
         }
 
-        return new MarkerLayoutInfo(style, indent, _number, _listIndex, paragraphProperties);
+        return new MarkerLayoutInfo(style, indent, _number, _nestingDepth, paragraphProperties);
     }
 }

@@ -31,7 +31,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
         private const double BackgroundSpanTolerance = 0.5;
 
         private TextLayout? _textLayout;
-        private ITextSource? _textParagraphProperties;
+        private ITextSource? _textSource;
         private TextRunProperties? _defaultProperties;
         private List<Control>? _hostedControls;
         /// <summary>
@@ -59,10 +59,10 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
             _textLayout?.Dispose();
             _textLayout = null;
 
-            _textParagraphProperties = null;
+            _textSource = null;
             _defaultProperties = null;
             _cachedAvailableWidth = double.NaN;
-            InvalidateVisuals();
+            RemoveHostedControls();
         }
 
         protected override void OnTextNodeChanged()
@@ -246,16 +246,16 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
 
             // Rectangles come back in text-layout space, which starts inside border and padding.
             var rects = _textLayout.HitTestTextRange(localStart, localLength);
-            var offset1 = BorderThickness.Left + Padding.Left;
-            var offset2 = BorderThickness.Top + Padding.Top;
-            var point = new Point(offset1, offset2);
+            var contentLeft = BorderThickness.Left + Padding.Left;
+            var contentTop = BorderThickness.Top + Padding.Top;
+            var point = new Point(contentLeft, contentTop);
 
             // Transform from current element's coordinate space to the text view's coordinate space
-            var newPoint = this.TranslatePoint(point, visual) ?? point;
+            var viewOrigin = this.TranslatePoint(point, visual) ?? point;
 
             foreach (var rect in rects)
             {
-                yield return rect.Translate(new Vector(newPoint.X, newPoint.Y));
+                yield return rect.Translate(new Vector(viewOrigin.X, viewOrigin.Y));
             }
         }
 
@@ -306,10 +306,9 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
                 renderingEmSize *= ScriptSizeRatio;
             }
 
-            var properties = new GenericTextRunProperties(typeface, renderingEmSize, decorations, element.Foreground,
+            return new GenericTextRunProperties(typeface, renderingEmSize, decorations, element.Foreground,
                 element is RichInline ? GetInheritedBackground(element) : null, baselineAlignment,
                 fontFeatures: fontFeatures);
-            return properties;
         }
 
         private static IBrush? GetInheritedBackground(RichTextElement element)
@@ -436,13 +435,11 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
 
             localPos = Math.Clamp(localPos, 0, ContentLength);
 
-            var tl = _textLayout.HitTestTextPosition(localPos);
+            var characterRect = _textLayout.HitTestTextPosition(localPos);
 
-            var rect1 = new Rect(
-                tl.Position + new Point(contentOffset.Left, contentOffset.Top),
-                new Size(0, tl.Height));
-
-            return rect1;
+            return new Rect(
+                characterRect.Position + new Point(contentOffset.Left, contentOffset.Top),
+                new Size(0, characterRect.Height));
         }
 
         public override TextLineInfo? GetLineFromPosition(TextPointer position)
@@ -595,12 +592,12 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
         // ancestor walk per line.
         private Matrix? GetVisualToPanelMatrix()
         {
-            if (TextView is not Visual tv)
+            if (TextView is not Visual textView)
             {
                 return null;
             }
 
-            return this.TransformToVisual(tv);
+            return this.TransformToVisual(textView);
         }
 
         private static Rect TransformRectToPanel(Rect rect, Matrix? matrix)
@@ -618,7 +615,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
             // AddChildControl.
             if (_textLayout != null &&
                 _cachedAvailableWidth == availableSize.Width &&
-                !HasDirtyVisuals)
+                !HasHostedControls)
             {
                 return new Size(_textLayout.WidthIncludingTrailingWhitespace, _textLayout.Height);
             }
@@ -628,11 +625,11 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
 
             // Without a text source the old hosted controls are removed, since CreateTextLayout
             // will build a new source that re-adds them.
-            if (_textParagraphProperties == null)
+            if (_textSource == null)
             {
-                InvalidateVisuals();
+                RemoveHostedControls();
             }
-            else if (_textParagraphProperties is ConstrainedTextSource textSource)
+            else if (_textSource is ConstrainedTextSource textSource)
             {
                 textSource.Size = new Size(availableSize.Width, double.PositiveInfinity);
             }
@@ -657,11 +654,11 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
                 _textLayout?.Dispose();
                 _textLayout = null;
 
-                if (_textParagraphProperties == null)
+                if (_textSource == null)
                 {
-                    InvalidateVisuals();
+                    RemoveHostedControls();
                 }
-                else if (_textParagraphProperties is ConstrainedTextSource textSource)
+                else if (_textSource is ConstrainedTextSource textSource)
                 {
                     textSource.Size = new Size(contentRect.Width, double.PositiveInfinity);
                 }
@@ -707,7 +704,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
         {
             base.OnPointerEntered(e);
 
-            var link = this.GetRunAtPoint<RichHyperlink>(e.GetPosition(this));
+            var link = this.GetInlineAtPoint<RichHyperlink>(e.GetPosition(this));
 
             if (link == null)
                 return;
@@ -722,7 +719,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
         {
             base.OnPointerMoved(e);
 
-            var link = this.GetRunAtPoint<RichHyperlink>(e.GetPosition(this));
+            var link = this.GetInlineAtPoint<RichHyperlink>(e.GetPosition(this));
 
             if (link == null)
             {
@@ -779,7 +776,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
         {
             base.OnPointerPressed(e);
 
-            var link = this.GetRunAtPoint<RichHyperlink>(e.GetPosition(this));
+            var link = this.GetInlineAtPoint<RichHyperlink>(e.GetPosition(this));
 
             if (link == null)
                 return;
@@ -794,7 +791,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
         {
             base.OnPointerReleased(e);
 
-            var link = this.GetRunAtPoint<RichHyperlink>(e.GetPosition(this));
+            var link = this.GetInlineAtPoint<RichHyperlink>(e.GetPosition(this));
 
             if (link == null)
                 return;
@@ -828,7 +825,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
                 0,
                 paragraph.LetterSpacing);
 
-            _textParagraphProperties ??= TextLayoutFactory.CreateSource(
+            _textSource ??= TextLayoutFactory.CreateSource(
                         paragraph.TextDocument,
                         paragraph.AttachedNode,
                         _defaultProperties,
@@ -836,7 +833,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
                         AddChildControl);
 
             return new TextLayout(
-                _textParagraphProperties,
+                _textSource,
                 paragraphProperties,
                 null,
                 availableWidth,
@@ -858,7 +855,7 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
             VisualChildren.Add(control);
         }
 
-        private void InvalidateVisuals()
+        private void RemoveHostedControls()
         {
             if (_hostedControls is not { Count: > 0 })
             {
@@ -873,17 +870,14 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
             _hostedControls.Clear();
         }
 
-        /// <summary>
-        /// True whenever hosted controls are attached, not only when they changed.
-        /// </summary>
-        private bool HasDirtyVisuals => _hostedControls?.Count > 0;
+        private bool HasHostedControls => _hostedControls?.Count > 0;
 
         /// <summary>
         /// Finds a rich text element of the given type at the specified point.
         /// </summary>
         /// <typeparam name="T">Type of a rich text element.</typeparam>
         /// <param name="point">Position of the pointer.</param>
-        private T? GetRunAtPoint<T>(Point point)
+        private T? GetInlineAtPoint<T>(Point point)
             where T : RichInline
         {
             // Let's check mouse position, if it's really inside the control
@@ -917,18 +911,18 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes
                 return null;
             }
 
-            var pos = textTreeNode.DocumentStart + textPosition;
+            var documentOffset = textTreeNode.DocumentStart + textPosition;
 
             TextNode? node;
             // Walks from the innermost node under the point up to, but not including, the
             // paragraph node; the innermost matching element wins.
-            for (node = textDocument.GetInnermostNodeAtOffset(textTreeNode, pos);
+            for (node = textDocument.GetInnermostNodeAtOffset(textTreeNode, documentOffset);
                  node != null && node != textTreeNode;
                  node = node.Parent)
             {
-                if (node.Owner is T link)
+                if (node.Owner is T inline)
                 {
-                    return link;
+                    return inline;
                 }
             }
 

@@ -17,5 +17,5 @@ internal class SectionNode(Section section) : StackLayoutNode(section)
     /// </summary>
     protected override bool EmitsSyntheticLineWhenChildless => true;
 
-    protected override IEnumerable<RichTextElement> GetEnumerable() => section.Blocks;
+    protected override IEnumerable<RichTextElement> GetChildElements() => section.Blocks;
 }

@@ -1,5 +1,4 @@
-using System.Linq;
-using Avalonia.Layout;
+using System;
 using Avalonia.Controls.Documents.TextModel;
 
 namespace Avalonia.Controls.Documents.Primitives.DocumentNodes;
@@ -16,7 +15,6 @@ public abstract class StackLayoutNode : ContainerNode
     /// </summary>
     private double _emptyLineHeight;
 
-    /// <summary/>
     public StackLayoutNode(RichTextElement element)
         : base(element)
     {
@@ -27,7 +25,7 @@ public abstract class StackLayoutNode : ContainerNode
     /// without overlap, as ArrangeContent places them. A point that falls inside no child snaps to
     /// the nearest child.
     /// </summary>
-    internal override TextPointer HitTestPosition(Point p)
+    internal override TextPointer HitTestPosition(Point point)
     {
         var children = ChildNodes;
         if (children.Count == 0)
@@ -41,11 +39,11 @@ public abstract class StackLayoutNode : ContainerNode
         {
             int mid = lo + (hi - lo) / 2;
             var bounds = children[mid].Bounds;
-            if (p.Y < bounds.Top)
+            if (point.Y < bounds.Top)
             {
                 hi = mid - 1;
             }
-            else if (p.Y > bounds.Bottom)
+            else if (point.Y > bounds.Bottom)
             {
                 lo = mid + 1;
             }
@@ -58,7 +56,7 @@ public abstract class StackLayoutNode : ContainerNode
 
         if (matchIndex >= 0)
         {
-            var exact = children[matchIndex].HitTestPoint(p);
+            var exact = children[matchIndex].HitTestPoint(point);
             if (exact != null)
             {
                 return exact;
@@ -82,22 +80,22 @@ public abstract class StackLayoutNode : ContainerNode
             var above = children[insertionPoint - 1].Bounds;
             var below = children[insertionPoint].Bounds;
             // The child with the closer edge wins, and an exact tie goes to the one above.
-            candidateIndex = (p.Y - above.Bottom) <= (below.Top - p.Y) ? insertionPoint - 1 : insertionPoint;
+            candidateIndex = (point.Y - above.Bottom) <= (below.Top - point.Y) ? insertionPoint - 1 : insertionPoint;
         }
 
         var candidate = children[candidateIndex];
-        var cb = candidate.Bounds;
+        var candidateBounds = candidate.Bounds;
         // Y is clamped into the chosen child so that its own hit test can resolve a line. The
         // caller's X is kept.
-        var clampedY = global::System.Math.Max(cb.Top, global::System.Math.Min(p.Y, cb.Bottom));
-        var clampedPoint = candidate.HitTestPoint(new Point(p.X, clampedY));
+        var clampedY = Math.Max(candidateBounds.Top, Math.Min(point.Y, candidateBounds.Bottom));
+        var clampedPoint = candidate.HitTestPoint(new Point(point.X, clampedY));
         if (clampedPoint != null)
         {
             return clampedPoint;
         }
         // If the child still finds nothing, its start is used for the upper half and its end for
         // the lower half.
-        var edge = p.Y <= cb.Top + cb.Height * 0.5 ? candidate.ContentStart : candidate.ContentEnd;
+        var edge = point.Y <= candidateBounds.Top + candidateBounds.Height * 0.5 ? candidate.ContentStart : candidate.ContentEnd;
         return edge ?? ContentStart;
     }
 
@@ -113,12 +111,12 @@ public abstract class StackLayoutNode : ContainerNode
 
         var maxWidth = 0.0;
         var totalHeight = 0.0;
-        foreach (var child in children.Cast<Layoutable>())
+        foreach (var child in children)
         {
             child.Measure(availableSize);
-            var d = child.DesiredSize;
-            maxWidth = global::System.Math.Max(maxWidth, d.Width);
-            totalHeight += d.Height;
+            var desiredSize = child.DesiredSize;
+            maxWidth = Math.Max(maxWidth, desiredSize.Width);
+            totalHeight += desiredSize.Height;
         }
         return new Size(maxWidth, totalHeight);
     }
@@ -143,15 +141,15 @@ public abstract class StackLayoutNode : ContainerNode
         var fontFamily = GetValue(TextElement.FontFamilyProperty);
         var fontSize = GetValue(TextElement.FontSizeProperty);
         var typeface = new Media.Typeface(fontFamily);
-        var m = new Media.TextFormatting.TextMetrics(typeface.GlyphTypeface, fontSize);
+        var metrics = new Media.TextFormatting.TextMetrics(typeface.GlyphTypeface, fontSize);
         // Example: Ascent -12, Descent 4 and LineGap 2 give 12 + 4 + 2 = 18.
-        return m.Descent - m.Ascent + m.LineGap;
+        return metrics.Descent - metrics.Ascent + metrics.LineGap;
     }
 
     protected override void ArrangeContent(Rect contentRect)
     {
         var currentY = contentRect.Y;
-        foreach (var child in ChildNodes.Cast<Layoutable>())
+        foreach (var child in ChildNodes)
         {
             // Each child gets the full content width and its measured height, in ChildNodes order,
             // which is what hit testing's binary search depends on.

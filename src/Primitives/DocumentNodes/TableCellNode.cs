@@ -29,5 +29,5 @@ internal class TableCellNode(TableCell cell) : StackLayoutNode(cell)
         return new Size(width, height);
     }
 
-    protected override IEnumerable<RichTextElement> GetEnumerable() => cell.Blocks;
+    protected override IEnumerable<RichTextElement> GetChildElements() => cell.Blocks;
 }

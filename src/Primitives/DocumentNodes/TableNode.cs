@@ -20,7 +20,7 @@ internal class TableNode(Table table) : StackLayoutNode(table)
     /// </summary>
     public double[] ColumnWidths { get; private set; } = Array.Empty<double>();
 
-    protected override IEnumerable<RichTextElement> GetEnumerable() =>
+    protected override IEnumerable<RichTextElement> GetChildElements() =>
         table.RowGroups ?? Enumerable.Empty<TableRowGroup>();
 
     protected override Size MeasureContent(Size availableSize)

@@ -14,6 +14,6 @@ internal class TableRowGroupNode(TableRowGroup group) : StackLayoutNode(group)
     /// </summary>
     public TableRowGroup RowGroup => group;
 
-    protected override IEnumerable<RichTextElement> GetEnumerable() =>
+    protected override IEnumerable<RichTextElement> GetChildElements() =>
         group.Rows ?? Enumerable.Empty<TableRow>();
 }

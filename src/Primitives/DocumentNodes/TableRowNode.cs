@@ -23,7 +23,7 @@ internal class TableRowNode(TableRow row) : ContainerNode(row)
         if (tableNode == null)
             return size;
 
-        var childNodes = (IReadOnlyList<DocumentNode>)ChildNodes;
+        var childNodes = ChildNodes;
 
         var height = 0.0;
 
@@ -35,13 +35,13 @@ internal class TableRowNode(TableRow row) : ContainerNode(row)
         {
             var tableCellNode = (TableCellNode)childNodes[i];
 
-            var columnSize = tableCellNode.Cell?.ColumnSpan ?? 1;
+            var columnSpan = tableCellNode.Cell?.ColumnSpan ?? 1;
 
             var width = 0d;
             // A spanning cell sums the widths from its own column, clipped at the last column.
             // Example: widths [50, 80, 40] and cell 1 with ColumnSpan 3 give 80 + 40 = 120. A cell
             // with no Cell counts as span 1.
-            var columnEnd = Math.Min(tableNode.ColumnWidths.Length, i + columnSize);
+            var columnEnd = Math.Min(tableNode.ColumnWidths.Length, i + columnSpan);
             for (int j = i; j < columnEnd; j++)
             {
                 width += tableNode.ColumnWidths[j];
@@ -58,10 +58,10 @@ internal class TableRowNode(TableRow row) : ContainerNode(row)
         {
             var tableCellNode = (TableCellNode)childNodes[i];
 
-            var columnSize = tableCellNode.Cell?.ColumnSpan ?? 1;
+            var columnSpan = tableCellNode.Cell?.ColumnSpan ?? 1;
 
             var width = 0d;
-            var columnEnd = Math.Min(tableNode.ColumnWidths.Length, i + columnSize);
+            var columnEnd = Math.Min(tableNode.ColumnWidths.Length, i + columnSpan);
             for (int j = i; j < columnEnd; j++)
             {
                 width += tableNode.ColumnWidths[j];
@@ -81,9 +81,7 @@ internal class TableRowNode(TableRow row) : ContainerNode(row)
             rowWidth += tableNode.ColumnWidths[j];
         }
         
-        size = new Size(rowWidth, height);
-        
-        return size;
+        return new Size(rowWidth, height);
     }
 
     protected override void ArrangeContent(Rect contentRect)
@@ -103,10 +101,10 @@ internal class TableRowNode(TableRow row) : ContainerNode(row)
         {
             var tableCellNode = (TableCellNode)childNodes[i];
             
-            var columnSize = tableCellNode.Cell?.ColumnSpan ?? 1;
+            var columnSpan = tableCellNode.Cell?.ColumnSpan ?? 1;
             
             var width = 0d;
-            var columnEnd = Math.Min(tableNode.ColumnWidths.Length, i + columnSize);
+            var columnEnd = Math.Min(tableNode.ColumnWidths.Length, i + columnSpan);
             for (int j = i; j < columnEnd; j++)
             {
                 width += tableNode.ColumnWidths[j];
@@ -129,5 +127,5 @@ internal class TableRowNode(TableRow row) : ContainerNode(row)
         }
     }
 
-    protected override IEnumerable<RichTextElement> GetEnumerable() => Row.Cells;
+    protected override IEnumerable<RichTextElement> GetChildElements() => Row.Cells;
 }

@@ -14,9 +14,9 @@ internal static class TextLayoutFactory
     /// paragraph-local offsets. Hosted controls are handed to <paramref name="addChildControl"/>
     /// and measured against <paramref name="constraint"/>.
     /// </summary>
-    public static ITextSource CreateSource(TextDocument doc, TextNode paragraphNode, TextRunProperties defaults,
+    public static ITextSource CreateSource(TextDocument document, TextNode paragraphNode, TextRunProperties defaults,
         Size constraint, Action<Control> addChildControl)
     {
-        return new ConstrainedTextSource(doc, paragraphNode, defaults, addChildControl) { Size = constraint };
+        return new ConstrainedTextSource(document, paragraphNode, defaults, addChildControl) { Size = constraint };
     }
 }

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Text;
-using Avalonia.Controls.Documents.Primitives.DocumentNodes;
 using Avalonia.Media.TextFormatting;
 
 namespace Avalonia.Controls.Documents.Primitives.DocumentNodes;
@@ -11,16 +10,16 @@ namespace Avalonia.Controls.Documents.Primitives.DocumentNodes;
 /// </summary>
 internal class MarkerLayoutInfo
 {
-    private readonly double _width;
+    private readonly double _indent;
     private readonly ITextSource _textSource;
 
-    public MarkerLayoutInfo(TextMarkerStyle type, double width, int ordinal, int nestingDepth, TextParagraphProperties paragraphProperties)
+    public MarkerLayoutInfo(TextMarkerStyle markerStyle, double indent, int ordinal, int nestingDepth, TextParagraphProperties paragraphProperties)
     {
-        _width = width;
-        _textSource = new MarkerTextSource(paragraphProperties, type, ordinal, nestingDepth);
+        _indent = indent;
+        _textSource = new MarkerTextSource(paragraphProperties, markerStyle, ordinal, nestingDepth);
     }
 
-    public double Indent => _width;
+    public double Indent => _indent;
 
     public ITextSource TextSource => _textSource;
 }
@@ -46,17 +45,17 @@ internal partial class MarkerTextSource : ITextSource
     private TextRunProperties _properties;
     private readonly TextParagraphProperties _paragraphProperties;
     
-    internal MarkerTextSource(TextParagraphProperties paragraphProperties, TextMarkerStyle markerStyle, int idxValue, int nestingDepth)
+    internal MarkerTextSource(TextParagraphProperties paragraphProperties, TextMarkerStyle markerStyle, int ordinal, int nestingDepth)
     {
         _paragraphProperties = paragraphProperties;
         
         var markerProperties = _paragraphProperties.DefaultTextRunProperties;
-        string? numberedMarkerString = null;
+        string? markerText = null;
         
         if (IsBulletStyle(markerStyle))
         {
             // Bullet text depends only on the style and nesting depth, and the ordinal is ignored.
-            numberedMarkerString = BulletMarker.GetDefaultUnorderedMarkerText(markerStyle, nestingDepth);
+            markerText = BulletMarker.GetDefaultUnorderedMarkerText(markerStyle, nestingDepth);
             _properties = markerProperties;
         }
         else if (IsNumberedStyle(markerStyle))
@@ -66,26 +65,26 @@ internal partial class MarkerTextSource : ITextSource
             switch (markerStyle)
             {
                 case TextMarkerStyle.Decimal:
-                    _text = ToLatin(idxValue, false, DecDigits);
+                    _text = ToLatin(ordinal, false, DecDigits);
                     break;
                 case TextMarkerStyle.LowerLatin:
-                    _text = ToLatin(idxValue, true, LatinLower);
+                    _text = ToLatin(ordinal, true, LatinLower);
                     break;
                 case TextMarkerStyle.UpperLatin:
-                    _text = ToLatin(idxValue, true, LatinUpper);
+                    _text = ToLatin(ordinal, true, LatinUpper);
                     break;
                 case TextMarkerStyle.LowerRoman:
-                    numberedMarkerString = ToRoman(idxValue, false);
+                    markerText = ToRoman(ordinal, false);
                     break;
                 case TextMarkerStyle.UpperRoman:
-                    numberedMarkerString = ToRoman(idxValue, true);
+                    markerText = ToRoman(ordinal, true);
                     break;
             }
         }
 
-        if (numberedMarkerString != null)
+        if (markerText != null)
         {
-            _text = numberedMarkerString.ToCharArray();
+            _text = markerText.ToCharArray();
         }
     }
 
@@ -106,19 +105,19 @@ internal partial class MarkerTextSource : ITextSource
     /// is "a.", 26 is "z." and 27 is "aa.". Decimal maps 0 to "0.". A negative value after the
     /// shift indexes outside digits, so lettered styles need at least 1 and decimal at least 0.
     /// </summary>
-    private static char[] ToLatin(int value, bool convertToCharByOne, string digits)
+    private static char[] ToLatin(int value, bool oneBased, string digits)
     {
-        if (convertToCharByOne)
+        if (oneBased)
         {
             value--;
         }
 
 
-        char[]? otherDigits;
-        var len = digits.Length;
-        if (value < len)
+        char[] chars;
+        var radix = digits.Length;
+        if (value < radix)
         {
-            otherDigits = new[]
+            chars = new[]
             {
                 digits[value],
                 DotChar
@@ -126,72 +125,72 @@ internal partial class MarkerTextSource : ITextSource
         }
         else
         {
-            var incrementBy = convertToCharByOne ? 1 : 0;
-            var index = 1;
-            long cmpLen = len;
-            long value2 = len;
-            // Finds the digit count. For letters each extra place adds len^k more values, so one
+            var incrementBy = oneBased ? 1 : 0;
+            var digitCount = 1;
+            long limit = radix;
+            long placeValue = radix;
+            // Finds the digit count. For letters each extra place adds radix^k more values, so one
             // letter covers 26 and two cover 26 + 676 = 702.
-            while (value >= cmpLen)
+            while (value >= limit)
             {
-                value2 *= len;
-                cmpLen = value2 + cmpLen*incrementBy;
-                index++;
+                placeValue *= radix;
+                limit = placeValue + limit*incrementBy;
+                digitCount++;
             }
 
-            otherDigits = new char[index+1];
-            otherDigits[index] = DotChar;
-            for (var i = index-1; i >= 0; i--)
+            chars = new char[digitCount+1];
+            chars[digitCount] = DotChar;
+            for (var i = digitCount-1; i >= 0; i--)
             {
-                otherDigits[i] = digits[value % len];
+                chars[i] = digits[value % radix];
                 // Subtracting incrementBy keeps each letter place one-based. Example: 27 becomes
                 // 26 after the shift, 26 % 26 gives "a", then 26 / 26 - 1 = 0 gives "a", so the
                 // result is "aa.".
-                value = value/len - incrementBy;
+                value = value/radix - incrementBy;
             }
         }
 
-        return otherDigits;
+        return chars;
     }
 
     /// <summary>
     /// Writes one decimal place from its one, five and ten symbols. With "xlc", 4 gives "xl", 9
     /// gives "xc" and 7 gives "lxx".
     /// </summary>
-    private static void AppendRomanNumberChars(StringBuilder sb, int num, string digits)
+    private static void AppendRomanNumberChars(StringBuilder sb, int digit, string digits)
     {
         // A zero place, or any value outside 1..9, writes nothing.
-        if (num < 1 || num > 9)
+        if (digit < 1 || digit > 9)
         {
             return;
         }
 
         //4 and 9 have 2 chars when going left to right
-        if (num == 4 || num == 9)
+        if (digit == 4 || digit == 9)
         {
             sb.Append(digits[0]);
         }
             
-        //9 only has 2 characters (num - 10)
-        if (num == 9)
+        //9 only has 2 characters (digit - 10)
+        if (digit == 9)
         {
             sb.Append(digits[2]);
             return;
         }
 
         //5,6,7,8 all have at least 5
-        if (num >= 4)
+        if (digit >= 4)
         {
             sb.Append(digits[1]);
         }
             
         //and they get additional chars depending on their value
         //1,2,3 specified above, 6, 7, and 8 here
-        var num2 = num % 5;
-        while (num2 > 0 && num2 < 4)
+        var repeats = digit % 5;
+        while (repeats > 0 && repeats < 4)
         {
             sb.Append(digits[0]);
-            num2--;
+            repeats--;
         }
     }
     
