@@ -24,20 +24,20 @@ namespace Avalonia.Controls.Documents.Primitives
         public static readonly StyledProperty<ThemeVariant> RequestedThemeVariantProperty = global::Avalonia.Controls.ThemeVariantScope.RequestedThemeVariantProperty.AddOwner<TextViewBase>();
         protected VirtualizingContentHost? ContentHost => _contentHost;
         #region private members
-        private TextNode? _layout;
+        private TextNode? _rootNode;
         private TextDocument? _textDocument;
         private DocumentNode?[]? _realizedNodes;
-        private int _capacity;
-        // cached line positions: Positions[0] = PagePadding.Top, Positions[k + 1] = Positions[k] + height of line k
-        private double[] Positions = global::System.Array.Empty<double>();
+        private int _lineCount;
+        // cached line positions: _linePositions[0] = PagePadding.Top, _linePositions[k + 1] = _linePositions[k] + height of line k
+        private double[] _linePositions = global::System.Array.Empty<double>();
         private bool _positionsDirty = true;
         private int _positionsDirtyFrom = -1;
-        // incremental result-average tracking: count and sum of measured line heights,
+        // running average of measured line heights: their count and sum,
         // updated as lines are measured so the average is O(1) to query
-        private double _resultHeightSum;
-        private int _resultCount;
-        private double _averageResultHeight = DefaultLineHeight;
-        private const int BufferLines = 3;
+        private double _measuredHeightSum;
+        private int _measuredHeightCount;
+        private double _averageLineHeight = DefaultLineHeight;
+        private const int MaxMeasurePasses = 3;
         // default line height used before any real measurement exists
         private const double DefaultLineHeight = 24;
         // extra lines realized above and below the viewport
@@ -52,12 +52,12 @@ namespace Avalonia.Controls.Documents.Primitives
         // Size cached from last layout pass
         private Size _extent;
         // widest measured line width; used as the horizontal extent
-        private double _snapWidth;
+        private double _widestLineWidth;
         // content geometry
         // LeftMargin: page padding left plus the centering offset of a fixed-width page
-        // PortalWidth: width available to each line between the page paddings
+        // ContentWidth: width available to each line between the page paddings
         private double _leftMargin;
-        private double _portalWidth;
+        private double _contentWidth;
         private double _defaultLineHeight;
         private bool _isHorizontallyScrollable;
         private bool _isVerticallyScrollable = true;
@@ -131,7 +131,7 @@ namespace Avalonia.Controls.Documents.Primitives
             destination.Clear();
             if (_realizedNodes == null || _startLine < 0)
                 return;
-            for (int i = _startLine; i <= _endLine && i < _capacity; i++)
+            for (int i = _startLine; i <= _endLine && i < _lineCount; i++)
             {
                 DocumentNode? node = _realizedNodes[i];
                 if (node != null)
@@ -198,16 +198,16 @@ namespace Avalonia.Controls.Documents.Primitives
 
         bool ILogicalScrollable.BringIntoView(Control target, Rect targetRect)
         {
-            if (_realizedNodes == null || _layout == null || _startLine < 0)
+            if (_realizedNodes == null || _rootNode == null || _startLine < 0)
                 return false;
 
-            for (int i = _startLine; i <= _endLine && i < _capacity; i++)
+            for (int i = _startLine; i <= _endLine && i < _lineCount; i++)
             {
                 if (ReferenceEquals(_realizedNodes[i], target) || IsVisualDescendant(target, _realizedNodes[i]))
                 {
                     // The rect is taken relative to the line's top, so it is shifted by the line's
                     // content y before scrolling.
-                    double lineTop = Positions[i];
+                    double lineTop = _linePositions[i];
                     Rect rect = targetRect.Translate(new Vector(0, lineTop));
                     return ScrollRectIntoView(rect);
                 }
@@ -241,12 +241,12 @@ namespace Avalonia.Controls.Documents.Primitives
 
         public Rect GetRectangleFromTextPosition(TextPointer position, LogicalDirection direction)
         {
-            if (position == null || _layout == null)
+            if (position == null || _rootNode == null)
                 return default;
 
             // Empty document: the caret sits at the top-left of the page content with one default
             // line height.
-            if (_capacity == 0)
+            if (_lineCount == 0)
             {
                 var padding = Padding;
                 return new Rect(padding.Left + _leftMargin, padding.Top + PagePadding.Top, 0, GetDefaultLineHeight());
@@ -277,7 +277,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
         public TextPointer? GetTextPositionFromPoint(Point point, bool snapToText)
         {
-            if (_layout == null || _capacity == 0)
+            if (_rootNode == null || _lineCount == 0)
             {
                 if (!snapToText)
                     return null;
@@ -287,65 +287,65 @@ namespace Avalonia.Controls.Documents.Primitives
             }
 
             // Convert panel coordinates into content host coordinates
-            var pt = ConvertToTextPanelCoordinateSystem(point);
+            var hostPoint = ConvertToContentHostCoordinates(point);
 
             // refresh cached line positions; EnsurePositionsValid is a no-op when already clean
             EnsurePositionsValid();
 
-            // The point is in viewport coordinates, while Positions are content coordinates, so
+            // The point is in viewport coordinates, while line positions are content coordinates, so
             // the scroll offset is added.
-            double yAbsPt = pt.Y + _scrollOffset.Y;
+            double contentY = hostPoint.Y + _scrollOffset.Y;
 
             // Above the document — return ContentStart when snapping
-            if (snapToText && yAbsPt <= 0)
+            if (snapToText && contentY <= 0)
             {
                 if (_textDocument == null)
                     return null;
-                TextPointer? downPointer = _textDocument.FindFirstContextPosition(_textDocument.ContentStart);
-                if (downPointer != null)
-                    return downPointer;
+                TextPointer? firstPosition = _textDocument.FindFirstContextPosition(_textDocument.ContentStart);
+                if (firstPosition != null)
+                    return firstPosition;
                 return _textDocument.ContentStart.CreatePointer(0, LogicalDirection.Backward);
             }
 
             // Below the document — return ContentEnd when snapping
-            if (snapToText && yAbsPt >= Positions[_capacity])
+            if (snapToText && contentY >= _linePositions[_lineCount])
             {
                 if (_textDocument == null)
                     return null;
-                TextPointer? upPointer = _textDocument.FindLastContextPosition(_textDocument.ContentEnd);
-                if (upPointer != null)
-                    return upPointer;
+                TextPointer? lastPosition = _textDocument.FindLastContextPosition(_textDocument.ContentEnd);
+                if (lastPosition != null)
+                    return lastPosition;
                 return _textDocument.ContentEnd.CreatePointer(_textDocument.Length, LogicalDirection.Forward);
             }
 
             // Binary search over cached positions — O(log n), no layout required
-            int idx = GetLineIndexForY(yAbsPt);
+            int lineIndex = GetLineIndexForY(contentY);
 
-            if (idx >= 0 && idx < _capacity)
+            if (lineIndex >= 0 && lineIndex < _lineCount)
             {
-                if (_realizedNodes?[idx] != null)
+                if (_realizedNodes?[lineIndex] != null)
                 {
-                    var node = _realizedNodes[idx]!;
-                    var result = node.HitTestPoint(pt);
+                    var node = _realizedNodes[lineIndex]!;
+                    var result = node.HitTestPoint(hostPoint);
                     if (result != null)
                         return result;
 
                     if (snapToText)
                     {
                         // Point is within node bounds but no position matched — find nearest
-                        double clampedX = Math.Clamp(pt.X, node.Bounds.Left, node.Bounds.Right);
-                        var clamped = new Point(clampedX, pt.Y);
+                        double clampedX = Math.Clamp(hostPoint.X, node.Bounds.Left, node.Bounds.Right);
+                        var clamped = new Point(clampedX, hostPoint.Y);
                         var nearest = node.HitTestPoint(clamped);
                         if (nearest != null)
                             return nearest;
 
                         // Nothing hit on this line — snap to start or end by the line's vertical middle
-                        double ly = Positions[idx];
-                        double h = GetLineHeight(idx);
-                        double mid = ly + h * 0.5;
+                        double lineTop = _linePositions[lineIndex];
+                        double lineHeight = GetLineHeight(lineIndex);
+                        double lineMiddle = lineTop + lineHeight * 0.5;
                         // Example: line top 100, height 24: y 110 snaps to the line's start, y 115
                         // to its end.
-                        return yAbsPt <= mid ? node.ContentStart : node.ContentEnd;
+                        return contentY <= lineMiddle ? node.ContentStart : node.ContentEnd;
                     }
                     else
                     {
@@ -362,7 +362,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 return null;
 
             // Fallback: pick the nearest realized line
-            return HitTestFallback(idx, pt.X, yAbsPt);
+            return HitTestFallback(lineIndex, hostPoint.X, contentY);
         }
 
         public ITextLine? GetLineFromPosition(TextPointer position)
@@ -386,7 +386,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 && !IsElementInSubtree(position.Node, node.TextNode))
             {
                 int nextIndex = lineIndex + 1;
-                if (nextIndex < _capacity && _realizedNodes != null)
+                if (nextIndex < _lineCount && _realizedNodes != null)
                 {
                     DocumentNode? nextNode = _realizedNodes[nextIndex];
                     if (nextNode != null)
@@ -437,10 +437,10 @@ namespace Avalonia.Controls.Documents.Primitives
                 int nextOffset = currentLine.EndPosition.Offset + 1;
                 if (nextOffset > _textDocument.Length)
                     return null;
-                TextPointer? nextPosition2 = _textDocument.GetTextPositionFromOffset(nextOffset, LogicalDirection.Forward);
-                if (nextPosition2 == null) // Can be null at document tail
+                TextPointer? positionPastBoundary = _textDocument.GetTextPositionFromOffset(nextOffset, LogicalDirection.Forward);
+                if (positionPastBoundary == null) // Can be null at document tail
                     return null;
-                nextLine = GetLineFromPosition(nextPosition2);
+                nextLine = GetLineFromPosition(positionPastBoundary);
                 if (nextLine != null && AreSameLine(currentLine, nextLine))
                     return null; // can happen when the line is the last one for the given node
             }
@@ -490,10 +490,10 @@ namespace Avalonia.Controls.Documents.Primitives
                 int prevOffset = currentLine.StartPosition.Offset - 1;
                 if (prevOffset < 0)
                     return null;
-                TextPointer? prevPosition2 = _textDocument.GetTextPositionFromOffset(prevOffset, LogicalDirection.Backward);
-                if (prevPosition2 == null)
+                TextPointer? positionBeforeBoundary = _textDocument.GetTextPositionFromOffset(prevOffset, LogicalDirection.Backward);
+                if (positionBeforeBoundary == null)
                     return null;
-                prevLine = GetLineFromPosition(prevPosition2);
+                prevLine = GetLineFromPosition(positionBeforeBoundary);
                 if (prevLine != null && AreSameLine(currentLine, prevLine))
                     return null; // can happen when the line is the first one for the given node
             }
@@ -638,7 +638,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 Visual? parentNode = nodeWithParent.ParentNode;
                 Point? parentCoords = (parentNode != null)
                     ? this.TranslatePoint(wantedPointerPosition, parentNode)
-                    : ConvertToTextPanelCoordinateSystem(wantedPointerPosition);
+                    : ConvertToContentHostCoordinates(wantedPointerPosition);
                 if (parentCoords == null)
                 {
                     return GetTextPositionFromPoint(wantedPointerPosition, snapToText: true);
@@ -681,7 +681,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
             // Scan the realized range bounded by _startLine/_endLine: the first node
             // that ends at or after the requested offset contains the nearest visible line.
-            for (int i = _startLine; i <= _endLine && i < _capacity; i++)
+            for (int i = _startLine; i <= _endLine && i < _lineCount; i++)
             {
                 DocumentNode? node = _realizedNodes[i];
                 if (node == null)
@@ -705,7 +705,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
         public void EnsurePositionVisible(TextPointer position)
         {
-            if (position == null || _layout == null)
+            if (position == null || _rootNode == null)
                 return;
             // make sure line positions are up to date
             EnsurePositionsValid();
@@ -716,12 +716,12 @@ namespace Avalonia.Controls.Documents.Primitives
             {
                 node = node.Parent;
             }
-            int idx = GetLineIndexForNode(_layout, node);
-            if (idx < 0)
+            int lineIndex = GetLineIndexForNode(_rootNode, node);
+            if (lineIndex < 0)
                 return;
             
-            double lineY = Positions[idx];
-            double lineH = GetLineHeight(idx);
+            double lineY = _linePositions[lineIndex];
+            double lineH = GetLineHeight(lineIndex);
 
             double targetY = _scrollOffset.Y;
             
@@ -774,8 +774,8 @@ namespace Avalonia.Controls.Documents.Primitives
                 pagePadding = PagePadding;
                 _leftMargin = pagePadding.Left;
                 // With unbounded width there is no width to wrap to. Lines are measured at
-                // infinity, and the portal width is replaced by the widest line after the loop.
-                _portalWidth = double.PositiveInfinity; // becomes the measured width below
+                // infinity, and the content width is replaced by the widest line after the loop.
+                _contentWidth = double.PositiveInfinity; // becomes the measured width below
             }
             else
             {
@@ -783,35 +783,35 @@ namespace Avalonia.Controls.Documents.Primitives
             }
 
             // pick up line-count changes from the document
-            if (_layout != null && _layout.Children.Count != _capacity)
+            if (_rootNode != null && _rootNode.Children.Count != _lineCount)
             {
                 ResyncRealizedNodes();
                 _positionsDirty = true;
             }
 
             // empty document — paddings and one empty line; a finite width is taken whole
-            if (_layout == null || _capacity == 0)
+            if (_rootNode == null || _lineCount == 0)
             {
                 pagePadding = PagePadding;
                 double emptyLineH = GetDefaultLineHeight();
-                double verticalPadding = pagePadding.Top + emptyLineH + pagePadding.Bottom;
+                double emptyHeight = pagePadding.Top + emptyLineH + pagePadding.Bottom;
 
-                SetExtent(0d, verticalPadding);
+                SetExtent(0d, emptyHeight);
 
                 if (horizInfinite)
                 {
-                    _portalWidth = 0;
+                    _contentWidth = 0;
                     _leftMargin = pagePadding.Left;
                 }
 
                 // Empty document: with unbounded width, report the control and page paddings only.
                 // Otherwise take the whole width offered.
-                double widthPadding = horizInfinite ? padding.Left + padding.Right + pagePadding.Left + pagePadding.Right : availableSize.Width;
-                double totalHeight = verticalPadding + padding.Top + padding.Bottom;
+                double emptyWidth = horizInfinite ? padding.Left + padding.Right + pagePadding.Left + pagePadding.Right : availableSize.Width;
+                double totalHeight = emptyHeight + padding.Top + padding.Bottom;
                 MeasureContentHost(
-                    new Size(widthPadding, vertInfinite ? totalHeight : availableSize.Height));
+                    new Size(emptyWidth, vertInfinite ? totalHeight : availableSize.Height));
 
-                return new Size(widthPadding, totalHeight);
+                return new Size(emptyWidth, totalHeight);
             }
 
             EnsurePositionsValid();
@@ -820,14 +820,14 @@ namespace Avalonia.Controls.Documents.Primitives
             
             if (!anyInfinite)
             {
-                var (computedStartLine, computedEndLine) = GetRealizedPositionsRange();
+                var (computedStartLine, computedEndLine) = GetRealizedLineRange();
                 startToRealize = computedStartLine;
                 endToRealize = computedEndLine;
             }
             else
             {
                 // unbounded: realize every line
-                int lastLine = _capacity - 1;
+                int lastLine = _lineCount - 1;
                 endToRealize = lastLine;
                 startToRealize = 0;
             }
@@ -835,39 +835,39 @@ namespace Avalonia.Controls.Documents.Primitives
             // Eviction uses the previous _startLine/_endLine, so it runs before those fields are
             // overwritten at the end of measure.
             EvictOutOfWindow(startToRealize, endToRealize);
-            double maxAvailableWidth = 0;
+            double maxLineWidth = 0;
 
             // Measuring realized lines replaces estimated heights with real ones. This shifts
-            // Positions and can move which lines fall in the viewport. The window is therefore
-            // re-realized and remeasured, at most BufferLines times, until it stops moving.
-            for (int pass = 0; pass < BufferLines; pass++)
+            // line positions and can move which lines fall in the viewport. The window is therefore
+            // re-realized and remeasured, at most MaxMeasurePasses times, until it stops moving.
+            for (int pass = 0; pass < MaxMeasurePasses; pass++)
             {
-                RealizeNodeWindow(startToRealize, endToRealize, _portalWidth);
+                RealizeNodeWindow(startToRealize, endToRealize, _contentWidth);
 
                 bool changed = false;
 
-                for (int i = startToRealize; i <= endToRealize && i < _capacity && i < _layout.Children.Count; i++)
+                for (int i = startToRealize; i <= endToRealize && i < _lineCount && i < _rootNode.Children.Count; i++)
                 {
                     DocumentNode? node = _realizedNodes![i];
                     if (node == null)
                         continue;
 
-                    // Lines get the portal width and unbounded height so each reports its natural
+                    // Lines get the content width and unbounded height so each reports its natural
                     // wrapped height.
-                    node.Measure(new Size(_portalWidth, double.PositiveInfinity));
+                    node.Measure(new Size(_contentWidth, double.PositiveInfinity));
                     double lineH = node.DesiredSize.Height;
-                    maxAvailableWidth = Math.Max(maxAvailableWidth, node.DesiredSize.Width);
-                    TextNode lineObj = _layout.Children[i];
+                    maxLineWidth = Math.Max(maxLineWidth, node.DesiredSize.Width);
+                    TextNode lineNode = _rootNode.Children[i];
 
-                    double currentEstimated = lineObj.MeasuredSize;
+                    double currentEstimated = lineNode.MeasuredSize;
                     // A negative MeasuredSize marks a line never measured. Differences up to 0.5
                     // are ignored so rounding noise does not trigger another pass.
                     if (currentEstimated < 0 || Math.Abs(currentEstimated - lineH) > 0.5)
                     {
-                        lineObj.SetMeasuredSize(lineH);
+                        lineNode.SetMeasuredSize(lineH);
                         // Every height that differs from the stored one adds a sample to the
                         // running average used for unmeasured lines.
-                        TrackResultAdded(lineH);
+                        TrackMeasuredHeight(lineH);
                         changed = true;
                     }
                 }
@@ -876,14 +876,14 @@ namespace Avalonia.Controls.Documents.Primitives
                     break;
 
                 _positionsDirty = true;
-                // Positions must reflect the new heights before the visible window is computed
+                // Line positions must reflect the new heights before the visible window is computed
                 // again below.
                 RecomputeAllPositions();
 
                 if (anyInfinite)
                     break;
                 
-                var (computedStartLine, computedEndLine) = GetRealizedPositionsRange();
+                var (computedStartLine, computedEndLine) = GetRealizedLineRange();
                 // The window needed after remeasuring already fits in what was realized, so
                 // nothing more needs to be created.
                 if (computedStartLine >= startToRealize && computedEndLine <= endToRealize)
@@ -897,24 +897,24 @@ namespace Avalonia.Controls.Documents.Primitives
 
             if (horizInfinite)
             {
-                _snapWidth = maxAvailableWidth;
-                // the measured content width is the portal width when unbounded
-                _portalWidth = maxAvailableWidth;
+                _widestLineWidth = maxLineWidth;
+                // when unbounded, the widest measured line becomes the content width
+                _contentWidth = maxLineWidth;
             }
             else
             {
-                _snapWidth = Math.Max(_snapWidth, maxAvailableWidth);
+                _widestLineWidth = Math.Max(_widestLineWidth, maxLineWidth);
             }
 
             // The extent height is the bottom of the last line plus the bottom page padding.
-            // Positions[0] already includes the top padding.
-            SetExtent(_snapWidth, Positions[_capacity] + PagePadding.Bottom);
+            // _linePositions[0] already includes the top padding.
+            SetExtent(_widestLineWidth, _linePositions[_lineCount] + PagePadding.Bottom);
 
             _startLine = startToRealize;
             _endLine = endToRealize;
             
             var resultPadding = PagePadding;
-            double resultWidth = horizInfinite ? maxAvailableWidth + resultPadding.Left + resultPadding.Right + padding.Left + padding.Right : availableSize.Width;
+            double resultWidth = horizInfinite ? maxLineWidth + resultPadding.Left + resultPadding.Right + padding.Left + padding.Right : availableSize.Width;
             // With a finite height the control never asks for more than the content height and its
             // padding, so a short document can take less space.
             double resultHeight = vertInfinite ? _extent.Height + padding.Top + padding.Bottom : Math.Min(availableSize.Height, _extent.Height + padding.Top + padding.Bottom);
@@ -933,18 +933,18 @@ namespace Avalonia.Controls.Documents.Primitives
             // updated again here.
             UpdateDocumentAvailableSize(finalSize, Padding);
 
-            if (_realizedNodes == null || _layout == null || _contentHost == null || _startLine < 0)
+            if (_realizedNodes == null || _rootNode == null || _contentHost == null || _startLine < 0)
                 return finalSize;
 
-            for (int i = _startLine; i <= _endLine && i < _capacity; i++)
+            for (int i = _startLine; i <= _endLine && i < _lineCount; i++)
             {
                 DocumentNode? node = _realizedNodes[i];
                 if (node == null)
                     continue;
-                // Positions are content coordinates, so lines are placed relative to the scrolled
+                // Line positions are content coordinates, so lines are placed relative to the scrolled
                 // top. Lines above the viewport get negative y.
-                double y = Positions[i] - _scrollOffset.Y;
-                node.Arrange(new Rect(_leftMargin, y, _portalWidth, node.DesiredSize.Height));
+                double y = _linePositions[i] - _scrollOffset.Y;
+                node.Arrange(new Rect(_leftMargin, y, _contentWidth, node.DesiredSize.Height));
             }
             
             return finalSize;
@@ -954,7 +954,7 @@ namespace Avalonia.Controls.Documents.Primitives
         {
             if (VisualChildren.Count <= 0)
                 return;
-            if (VisualChildren[0] is not Layoutable contentHost)
+            if (VisualChildren[0] is not Layoutable templateRoot)
                 return;
 
             // The flag is cleared in finally, so an exception in Measure cannot leave the host
@@ -963,7 +963,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 _contentHost.SuppressMeasureInvalidation = true;
             try
             {
-                contentHost.Measure(size);
+                templateRoot.Measure(size);
             }
             finally
             {
@@ -976,8 +976,8 @@ namespace Avalonia.Controls.Documents.Primitives
         {
             if (VisualChildren.Count <= 0)
                 return;
-            Layoutable? contentHost = VisualChildren[0] as Layoutable;
-            contentHost?.Arrange(new Rect(finalSize));
+            Layoutable? templateRoot = VisualChildren[0] as Layoutable;
+            templateRoot?.Arrange(new Rect(finalSize));
         }
 
         #endregion Control lifecycle and rendering
@@ -1069,26 +1069,26 @@ namespace Avalonia.Controls.Documents.Primitives
             double totalWidth = _viewport.Width;
 
             // A fixed PageWidth limits the page width; the page is centered in the viewport.
-            double portalWidth;
+            double pageWidth;
             if (_textDocument != null && _textDocument.IsPageWidthFixed && _textDocument.PageWidth.HasValue)
             {
                 // A fixed page width never exceeds the viewport, so the centering offset is never
                 // negative.
-                portalWidth = Math.Min(_textDocument.PageWidth.GetValueOrDefault(), totalWidth);
+                pageWidth = Math.Min(_textDocument.PageWidth.GetValueOrDefault(), totalWidth);
             }
             else
             {
-                portalWidth = totalWidth;
+                pageWidth = totalWidth;
             }
 
-            double horizontalInnerPadding = Math.Max(0, portalWidth - pagePadding.Left - pagePadding.Right);
+            double contentWidth = Math.Max(0, pageWidth - pagePadding.Left - pagePadding.Right);
             // The page is centered when a fixed PageWidth is narrower than the viewport. Example:
             // viewport 800, PageWidth 600, padding 20/20 gives centering offset 100, _leftMargin
-            // 120 and _portalWidth 560.
-            double centeringOffset = Math.Max(0, (totalWidth - portalWidth) / 2);
+            // 120 and _contentWidth 560.
+            double centeringOffset = Math.Max(0, (totalWidth - pageWidth) / 2);
 
             _leftMargin = centeringOffset + pagePadding.Left;
-            _portalWidth = horizontalInnerPadding;
+            _contentWidth = contentWidth;
         }
 
         protected override void OnPropertyChanged(AvaloniaPropertyChangedEventArgs change)
@@ -1127,7 +1127,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
         private void DrawPageBoundsLine(DrawingContext context)
         {
-            var thickness = PagePadding;
+            var pagePadding = PagePadding;
             var controlPadding = Padding;
 
             var pageBrush = PageBoundsBrush;
@@ -1145,21 +1145,21 @@ namespace Avalonia.Controls.Documents.Primitives
                 return;
 
             // Core margin geometry computed from cached values
-            double dataLeft = visibleLeft + _leftMargin;
-            double dataRight = dataLeft + _portalWidth;
-            double offsetLeft = dataLeft - thickness.Left;
-            double offsetRight = dataRight + thickness.Right;
+            double contentLeft = visibleLeft + _leftMargin;
+            double contentRight = contentLeft + _contentWidth;
+            double pageLeft = contentLeft - pagePadding.Left;
+            double pageRight = contentRight + pagePadding.Right;
 
             double top = visibleTop;
             double bottom = visibleBottom;
 
-            bool hasPagePadding = thickness.Left > 0 || thickness.Top > 0 || thickness.Right > 0 || thickness.Bottom > 0;
+            bool hasPagePadding = pagePadding.Left > 0 || pagePadding.Top > 0 || pagePadding.Right > 0 || pagePadding.Bottom > 0;
 
             // Outline of a fixed-width page
-            if (_textDocument?.IsPageWidthFixed == true && _textDocument.PageWidth != null && !hasPagePadding && offsetLeft > visibleLeft + 0.5)
+            if (_textDocument?.IsPageWidthFixed == true && _textDocument.PageWidth != null && !hasPagePadding && pageLeft > visibleLeft + 0.5)
             {
                 var boundsPen = new Pen(pageBrush, 1d);
-                Rect pageRect = new Rect(offsetLeft, top, offsetRight - offsetLeft, bottom - top);
+                Rect pageRect = new Rect(pageLeft, top, pageRight - pageLeft, bottom - top);
                 context.DrawRectangle(boundsPen, pageRect);
             }
 
@@ -1170,30 +1170,30 @@ namespace Avalonia.Controls.Documents.Primitives
                 var boundsDashStyle = new DashStyle(new double[] { 4, 3 }, 0);
                 var boundsPen = new Pen(pageBrush, 1d) { DashStyle = boundsDashStyle };
 
-                if (thickness.Left > 0 && dataLeft > offsetLeft + 0.5)
+                if (pagePadding.Left > 0 && contentLeft > pageLeft + 0.5)
                 {
-                    context.DrawLine(boundsPen, new Point(dataLeft, top), new Point(dataLeft, bottom));
+                    context.DrawLine(boundsPen, new Point(contentLeft, top), new Point(contentLeft, bottom));
                 }
-                if (thickness.Right > 0 && dataRight < offsetRight - 0.5)
+                if (pagePadding.Right > 0 && contentRight < pageRight - 0.5)
                 {
-                    context.DrawLine(boundsPen, new Point(dataRight, top), new Point(dataRight, bottom));
+                    context.DrawLine(boundsPen, new Point(contentRight, top), new Point(contentRight, bottom));
                 }
 
                 // Content top edge in TextView coordinates, drawn when within bounds.
-                double contentTopY = visibleTop + thickness.Top - _scrollOffset.Y;
-                if (thickness.Top > 0 && contentTopY > visibleTop && contentTopY < bottom)
+                double contentTopY = visibleTop + pagePadding.Top - _scrollOffset.Y;
+                if (pagePadding.Top > 0 && contentTopY > visibleTop && contentTopY < bottom)
                 {
-                    double clampedLeft = Math.Max(offsetLeft, visibleLeft);
-                    double clampedRight = Math.Min(offsetRight, visibleRight);
+                    double clampedLeft = Math.Max(pageLeft, visibleLeft);
+                    double clampedRight = Math.Min(pageRight, visibleRight);
                     context.DrawLine(boundsPen, new Point(clampedLeft, contentTopY), new Point(clampedRight, contentTopY));
                 }
 
                 // Content bottom edge in TextView coordinates similarly.
-                double contentBottomY = _extent.Height - thickness.Bottom - _scrollOffset.Y + visibleTop;
-                if (thickness.Bottom > 0 && contentBottomY > visibleTop && contentBottomY < bottom)
+                double contentBottomY = _extent.Height - pagePadding.Bottom - _scrollOffset.Y + visibleTop;
+                if (pagePadding.Bottom > 0 && contentBottomY > visibleTop && contentBottomY < bottom)
                 {
-                    double clampedLeft = Math.Max(offsetLeft, visibleLeft);
-                    double clampedRight = Math.Min(offsetRight, visibleRight);
+                    double clampedLeft = Math.Max(pageLeft, visibleLeft);
+                    double clampedRight = Math.Min(pageRight, visibleRight);
                     context.DrawLine(boundsPen, new Point(clampedLeft, contentBottomY), new Point(clampedRight, contentBottomY));
                 }
             }
@@ -1218,7 +1218,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 }
             }
 
-            // Recycling needs the current _realizedNodes and _capacity, so it runs before the
+            // Recycling needs the current _realizedNodes and _lineCount, so it runs before the
             // fields are reset.
             ReleaseAllRenderedElements();
 
@@ -1229,17 +1229,17 @@ namespace Avalonia.Controls.Documents.Primitives
                 LogicalChildren.Add(newDocument);
 
             // release cached line positions and virtualization state
-            _layout = null;
+            _rootNode = null;
             _textDocument = null;
-            _capacity = 0;
+            _lineCount = 0;
             _realizedNodes = null;
-            Positions = global::System.Array.Empty<double>();
+            _linePositions = global::System.Array.Empty<double>();
             _startLine = -1;
             _endLine = -1;
-            _resultHeightSum = 0;
-            _resultCount = 0;
-            _averageResultHeight = DefaultLineHeight;
-            _snapWidth = 0;
+            _measuredHeightSum = 0;
+            _measuredHeightCount = 0;
+            _averageLineHeight = DefaultLineHeight;
+            _widestLineWidth = 0;
             // A new document starts scrolled to the top. Offsets from the old content do not carry
             // over.
             _scrollOffset = default;
@@ -1256,7 +1256,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 _textDocument.NodePropertyChanged += OnPropertyInvalidatedInTextDocument;
                 _textDocument.NodeInvalidated += OnNodeInvalidatedInTextDocument;
 
-                _layout = _textDocument.RootNode;
+                _rootNode = _textDocument.RootNode;
                 // Bounds may still be empty before the first layout. In that case the page size
                 // stays null until measure pushes real values.
                 UpdateDocumentAvailableSize(Bounds.Size, Padding);
@@ -1290,7 +1290,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
         private void OnChildIndexChanged(object? sender, ChildIndexChangedEventArgs e)
         {
-            if (_layout == null)
+            if (_rootNode == null)
                 return;
 
             // GetPendingIndexChange yields the edit as (index, removed count, inserted count) over
@@ -1300,13 +1300,13 @@ namespace Avalonia.Controls.Documents.Primitives
             IntTriple? change = (sender as FlowDocument)?.GetPendingIndexChange();
             if (change.HasValue)
             {
-                IntTriple value = change.Value;
-                OnLayoutChanged(value.FirstValue, value.SecondValue, value.ThirdValue);
+                IntTriple splice = change.Value;
+                OnLayoutChanged(splice.FirstValue, splice.SecondValue, splice.ThirdValue);
 
                 // invalidate only from the edit point onward.
                 _positionsDirtyFrom = _positionsDirtyFrom >= 0
-                    ? Math.Min(_positionsDirtyFrom, value.FirstValue)
-                    : value.FirstValue;
+                    ? Math.Min(_positionsDirtyFrom, splice.FirstValue)
+                    : splice.FirstValue;
             }
             else
             {
@@ -1344,7 +1344,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
         private DocumentNode? LocateAffectedNode(TextNode sourceNode)
         {
-            if (_layout == null || _realizedNodes == null)
+            if (_rootNode == null || _realizedNodes == null)
                 return null;
 
             // The path from the node up to its top-level line is recorded innermost-first. It is
@@ -1364,8 +1364,8 @@ namespace Avalonia.Controls.Documents.Primitives
                 childIndices[depth++] = index;
             }
 
-            int position = GetLineIndexForNode(_layout, current);
-            if (position < 0 || position >= _capacity)
+            int position = GetLineIndexForNode(_rootNode, current);
+            if (position < 0 || position >= _lineCount)
                 return null;
 
             DocumentNode? node = _realizedNodes[position];
@@ -1393,10 +1393,10 @@ namespace Avalonia.Controls.Documents.Primitives
         /// </summary>
         private void ResyncRealizedNodes()
         {
-            if (_layout == null)
+            if (_rootNode == null)
                 return;
 
-            IReadOnlyList<TextNode> lines = _layout.Children;
+            IReadOnlyList<TextNode> lines = _rootNode.Children;
             int lineCount = lines.Count;
 
             if (_realizedNodes == null || _realizedNodes.Length < lineCount)
@@ -1407,7 +1407,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 if (previous != null)
                 {
                     var nodesByLine = new Dictionary<TextNode, DocumentNode>();
-                    for (int i = 0; i < _capacity && i < previous.Length; i++)
+                    for (int i = 0; i < _lineCount && i < previous.Length; i++)
                     {
                         DocumentNode? node = previous[i];
                         if (node != null && node.TextNode != null)
@@ -1429,7 +1429,7 @@ namespace Avalonia.Controls.Documents.Primitives
             else
             {
                 var nodesByLine = new Dictionary<TextNode, DocumentNode>();
-                for (int i = 0; i < _capacity; i++)
+                for (int i = 0; i < _lineCount; i++)
                 {
                     DocumentNode? node = _realizedNodes[i];
                     if (node != null && node.TextNode != null)
@@ -1448,15 +1448,15 @@ namespace Avalonia.Controls.Documents.Primitives
                 foreach (DocumentNode orphan in nodesByLine.Values)
                     RecycleNode(orphan);
 
-                // Slots past lineCount are cleared so no stale node lies beyond _capacity.
+                // Slots past lineCount are cleared so no stale node lies beyond _lineCount.
                 for (int i = lineCount; i < _realizedNodes.Length; i++)
                     _realizedNodes[i] = null;
             }
 
-            _capacity = lineCount;
+            _lineCount = lineCount;
             _startLine = -1;
             _endLine = -1;
-            for (int i = 0; i < _capacity; i++)
+            for (int i = 0; i < _lineCount; i++)
             {
                 if (_realizedNodes[i] != null)
                 {
@@ -1468,18 +1468,18 @@ namespace Avalonia.Controls.Documents.Primitives
         }
 
         /// <summary>
-        /// Keeps _realizedNodes aligned with _layout.Children after a splice. Lines before index
+        /// Keeps _realizedNodes aligned with _rootNode.Children after a splice. Lines before index
         /// keep their slot, removed lines are recycled, and lines after the edit move by
         /// insertedCount - removedCount. Example: index 2, removed 1, inserted 3 in 10 lines: old
         /// slot 3 moves to 5 and old slot 9 moves to 11, giving 12 lines.
         /// </summary>
         private void OnLayoutChanged(int index, int removedCount, int insertedCount)
         {
-            if (_layout == null)
+            if (_rootNode == null)
                 return;
 
-            int newCount = _layout.Children.Count;
-            int oldCount = _capacity;
+            int newCount = _rootNode.Children.Count;
+            int oldCount = _lineCount;
             int delta = insertedCount - removedCount;
 
             // recycle nodes of the removed lines
@@ -1552,10 +1552,10 @@ namespace Avalonia.Controls.Documents.Primitives
 
             // _startLine/_endLine are rebuilt by scanning, since a splice can leave gaps or move
             // the realized run.
-            _capacity = newCount;
+            _lineCount = newCount;
             _startLine = -1;
             _endLine = -1;
-            for (int i = 0; i < _capacity; i++)
+            for (int i = 0; i < _lineCount; i++)
             {
                 if (_realizedNodes[i] != null)
                 {
@@ -1587,25 +1587,25 @@ namespace Avalonia.Controls.Documents.Primitives
 
         private void RecomputeAllPositions()
         {
-            if (_layout == null || _capacity == 0)
+            if (_rootNode == null || _lineCount == 0)
             {
-                Positions = new double[] { PagePadding.Top };
+                _linePositions = new double[] { PagePadding.Top };
                 _positionsDirty = false;
                 _positionsDirtyFrom = -1;
                 return;
             }
 
-            if (Positions.Length < _capacity + 1)
-                Positions = new double[_capacity + 1];
+            if (_linePositions.Length < _lineCount + 1)
+                _linePositions = new double[_lineCount + 1];
 
-            Positions[0] = PagePadding.Top;
-            IReadOnlyList<TextNode> lines = _layout.Children;
-            for (int k = 0; k < _capacity; k++)
+            _linePositions[0] = PagePadding.Top;
+            IReadOnlyList<TextNode> lines = _rootNode.Children;
+            for (int k = 0; k < _lineCount; k++)
             {
                 // Lines not yet measured use the running average so offsets and the scroll extent
                 // stay plausible before they are realized.
-                double height = lines[k].HasMeasure ? lines[k].MeasuredSize : _averageResultHeight;
-                Positions[k + 1] = Positions[k] + height;
+                double height = lines[k].HasMeasure ? lines[k].MeasuredSize : _averageLineHeight;
+                _linePositions[k + 1] = _linePositions[k] + height;
             }
 
             _positionsDirty = false;
@@ -1614,59 +1614,59 @@ namespace Avalonia.Controls.Documents.Primitives
 
         private void RecomputePositionsFrom(int startIndex)
         {
-            if (_layout == null || _capacity == 0)
+            if (_rootNode == null || _lineCount == 0)
             {
                 RecomputeAllPositions();
                 return;
             }
 
-            if (Positions.Length < _capacity + 1)
+            if (_linePositions.Length < _lineCount + 1)
             {
-                double[] previous = Positions;
-                Positions = new double[_capacity + 1];
-                // Positions[startIndex] is the base for the recomputed tail, so entries
+                double[] previous = _linePositions;
+                _linePositions = new double[_lineCount + 1];
+                // _linePositions[startIndex] is the base for the recomputed tail, so entries
                 // 0..startIndex are carried over to the larger array.
                 int keep = Math.Min(startIndex + 1, previous.Length);
-                Array.Copy(previous, 0, Positions, 0, keep);
+                Array.Copy(previous, 0, _linePositions, 0, keep);
             }
 
             // Index 0 has no predecessor. Its value is the top page padding, which may itself have
             // changed.
             if (startIndex == 0)
-                Positions[0] = PagePadding.Top;
+                _linePositions[0] = PagePadding.Top;
 
-            IReadOnlyList<TextNode> lines = _layout.Children;
-            for (int k = startIndex; k < _capacity; k++)
+            IReadOnlyList<TextNode> lines = _rootNode.Children;
+            for (int k = startIndex; k < _lineCount; k++)
             {
-                double height = lines[k].HasMeasure ? lines[k].MeasuredSize : _averageResultHeight;
-                Positions[k + 1] = Positions[k] + height;
+                double height = lines[k].HasMeasure ? lines[k].MeasuredSize : _averageLineHeight;
+                _linePositions[k + 1] = _linePositions[k] + height;
             }
         }
 
         /// <summary>
-        /// Maps a content y, with scroll offset already added, to the line whose [Positions[k],
-        /// Positions[k+1]) range holds it. Example: Positions {10, 34, 58, 90}, y = 40 gives line
+        /// Maps a content y, with scroll offset already added, to the line whose [_linePositions[k],
+        /// _linePositions[k+1]) range holds it. Example: _linePositions {10, 34, 58, 90}, y = 40 gives line
         /// 1. Values above the first line clamp to 0, and values at or below the end clamp to the
         /// last line.
         /// </summary>
         private int GetLineIndexForY(double y)
         {
-            if (_capacity == 0)
+            if (_lineCount == 0)
                 return -1;
             if (y < 0)
                 return 0;
 
-            double total = Positions[_capacity];
+            double total = _linePositions[_lineCount];
             if (y >= total)
-                return _capacity - 1;
+                return _lineCount - 1;
 
             int low = 0;
-            int high = _capacity - 1;
+            int high = _lineCount - 1;
             while (low <= high)
             {
                 int mid = low + ((high - low) >> 1);
-                double top = Positions[mid];
-                double bottom = Positions[mid + 1];
+                double top = _linePositions[mid];
+                double bottom = _linePositions[mid + 1];
                 if (y < top)
                     high = mid - 1;
                 else if (y >= bottom)
@@ -1674,40 +1674,40 @@ namespace Avalonia.Controls.Documents.Primitives
                 else
                     return mid;
             }
-            // Reached only when y falls before Positions[0], inside the top padding. The clamp
+            // Reached only when y falls before _linePositions[0], inside the top padding. The clamp
             // returns the first line.
-            return Math.Clamp(low, 0, _capacity - 1);
+            return Math.Clamp(low, 0, _lineCount - 1);
         }
 
         /// <summary>
         /// Visible lines plus ViewportMarginLines on each side. Example: viewport covering lines
         /// 10–20 realizes 7–23.
         /// </summary>
-        private (int, int) GetRealizedPositionsRange()
+        private (int, int) GetRealizedLineRange()
         {
             var (top, bottom) = GetVisibleRange();
             int first = GetLineIndexForY(top);
             int last = GetLineIndexForY(bottom);
             first = Math.Max(0, first - ViewportMarginLines);
-            last = Math.Min(_capacity - 1, last + ViewportMarginLines);
+            last = Math.Min(_lineCount - 1, last + ViewportMarginLines);
             return (first, last);
         }
 
         private double GetLineHeight(int index)
         {
-            // Out-of-range indices get the average height instead of reading outside Positions.
-            if (index < 0 || index >= _capacity)
-                return _averageResultHeight;
-            return Positions[index + 1] - Positions[index];
+            // Out-of-range indices get the average height instead of reading outside _linePositions.
+            if (index < 0 || index >= _lineCount)
+                return _averageLineHeight;
+            return _linePositions[index + 1] - _linePositions[index];
         }
 
         private (double, double) GetVisibleRange()
         {
             double top = _scrollOffset.Y;
             double bottom = top + _viewport.Height;
-            if (_capacity > 0 && Positions.Length > _capacity)
+            if (_lineCount > 0 && _linePositions.Length > _lineCount)
             {
-                double total = Positions[_capacity] + PagePadding.Bottom;
+                double total = _linePositions[_lineCount] + PagePadding.Bottom;
                 // The visible range is clamped to the real content height, so a stale larger
                 // offset still realizes the last screen of lines.
                 double maxTop = Math.Max(0, total - _viewport.Height);
@@ -1727,7 +1727,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
             if (_startLine >= 0)
             {
-                for (int i = _startLine; i < start && i <= _endLine && i < _capacity; i++)
+                for (int i = _startLine; i < start && i <= _endLine && i < _lineCount; i++)
                 {
                     DocumentNode? node = _realizedNodes[i];
                     if (node != null)
@@ -1740,7 +1740,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
             if (_endLine >= 0)
             {
-                for (int i = end + 1; i <= _endLine && i < _capacity; i++)
+                for (int i = end + 1; i <= _endLine && i < _lineCount; i++)
                 {
                     DocumentNode? node = _realizedNodes[i];
                     if (node != null)
@@ -1752,15 +1752,15 @@ namespace Avalonia.Controls.Documents.Primitives
             }
         }
 
-        private void RealizeNodeWindow(int start, int end, double portalWidth)
+        private void RealizeNodeWindow(int start, int end, double contentWidth)
         {
-            if (_realizedNodes == null || _layout == null || _contentHost == null)
+            if (_realizedNodes == null || _rootNode == null || _contentHost == null)
                 return;
 
-            IReadOnlyList<TextNode> lines = _layout.Children;
+            IReadOnlyList<TextNode> lines = _rootNode.Children;
             int lineCount = lines.Count;
             int hostIndex = 0;
-            for (int i = start; i <= end && i < _capacity && i < lineCount; i++)
+            for (int i = start; i <= end && i < _lineCount && i < lineCount; i++)
             {
                 DocumentNode? node = _realizedNodes[i];
                 if (node == null)
@@ -1799,7 +1799,7 @@ namespace Avalonia.Controls.Documents.Primitives
             if (_realizedNodes == null)
                 return;
 
-            for (int i = 0; i < _capacity; i++)
+            for (int i = 0; i < _lineCount; i++)
             {
                 if (_realizedNodes[i] != null)
                 {
@@ -1817,7 +1817,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
         internal DocumentNode? FindRealizedNode(RichTextElement element)
         {
-            if (_layout == null || _realizedNodes == null)
+            if (_rootNode == null || _realizedNodes == null)
                 return null;
 
             TextNode? attachedNode = element.AttachedNode;
@@ -1841,8 +1841,8 @@ namespace Avalonia.Controls.Documents.Primitives
                 depth++;
             }
 
-            int position = GetLineIndexForNode(_layout, current);
-            if (position < 0 || position >= _capacity)
+            int position = GetLineIndexForNode(_rootNode, current);
+            if (position < 0 || position >= _lineCount)
                 return null;
 
             DocumentNode? node = _realizedNodes[position];
@@ -1872,8 +1872,8 @@ namespace Avalonia.Controls.Documents.Primitives
                 node = node.Parent;
             }
 
-            int index = _layout != null ? GetLineIndexForNode(_layout, node) : -1;
-            DocumentNode? realized = index >= 0 && index < _capacity && _realizedNodes != null ? _realizedNodes[index] : null;
+            int index = _rootNode != null ? GetLineIndexForNode(_rootNode, node) : -1;
+            DocumentNode? realized = index >= 0 && index < _lineCount && _realizedNodes != null ? _realizedNodes[index] : null;
             return (realized, index);
         }
 
@@ -1976,14 +1976,14 @@ namespace Avalonia.Controls.Documents.Primitives
             _scrollInvalidated?.Invoke(this, EventArgs.Empty);
         }
 
-        private void TrackResultAdded(double height)
+        private void TrackMeasuredHeight(double height)
         {
-            _resultHeightSum += height;
-            _resultCount++;
-            _averageResultHeight = _resultHeightSum / _resultCount;
+            _measuredHeightSum += height;
+            _measuredHeightCount++;
+            _averageLineHeight = _measuredHeightSum / _measuredHeightCount;
         }
 
-        private Point ConvertToTextPanelCoordinateSystem(Point point)
+        private Point ConvertToContentHostCoordinates(Point point)
         {
             if (_contentHost == null)
                 return point;
@@ -2003,8 +2003,8 @@ namespace Avalonia.Controls.Documents.Primitives
                 if (_realizedNodes[i] == null)
                     continue;
 
-                double top = Positions[i];
-                double bottom = Positions[i + 1];
+                double top = _linePositions[i];
+                double bottom = _linePositions[i + 1];
                 // The distance is zero for a point inside a line, so the first realized line
                 // containing y wins.
                 double distance = y < top ? top - y : y > bottom ? y - bottom : 0;
@@ -2019,8 +2019,8 @@ namespace Avalonia.Controls.Documents.Primitives
                 return _textDocument?.ContentStart;
 
             DocumentNode node = _realizedNodes[bestIndex]!;
-            double lineTop = Positions[bestIndex];
-            double lineHeight = Positions[bestIndex + 1] - lineTop;
+            double lineTop = _linePositions[bestIndex];
+            double lineHeight = _linePositions[bestIndex + 1] - lineTop;
             double clampedY = Math.Clamp(y, lineTop, lineTop + lineHeight);
             double clampedX = Math.Clamp(x, 0, node.DesiredSize.Width);
             // The node's hit test works in viewport coordinates, so the scroll offset is taken
