@@ -1,27 +1,27 @@
 namespace Avalonia.Controls.Documents.Primitives
 {
-    using global::Avalonia.Controls.Metadata;
-    using global::Avalonia.Controls.Primitives;
-    using global::Avalonia.LogicalTree;
-    using global::Avalonia.Media;
-    using global::Avalonia.Metadata;
-    using global::Avalonia.Styling;
-    using global::Avalonia.Utilities;
-    using global::Avalonia.Layout;
-    using global::Avalonia.Input;
-    using global::Avalonia.VisualTree;
+    using Avalonia.Controls.Metadata;
+    using Avalonia.Controls.Primitives;
+    using Avalonia.LogicalTree;
+    using Avalonia.Media;
+    using Avalonia.Metadata;
+    using Avalonia.Styling;
+    using Avalonia.Utilities;
+    using Avalonia.Layout;
+    using Avalonia.Input;
+    using Avalonia.VisualTree;
     using System;
     using System.Collections.Generic;
     using Avalonia.Controls.Documents.Primitives.DocumentNodes;
     using Avalonia.Controls.Documents.TextModel;
-    [global::Avalonia.Controls.Metadata.TemplatePart("PART_ContentHost", typeof(VirtualizingContentHost))]
+    [TemplatePart(VirtualizingContentHost.PartName, typeof(VirtualizingContentHost))]
     public class TextViewBase : TemplatedControl, ITextView, ILogicalScrollable, IScrollable
     {
         public static readonly StyledProperty<FlowDocument?> DocumentProperty = AvaloniaProperty.Register<TextViewBase, FlowDocument?>(nameof(Document), defaultValue: null);
         public static readonly StyledProperty<Thickness> PagePaddingProperty = AvaloniaProperty.Register<TextViewBase, Thickness>(nameof(PagePadding));
         public static readonly StyledProperty<bool> ShowPageBoundsProperty = AvaloniaProperty.Register<TextViewBase, bool>(nameof(ShowPageBounds), defaultValue: false);
         public static readonly StyledProperty<IBrush?> PageBoundsBrushProperty = AvaloniaProperty.Register<TextViewBase, IBrush?>(nameof(PageBoundsBrush), defaultValue: null);
-        public static readonly StyledProperty<ThemeVariant> RequestedThemeVariantProperty = global::Avalonia.Controls.ThemeVariantScope.RequestedThemeVariantProperty.AddOwner<TextViewBase>();
+        public static readonly StyledProperty<ThemeVariant> RequestedThemeVariantProperty = ThemeVariantScope.RequestedThemeVariantProperty.AddOwner<TextViewBase>();
         protected VirtualizingContentHost? ContentHost => _contentHost;
         #region private members
         private TextNode? _rootNode;
@@ -29,7 +29,7 @@ namespace Avalonia.Controls.Documents.Primitives
         private DocumentNode?[]? _realizedNodes;
         private int _lineCount;
         // cached line positions: _linePositions[0] = PagePadding.Top, _linePositions[k + 1] = _linePositions[k] + height of line k
-        private double[] _linePositions = global::System.Array.Empty<double>();
+        private double[] _linePositions = Array.Empty<double>();
         private bool _positionsDirty = true;
         private int _positionsDirtyFrom = -1;
         // running average of measured line heights: their count and sum,
@@ -188,7 +188,7 @@ namespace Avalonia.Controls.Documents.Primitives
         /// </summary>
         Size ILogicalScrollable.ScrollSize => new Size(1, GetDefaultLineHeight() * 3);
 
-        Size ILogicalScrollable.PageScrollSize => new Size(_viewport.Width, _viewport.Height);
+        Size ILogicalScrollable.PageScrollSize => _viewport;
 
         event EventHandler? ILogicalScrollable.ScrollInvalidated
         {
@@ -258,7 +258,7 @@ namespace Avalonia.Controls.Documents.Primitives
 
             // Only realized lines have visuals to ask. An unrealized line yields an empty rect.
             if (_realizedNodes == null || _realizedNodes[lineIndex] == null)
-                return default;  // line not realized — caret is offscreen
+                return default;
             var rect = node.GetRectFromTextPointer(position, direction);
 
             if (rect.HasValue)
@@ -269,7 +269,7 @@ namespace Avalonia.Controls.Documents.Primitives
                     return rect.Value;
 
                 // Translate line-local rect to TextViewBase coordinates
-                return rect.Value.Translate((Vector)nodeTopLeft.Value);
+                return rect.Value.Translate(nodeTopLeft.Value);
             }
 
             return default;
@@ -374,9 +374,6 @@ namespace Avalonia.Controls.Documents.Primitives
             if (node == null)
                 return null;
 
-            // Boundary: caret at the exact end offset of the node and pointing forward.
-            // Prefer the following node so the position lands in the continuation line,
-            // unless the position lies inside this node's own subtree.
             TextRange? nodeRange = node.ContentRange;
             // A forward caret at a node's end offset belongs visually to the next line. The next
             // node is preferred unless the position sits inside this node's own subtree.
@@ -401,8 +398,7 @@ namespace Avalonia.Controls.Documents.Primitives
             var layoutLine = node.GetLineFromPosition(position);
             if (layoutLine.HasValue && layoutLine.Value.IsValid)
             {
-                var line = layoutLine.Value;
-                return line;
+                return layoutLine.Value;
             }
             return null;
         }
@@ -428,7 +424,6 @@ namespace Avalonia.Controls.Documents.Primitives
             if (nextLine == null)
                 return null;
             
-            // adjacent nodes sharing the same line: advance past the shared end offset
             if (AreSameLine(currentLine, nextLine))
             {
                 // Adjacent nodes can report the same line for the shared boundary offset. Stepping
@@ -455,8 +450,6 @@ namespace Avalonia.Controls.Documents.Primitives
             if (currentLine.Length == 0)
                 return GetPrevCaretLine(currentLine);
             
-            // When the preceding sibling of this line's node is empty, step through the
-            // previous caret position instead of resolving by offset.
             if (currentLine.ContainingElement is DocumentNode nodeForCurrent)
             {
                 TextNode? textNode = nodeForCurrent.TextNode;
@@ -482,7 +475,6 @@ namespace Avalonia.Controls.Documents.Primitives
             
             if (prevLine == null)
                 return null;
-            // standard joining between adjacent nodes
             if (AreSameLine(currentLine, prevLine))
             {
                 // Mirror of GetNextLine: step one offset back from the shared boundary. A
@@ -613,7 +605,6 @@ namespace Avalonia.Controls.Documents.Primitives
 
             if (line.ContainingElement is DocumentNode node)
             {
-                // Inside a line-breaking container, hit-test the child that lies under x.
                 double nodeY = line.Bounds.Top + line.Bounds.Height * 0.5;
                 // Inside a container that forces line breaks, x selects the child beneath it
                 // rather than the current node.
@@ -649,8 +640,7 @@ namespace Avalonia.Controls.Documents.Primitives
                     // At the end of a wrapped line, keep the caret on this line.
                     if (!line.HasLineBreak)
                     {
-                        int posOffset = pointer.Offset;
-                        if (posOffset == line.EndPosition.Offset && pointer.LogicalDirection == LogicalDirection.Forward)
+                        if (pointer.Offset == line.EndPosition.Offset && pointer.LogicalDirection == LogicalDirection.Forward)
                         {
                             return pointer.CreatePointer(pointer.Offset, LogicalDirection.Backward);
                         }
@@ -679,8 +669,6 @@ namespace Avalonia.Controls.Documents.Primitives
             if (containingLine != null)
                 return containingLine;
 
-            // Scan the realized range bounded by _startLine/_endLine: the first node
-            // that ends at or after the requested offset contains the nearest visible line.
             for (int i = _startLine; i <= _endLine && i < _lineCount; i++)
             {
                 DocumentNode? node = _realizedNodes[i];
@@ -750,7 +738,7 @@ namespace Avalonia.Controls.Documents.Primitives
         protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
         {
             base.OnApplyTemplate(e);
-            _contentHost = e.NameScope.Get<VirtualizingContentHost>("PART_ContentHost");
+            _contentHost = e.NameScope.Get<VirtualizingContentHost>(VirtualizingContentHost.PartName);
         }
 
         protected override Size MeasureOverride(Size availableSize)
@@ -775,7 +763,7 @@ namespace Avalonia.Controls.Documents.Primitives
                 _leftMargin = pagePadding.Left;
                 // With unbounded width there is no width to wrap to. Lines are measured at
                 // infinity, and the content width is replaced by the widest line after the loop.
-                _contentWidth = double.PositiveInfinity; // becomes the measured width below
+                _contentWidth = double.PositiveInfinity;
             }
             else
             {
@@ -820,15 +808,12 @@ namespace Avalonia.Controls.Documents.Primitives
             
             if (!anyInfinite)
             {
-                var (computedStartLine, computedEndLine) = GetRealizedLineRange();
-                startToRealize = computedStartLine;
-                endToRealize = computedEndLine;
+                (startToRealize, endToRealize) = GetRealizedLineRange();
             }
             else
             {
                 // unbounded: realize every line
-                int lastLine = _lineCount - 1;
-                endToRealize = lastLine;
+                endToRealize = _lineCount - 1;
                 startToRealize = 0;
             }
             
@@ -991,7 +976,7 @@ namespace Avalonia.Controls.Documents.Primitives
             var fontFamily = GetValue(TextElement.FontFamilyProperty);
             var fontSize = GetValue(TextElement.FontSizeProperty);
             var typeface = new Typeface(fontFamily, FontStyle.Normal, FontWeight.Normal, FontStretch.Normal);
-            var metrics = new global::Avalonia.Media.TextFormatting.TextMetrics(typeface.GlyphTypeface, fontSize);
+            var metrics = new Media.TextFormatting.TextMetrics(typeface.GlyphTypeface, fontSize);
 
             // TextMetrics gives Ascent as a negative value above the baseline, so Descent - Ascent
             // is the full glyph height. The line gap is added on top. The result is cached until
@@ -1233,7 +1218,7 @@ namespace Avalonia.Controls.Documents.Primitives
             _textDocument = null;
             _lineCount = 0;
             _realizedNodes = null;
-            _linePositions = global::System.Array.Empty<double>();
+            _linePositions = Array.Empty<double>();
             _startLine = -1;
             _endLine = -1;
             _measuredHeightSum = 0;
